@@ -1,0 +1,5 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+namespace CallaZo.Shared.Comms.Server
+{
+}

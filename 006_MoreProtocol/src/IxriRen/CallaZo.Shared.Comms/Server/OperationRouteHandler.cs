@@ -1,0 +1,4 @@
+using Newtonsoft.Json.Linq;
+namespace CallaZo.Shared.Comms.Server
+{
+}

@@ -1,0 +1,4 @@
+using CallaZo.Shared.Tools;
+namespace CallaZo.Shared.Comms.Server
+{
+}
