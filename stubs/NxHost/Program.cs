@@ -1,0 +1,70 @@
+// Stand-in for NX's part in starting code: `NxHost <dll> [args]` loads the DLL as NX does.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace NxHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: NxHost <dll> [args]");
+                return 2;
+            }
+
+            Assembly library = Assembly.LoadFrom(Path.GetFullPath(args[0]));
+            string[] rest = args.Skip(1).ToArray();
+
+            MethodInfo startup = Find(library, "Startup");
+            if (startup == null)
+            {
+                // A ribbon button's DLL: NX calls Main once.
+                return Convert.ToInt32(Call(Find(library, "Main"), rest));
+            }
+
+            var loop = new NxMainThreadLoop();
+            SynchronizationContext.SetSynchronizationContext(loop);
+            loop.Post(_ => Call(startup, rest), null);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                loop.Complete();
+            };
+            new Thread(() =>
+            {
+                while (Console.In.ReadLine() != null)
+                {
+                }
+                loop.Complete();
+            }) { IsBackground = true }.Start();
+
+            loop.Run();
+            MethodInfo unload = Find(library, "UnloadLibrary");
+            if (unload != null)
+            {
+                Call(unload, new string[0]);
+            }
+            return 0;
+        }
+
+        private static MethodInfo Find(Assembly library, string name)
+        {
+            return library.GetExportedTypes()
+                .Select(t => t.GetMethod(name, BindingFlags.Public | BindingFlags.Static))
+                .FirstOrDefault(m => m != null);
+        }
+
+        private static object Call(MethodInfo method, string[] args)
+        {
+            object[] parameters = method.GetParameters().Length == 0
+                ? new object[0]
+                : new object[] { method.GetParameters()[0].ParameterType == typeof(string) ? string.Join(" ", args) : (object)args };
+            return method.Invoke(null, parameters);
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.Linq;
+using CallaZo.Shared.Tools.Basic;
+using Xunit;
+
+namespace CallaZo.Tests.Shared
+{
+    public class ToolsBasicTests
+    {
+        [Fact]
+        public void Save_target_decisions()
+        {
+            var files = new HashSet<string> { "/work/a.prt" };
+            var dirs = new HashSet<string> { "/work" };
+
+            var fresh = SaveTargetGuard.Evaluate("/work/b.prt", "/work/a.prt", false, files.Contains, dirs.Contains);
+            Assert.True(fresh.IsAllowed);
+            Assert.False(fresh.TargetExists || fresh.IsInPlace || fresh.DirectoryMissing);
+
+            var exists = SaveTargetGuard.Evaluate("/work/a.prt", "/other/x.prt", false, files.Contains, dirs.Contains);
+            Assert.Equal(SaveTargetDecision.RefusedTargetExists, exists.Decision);
+            Assert.Contains("allow_overwrite", SaveTargetGuard.RefusalMessage(exists, "/work/a.prt", "x", "/other/x.prt"));
+
+            var inPlace = SaveTargetGuard.Evaluate(@"\work\A.prt", "/work/a.prt", false, p => true, dirs.Contains);
+            Assert.True(inPlace.IsInPlace);
+            Assert.False(inPlace.IsAllowed);
+            Assert.True(SaveTargetGuard.Evaluate("/work/a.prt", "/work/a.prt", true, files.Contains, dirs.Contains).IsAllowed);
+
+            var newDir = SaveTargetGuard.Evaluate("/work/sub/c.prt", "", false, files.Contains, dirs.Contains);
+            Assert.True(newDir.IsAllowed && newDir.DirectoryMissing);
+            Assert.Equal("/work/sub", newDir.TargetDirectory);
+        }
+
+        [Fact]
+        public void Document_matching_refuses_to_guess()
+        {
+            var open = new List<DocumentCandidate>
+            {
+                new DocumentCandidate(0, "/a/model.prt", "model"),
+                new DocumentCandidate(1, "/b/model.prt", "model"),
+                new DocumentCandidate(2, "/b/bracket.prt", "bracket")
+            };
+
+            var exact = DocumentMatcher.Resolve(@"\B\MODEL.prt", open);
+            Assert.Equal(DocumentMatchOutcome.Resolved, exact.Outcome);
+            Assert.Equal(1, exact.Match.Index);
+
+            var unique = DocumentMatcher.Resolve("bracket", open);
+            Assert.True(unique.IsResolved);
+            Assert.Equal(2, unique.Match.Index);
+
+            var ambiguous = DocumentMatcher.Resolve("model.prt", open);
+            Assert.Equal(DocumentMatchOutcome.Ambiguous, ambiguous.Outcome);
+            Assert.Null(ambiguous.Match);
+            Assert.Equal("/a/model.prt, /b/model.prt", ambiguous.CandidatePathList(20));
+
+            var none = DocumentMatcher.Resolve("gear", open);
+            Assert.Equal(DocumentMatchOutcome.NotFound, none.Outcome);
+            Assert.Equal("/a/model.prt, ... (2 more)", none.CandidatePathList(1));
+
+            var byDisplayName = DocumentMatcher.Resolve("Unsaved1", new[] { new DocumentCandidate(5, "", "Unsaved1") });
+            Assert.True(byDisplayName.IsResolved && byDisplayName.IsWeakMatch);
+        }
+
+        [Fact]
+        public void Document_paths_take_the_native_extension()
+        {
+            System.Func<string, bool> native = e => e.ToLowerInvariant() == ".catpart";
+            Assert.Equal("/d/part.CATPart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.prt", ".CATPart", native));
+            Assert.Equal("/d/part.CATPart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part", ".CATPart", native));
+            Assert.Equal("/d/part.catpart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.catpart", ".CATPart", native));
+
+            var onDisk = new HashSet<string> { "/d/part.prt" };
+            Assert.Equal("/d/part.prt", DocumentPathHelpers.ResolveExistingDocumentPath("/d/part.step", new[] { ".prt" }, onDisk.Contains));
+            Assert.Equal("/d/part.prt", DocumentPathHelpers.ResolveExistingDocumentPath("/d/part", new[] { ".prt" }, onDisk.Contains));
+            Assert.Equal("/d/gear", DocumentPathHelpers.ResolveExistingDocumentPath("/d/gear", new[] { ".prt" }, null));
+        }
+
+        [Fact]
+        public void Occurrence_refs_are_cleaned_deduplicated_and_sorted()
+        {
+            var raw = new[]
+            {
+                new OccurrenceRef { OccurrenceName = " B ", LocalPath = @"C:\p\b.prt" },
+                new OccurrenceRef { OccurrenceName = "A", LocalPath = "C:/p/a.prt" },
+                new OccurrenceRef { OccurrenceName = "B", LocalPath = "C:/p/b.prt" },
+                new OccurrenceRef { OccurrenceName = "", LocalPath = "C:/p/c.prt" },
+                null
+            };
+
+            var built = OccurrenceRefBuilder.Build(raw, out int dropped);
+
+            Assert.Equal(0, dropped);
+            Assert.Equal(new[] { "A|C:/p/a.prt", "B|C:/p/b.prt" }, built.Select(r => r.OccurrenceName + "|" + r.LocalPath));
+
+            var many = Enumerable.Range(0, OccurrenceRefBuilder.MaxOccurrences + 3)
+                .Select(i => new OccurrenceRef { OccurrenceName = "o" + i, LocalPath = "p" + i.ToString("D5") });
+            Assert.Equal(OccurrenceRefBuilder.MaxOccurrences, OccurrenceRefBuilder.Build(many, out dropped).Count);
+            Assert.Equal(3, dropped);
+        }
+    }
+}
