@@ -346,7 +346,7 @@ namespace CallaZo.NX.APIConnector
                 return OperationResult.Ok(message, JToken.FromObject(new
                 {
                     steps_applied = count,
-                    performed_all = performedAll,
+                    performed_all = !performedAll,
                     all_undo_marks_consumed = allUndoMarkWasUndone
                 }));
             });

@@ -1,0 +1,55 @@
+// Stand-in for Siemens NX's NXOpen.ExpressionCollection: a part's expressions.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace NXOpen
+{
+    public class ExpressionCollection : IEnumerable<Expression>
+    {
+        private readonly Part _part;
+        internal readonly List<Expression> Expressions = new List<Expression>();
+
+        internal ExpressionCollection(Part part)
+        {
+            _part = part;
+        }
+
+        public Expression[] ToArray()
+        {
+            return Expressions.ToArray();
+        }
+
+        /// <summary>Gives the expression a new right-hand side; one that does not evaluate is refused.</summary>
+        public void Edit(Expression expression, string rightHandSide)
+        {
+            string previous = expression.RightHandSide;
+            expression.RightHandSide = rightHandSide;
+            try
+            {
+                ExpressionEvaluator.Evaluate(rightHandSide, this);
+            }
+            catch (Exception ex)
+            {
+                expression.RightHandSide = previous;
+                throw new ArgumentException("Expression '" + expression.Name + "' can't be set to '" + rightHandSide + "': " + ex.Message, ex);
+            }
+            _part.IsModified = true;
+        }
+
+        internal Expression Find(string name)
+        {
+            return Expressions.Find(e => string.Equals(e.Name, name, StringComparison.Ordinal));
+        }
+
+        public IEnumerator<Expression> GetEnumerator()
+        {
+            return Expressions.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

@@ -1,0 +1,126 @@
+// Stand-in for Siemens NX's NXOpen.PartCollection: the parts open in the session, and which one is displayed and
+// which one is the work part.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using NXOpen.Assemblies;
+
+namespace NXOpen
+{
+    public class PartCollection : IEnumerable<BasePart>
+    {
+        private readonly List<BasePart> _parts = new List<BasePart>();
+
+        public Part Work { get; private set; }
+
+        public Part Display { get; private set; }
+
+        public BasePart[] ToArray()
+        {
+            return _parts.ToArray();
+        }
+
+        public void SetWork(BasePart part)
+        {
+            Work = (Part)part;
+        }
+
+        /// <summary>Displays the part; the status names the parts its components use that can't be loaded.</summary>
+        public void SetDisplay(BasePart part, bool setWorkPart, bool fullyLoad, out PartLoadStatus loadStatus)
+        {
+            loadStatus = new PartLoadStatus();
+            ReportUnloaded(part, loadStatus);
+            Display = (Part)part;
+            if (setWorkPart)
+            {
+                Work = Display;
+            }
+        }
+
+        /// <summary>Creates a part to be saved at <paramref name="newFile"/> and displays it.</summary>
+        public Part NewDisplay(string newFile, Part.Units units)
+        {
+            var part = new Part(newFile, units) { IsModified = true };
+            _parts.Add(part);
+            Display = part;
+            return part;
+        }
+
+        /// <summary>Opens a part file (or takes the part already open from it), with its components, and displays it.</summary>
+        public BasePart OpenDisplay(string file, out PartLoadStatus loadStatus)
+        {
+            loadStatus = new PartLoadStatus();
+            BasePart part = Load(file, loadStatus) ?? throw new FileNotFoundException("File not found: '" + file + "'.", file);
+            Display = (Part)part;
+            return part;
+        }
+
+        /// <summary>The part open from the file, else the file read as a new part; null (and named in the status)
+        /// when there is no such file.</summary>
+        internal BasePart Load(string file, PartLoadStatus status)
+        {
+            string fullPath = Path.GetFullPath(file);
+            BasePart open = _parts.Find(p => string.Equals(Path.GetFullPath(p.FullPath), fullPath, StringComparison.OrdinalIgnoreCase));
+            if (open != null)
+            {
+                return open;
+            }
+            if (!File.Exists(fullPath))
+            {
+                status.UnloadedParts.Add(file);
+                return null;
+            }
+            var part = new Part(fullPath, Part.Units.Millimeters);
+            _parts.Add(part);
+            try
+            {
+                part.LoadModelText(File.ReadAllText(fullPath), status);
+            }
+            catch
+            {
+                _parts.Remove(part);
+                throw;
+            }
+            return part;
+        }
+
+        internal void Remove(BasePart part)
+        {
+            _parts.Remove(part);
+            if (Work == part)
+            {
+                Work = null;
+            }
+            if (Display == part)
+            {
+                Display = null;
+            }
+        }
+
+        private static void ReportUnloaded(BasePart part, PartLoadStatus status)
+        {
+            foreach (Component entry in part.ComponentAssembly.Entries)
+            {
+                if (entry.Prototype == null)
+                {
+                    status.UnloadedParts.Add(entry.PrototypePath);
+                }
+                else
+                {
+                    ReportUnloaded(entry.Prototype, status);
+                }
+            }
+        }
+
+        public IEnumerator<BasePart> GetEnumerator()
+        {
+            return ((IEnumerable<BasePart>)_parts.ToArray()).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for Siemens NX's NXOpen.UF.UFSession: the entry to NX's user-function (UF) calls.
+namespace NXOpen.UF
+{
+    public class UFSession
+    {
+        private static readonly UFSession Instance = new UFSession();
+
+        public static UFSession GetUFSession()
+        {
+            return Instance;
+        }
+
+        public UFDisp Disp { get; } = new UFDisp();
+    }
+}

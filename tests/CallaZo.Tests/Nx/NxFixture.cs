@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CallaZo.NX.APIConnector;
+using CallaZo.NX.APIConnector.Session;
+using CallaZo.Shared.Comms.Server;
+using CallaZo.Tests.Support;
+using Newtonsoft.Json.Linq;
+using NxHost;
+using NXOpen;
+using Xunit;
+
+namespace CallaZo.Tests.Nx
+{
+    [CollectionDefinition("NX")]
+    public class NxCollection : ICollectionFixture<NxFixture>
+    {
+    }
+
+    /// <summary>
+    /// NX as the add-in meets it: a thread running NX's main-thread loop, NxAppContext initialized there and the
+    /// Nx* operation classes registered with a CommandDispatcher("nx") and served by MCPCommandServer, as the
+    /// add-in's entry point does. Tests post operations over HTTP. Parts stay open in the one NX session across
+    /// tests, so each test works in a folder of its own.
+    /// </summary>
+    public sealed class NxFixture : IDisposable
+    {
+        private readonly NxMainThreadLoop _loop = new NxMainThreadLoop();
+        private readonly MCPCommandServer _server;
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "CallaZoNxTests", Guid.NewGuid().ToString("N"));
+
+        public NxFixture()
+        {
+            new Thread(_loop.Run) { IsBackground = true, Name = "NX main thread" }.Start();
+            CommandDispatcher dispatcher = null;
+            _loop.Send(_ =>
+            {
+                NxAppContext.Initialize(NXOpen.Session.GetSession(), UI.GetUI());
+                dispatcher = new CommandDispatcher("nx");
+                dispatcher.RegisterImplementation(new NxDocumentImpl());
+                dispatcher.RegisterImplementation(new NxExportImpl());
+                dispatcher.RegisterImplementation(new NxParametersImpl());
+            }, null);
+            _server = new MCPCommandServer(dispatcher);
+            _server.Start();
+        }
+
+        /// <summary>A new empty folder for one test's files.</summary>
+        public string NewFolder()
+        {
+            string folder = Path.Combine(_root, Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>Posts the operation and returns the status with the parsed reply.</summary>
+        public static (int Status, JObject Reply) Post(string operation, object args = null)
+        {
+            var reply = Http.Post(MCPCommandServer.Prefix + operation, args == null ? "{}" : JObject.FromObject(args).ToString());
+            return (reply.Status, JObject.Parse(reply.Body));
+        }
+
+        /// <summary>Posts the operation, checks that it succeeded and returns its data.</summary>
+        public static JToken Ok(string operation, object args = null)
+        {
+            var (status, reply) = Post(operation, args);
+            Assert.True(status == 200, operation + ": " + reply);
+            return reply["data"];
+        }
+
+        /// <summary>Posts the operation, checks that it was refused and returns its message.</summary>
+        public static string Refused(string operation, object args = null)
+        {
+            var (status, reply) = Post(operation, args);
+            Assert.True(status == 400, operation + ": " + reply);
+            return (string)reply["message"];
+        }
+
+        /// <summary>Writes a part file as NX saves one: the model text, one tab-separated line per object.</summary>
+        public static string WritePart(string path, params string[] lines)
+        {
+            File.WriteAllText(path, "# NX part (stand-in model text)\nunits\tMillimeters\n" + string.Join("\n", lines) + "\n");
+            return path;
+        }
+
+        /// <summary>The model lines of a cube body with one corner at the origin.</summary>
+        public static string[] Cube(string name, int size)
+        {
+            var lines = new List<string> { "body\t" + name };
+            for (int axis = 0; axis < 3; axis++)
+            {
+                foreach (int side in new[] { 0, size })
+                {
+                    var corners = new[] { (0, 0), (1, 0), (1, 1), (0, 1) }.Select(c =>
+                    {
+                        var p = new int[3];
+                        p[axis] = side;
+                        p[(axis + 1) % 3] = c.Item1 * size;
+                        p[(axis + 2) % 3] = c.Item2 * size;
+                        return string.Join(" ", p);
+                    });
+                    lines.Add("face\t" + string.Join(" ", corners));
+                }
+            }
+            return lines.ToArray();
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+            _loop.Send(_ => NxAppContext.Shutdown(), null);
+            _loop.Complete();
+            try { Directory.Delete(_root, true); } catch { }
+        }
+    }
+}
