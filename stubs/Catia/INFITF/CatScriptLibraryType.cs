@@ -1,0 +1,10 @@
+// Stand-in for CATIA V5's INFITF.CatScriptLibraryType enumeration: only the members CallaZo calls.
+namespace INFITF
+{
+    public enum CatScriptLibraryType
+    {
+        catScriptLibraryTypeDocument,
+        catScriptLibraryTypeDirectory,
+        catScriptLibraryTypeVBAProject
+    }
+}

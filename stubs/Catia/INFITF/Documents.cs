@@ -1,0 +1,10 @@
+// Stand-in for CATIA V5's INFITF.Documents automation interface: only the members CallaZo calls.
+namespace INFITF
+{
+    public interface Documents : Collection
+    {
+        Document Item(ref object index);
+        Document Add(ref string documentType);
+        Document Open(ref string fileName);
+    }
+}

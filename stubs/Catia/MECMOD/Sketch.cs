@@ -1,0 +1,8 @@
+// Stand-in for CATIA V5's MECMOD.Sketch automation interface: only the members CallaZo calls.
+namespace MECMOD
+{
+    public interface Sketch : INFITF.AnyObject
+    {
+        GeometricElements GeometricElements { get; }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for CATIA V5's SPATypeLib.CatMeasurableName enumeration: only the members CallaZo calls.
+namespace SPATypeLib
+{
+    public enum CatMeasurableName
+    {
+        catMeasurableCylinder,
+        catMeasurableSphere,
+        catMeasurableCone,
+        catMeasurablePlane,
+        catMeasurableCircle,
+        catMeasurableLine,
+        catMeasurablePoint
+    }
+}

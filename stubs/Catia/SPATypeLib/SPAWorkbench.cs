@@ -1,0 +1,8 @@
+// Stand-in for CATIA V5's SPATypeLib.SPAWorkbench automation interface: only the members CallaZo calls.
+namespace SPATypeLib
+{
+    public interface SPAWorkbench : INFITF.Workbench
+    {
+        Measurable GetMeasurable(INFITF.Reference measuredItem);
+    }
+}

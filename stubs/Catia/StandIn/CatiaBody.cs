@@ -1,0 +1,18 @@
+// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it.
+namespace Catia
+{
+    /// <summary>
+    /// A body of a part.
+    /// </summary>
+    public class CatiaBody : CatiaObject, MECMOD.Body
+    {
+        public CatiaBody()
+        {
+            ShapeSet = new CatiaShapes(this);
+        }
+
+        internal CatiaShapes ShapeSet { get; }
+
+        public MECMOD.Shapes Shapes => ShapeSet;
+    }
+}

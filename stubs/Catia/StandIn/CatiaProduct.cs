@@ -1,0 +1,63 @@
+// Stand-in for CATIA V5's Product (ProductStructureTypeLib.Product): an assembly's root, a component instance,
+// or the product a part document is used through.
+using System;
+
+namespace Catia
+{
+    /// <summary>
+    /// A product. A component instance refers to the product of the document it was added from, and shares its
+    /// part number and components.
+    /// </summary>
+    public class CatiaProduct : CatiaObject, ProductStructureTypeLib.Product
+    {
+        private readonly CatiaProduct _reference;
+        private string _partNumber;
+
+        public CatiaProduct(object parent, string partNumber, CatiaProduct reference = null)
+        {
+            Parent = parent;
+            Name = partNumber;
+            _partNumber = partNumber;
+            _reference = reference;
+            Children = new CatiaProducts(this);
+            ParameterSet = new CatiaParameters(this);
+            Place = new CatiaPosition(this);
+        }
+
+        internal CatiaProducts Children { get; }
+
+        internal CatiaParameters ParameterSet { get; }
+
+        internal CatiaPosition Place { get; }
+
+        internal ProductStructureTypeLib.CatWorkModeType WorkMode { get; private set; } = ProductStructureTypeLib.CatWorkModeType.DEFAULT_MODE;
+
+        public string PartNumber
+        {
+            get => _reference != null ? _reference.PartNumber : _partNumber;
+            set => _partNumber = value;
+        }
+
+        public ProductStructureTypeLib.Products Products => (_reference ?? this).Children;
+
+        public ProductStructureTypeLib.Product ReferenceProduct => _reference ?? this;
+
+        public KnowledgewareTypeLib.Parameters Parameters => ParameterSet;
+
+        public INFITF.Position Position => Place;
+
+        /// <summary>Nothing to rebuild: the stand-in computes no geometry.</summary>
+        public void Update()
+        {
+        }
+
+        public INFITF.Collection Connections(ref string connectionsType)
+        {
+            throw new NotSupportedException($"The CATIA stand-in keeps no '{connectionsType}' connections.");
+        }
+
+        public INFITF.Reference CreateReferenceFromName(ref string name) => new CatiaReference(name);
+
+        public void ApplyWorkMode(ProductStructureTypeLib.CatWorkModeType mode) => WorkMode = mode;
+    }
+}

@@ -1,0 +1,60 @@
+// Stand-in for CATIA V5's numeric parameters (KnowledgewareTypeLib.RealParam, Dimension): lengths in mm,
+// angles in degrees, plain reals.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Catia
+{
+    /// <summary>
+    /// A length, angle or real parameter; its value is kept in mm, degrees or as is.
+    /// </summary>
+    public class CatiaRealParameter : CatiaParameter, KnowledgewareTypeLib.Dimension
+    {
+        private static readonly Regex Literal = new Regex(@"^\s*(?<n>[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?)\s*(?<u>[A-Za-z]*)\s*$");
+
+        /// <summary>Units each kind takes, as factors to its own unit; the first is the unit it reads in.</summary>
+        private static readonly Dictionary<string, KeyValuePair<string, double>[]> Units = new Dictionary<string, KeyValuePair<string, double>[]>
+        {
+            ["Length"] = new[] { Unit("mm", 1), Unit("cm", 10), Unit("m", 1000), Unit("in", 25.4) },
+            ["Angle"] = new[] { Unit("deg", 1), Unit("rad", 180 / Math.PI) },
+            ["Real"] = new[] { Unit(string.Empty, 1) },
+        };
+
+        public CatiaRealParameter(string kind)
+        {
+            if (!Units.ContainsKey(kind))
+            {
+                throw new ArgumentException($"CATIA has no parameter kind '{kind}'.");
+            }
+            Kind = kind;
+        }
+
+        internal override string Kind { get; }
+
+        public double Value { get; set; }
+
+        public override string ValueAsString()
+        {
+            return Value.ToString("0.######", CultureInfo.InvariantCulture) + Units[Kind][0].Key;
+        }
+
+        internal override void Assign(string text)
+        {
+            Match literal = Literal.Match(text ?? string.Empty);
+            string unit = literal.Groups["u"].Value;
+            foreach (KeyValuePair<string, double> known in Units[Kind])
+            {
+                if (literal.Success && (unit.Length == 0 || string.Equals(unit, known.Key, StringComparison.OrdinalIgnoreCase)))
+                {
+                    Value = double.Parse(literal.Groups["n"].Value, CultureInfo.InvariantCulture) * known.Value;
+                    return;
+                }
+            }
+            throw new ArgumentException($"'{text}' is not a value of {Kind} parameter '{Name}'.");
+        }
+
+        private static KeyValuePair<string, double> Unit(string name, double factor) => new KeyValuePair<string, double>(name, factor);
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for CATIA V5's Selection (INFITF.Selection) of a document.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Catia
+{
+    /// <summary>
+    /// The objects selected in a document.
+    /// </summary>
+    public class CatiaSelection : CatiaObject, INFITF.Selection
+    {
+        private readonly List<CatiaSelectedElement> _elements = new List<CatiaSelectedElement>();
+
+        public CatiaSelection(CatiaDocument document)
+        {
+            Parent = document;
+            Name = "Selection";
+        }
+
+        public int Count => _elements.Count;
+
+        public void Add(INFITF.AnyObject element) => _elements.Add(new CatiaSelectedElement(this, element));
+
+        public void Clear() => _elements.Clear();
+
+        /// <summary>The element at a 1-based index.</summary>
+        public INFITF.SelectedElement Item(int index) => _elements[index - 1];
+
+        /// <summary>Deletes the selected objects from the model.</summary>
+        public void Delete()
+        {
+            Document.Change();
+            foreach (CatiaSelectedElement element in _elements)
+            {
+                var selected = element.Value as CatiaObject;
+                (selected?.Parent as ICatiaCollection)?.Remove(selected);
+            }
+            _elements.Clear();
+        }
+
+        /// <summary>
+        /// Replaces the selection by the topology of the selected objects that the query asks for
+        /// (<c>Topology.Face,sel</c>: their faces).
+        /// </summary>
+        public void Search(ref string query)
+        {
+            string type = query.Split(',')[0].Trim();
+            List<INFITF.AnyObject> found = _elements.SelectMany(e => (e.Value as CatiaObject)?.Topology(type) ?? Enumerable.Empty<INFITF.AnyObject>()).ToList();
+            _elements.Clear();
+            found.ForEach(Add);
+        }
+
+        public INFITF.VisPropertySet VisProperties => new CatiaVisPropertySet(this);
+
+        internal IEnumerable<CatiaObject> Selected => _elements.Select(e => e.Value).OfType<CatiaObject>();
+    }
+}
