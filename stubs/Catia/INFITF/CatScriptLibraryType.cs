@@ -3,8 +3,6 @@ namespace INFITF
 {
     public enum CatScriptLibraryType
     {
-        catScriptLibraryTypeDocument,
-        catScriptLibraryTypeDirectory,
-        catScriptLibraryTypeVBAProject
+        catScriptLibraryTypeDirectory
     }
 }

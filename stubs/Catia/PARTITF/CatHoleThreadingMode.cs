@@ -3,7 +3,6 @@ namespace PARTITF
 {
     public enum CatHoleThreadingMode
     {
-        catThreadedHoleThreading,
-        catSmoothHoleThreading
+        catThreadedHoleThreading
     }
 }

@@ -3,7 +3,6 @@ namespace PARTITF
 {
     public enum CatPrismOrientation
     {
-        catRegularOrientation,
         catInverseOrientation
     }
 }
