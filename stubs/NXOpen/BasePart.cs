@@ -159,11 +159,8 @@ namespace NXOpen
             {
                 return false;
             }
-            double[] o = Numbers(fields[2]);
-            double[] m = Numbers(fields[3]);
-            var orientation = new Matrix3x3 { Xx = m[0], Xy = m[1], Xz = m[2], Yx = m[3], Yy = m[4], Yz = m[5], Zx = m[6], Zy = m[7], Zz = m[8] };
             BasePart prototype = Session.GetSession().Parts.Load(fields[4], status);
-            ComponentAssembly.Entries.Add(new Component(fields[1], prototype, fields[4], new Point3d(o[0], o[1], o[2]), orientation,
+            ComponentAssembly.Entries.Add(new Component(fields[1], prototype, fields[4], PointOf(fields[2]), MatrixOf(fields[3]),
                 ComponentAssembly.Root));
             return true;
         }
@@ -181,6 +178,30 @@ namespace NXOpen
         internal static string Format(params double[] values)
         {
             return string.Join(" ", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
+        }
+
+        internal static Point3d PointOf(string field)
+        {
+            double[] o = Numbers(field);
+            return new Point3d(o[0], o[1], o[2]);
+        }
+
+        internal static Matrix3x3 MatrixOf(string field)
+        {
+            double[] m = Numbers(field);
+            return new Matrix3x3 { Xx = m[0], Xy = m[1], Xz = m[2], Yx = m[3], Yy = m[4], Yz = m[5], Zx = m[6], Zy = m[7], Zz = m[8] };
+        }
+
+        /// <summary>The first name of the format (e.g. "p{0}") from <paramref name="first"/> on that is not taken.</summary>
+        internal static string FirstFree(string format, IEnumerable<string> taken, int first)
+        {
+            var names = new HashSet<string>(taken, StringComparer.OrdinalIgnoreCase);
+            int n = first;
+            while (names.Contains(string.Format(CultureInfo.InvariantCulture, format, n)))
+            {
+                n++;
+            }
+            return string.Format(CultureInfo.InvariantCulture, format, n);
         }
 
         internal static double[] Numbers(string field)

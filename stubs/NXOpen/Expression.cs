@@ -12,7 +12,7 @@ namespace NXOpen
             RightHandSide = rightHandSide;
         }
 
-        public string RightHandSide { get; internal set; }
+        public string RightHandSide { get; set; }
 
         /// <summary>The right-hand side evaluated, other expressions of the part read by name.</summary>
         public double Value => ExpressionEvaluator.Evaluate(RightHandSide, _owner);

@@ -37,6 +37,16 @@ namespace NXOpen
             _part.IsModified = true;
         }
 
+        /// <summary>A new expression named as NX names its own (p0, p1, ...); one that does not evaluate is refused.</summary>
+        public Expression CreateSystemExpressionWithUnits(string rightHandSide, Unit unit)
+        {
+            ExpressionEvaluator.Evaluate(rightHandSide, this);
+            var expression = new Expression(this, BasePart.FirstFree("p{0}", Expressions.ConvertAll(e => e.Name), 0), rightHandSide);
+            Expressions.Add(expression);
+            _part.IsModified = true;
+            return expression;
+        }
+
         internal Expression Find(string name)
         {
             return Expressions.Find(e => string.Equals(e.Name, name, StringComparison.Ordinal));

@@ -4,5 +4,10 @@ namespace NXOpen
     public class NXObject : TaggedObject
     {
         public string Name { get; internal set; } = string.Empty;
+
+        public void SetName(string name)
+        {
+            Name = name;
+        }
     }
 }

@@ -1,5 +1,7 @@
-// Stand-in for Siemens NX's NXOpen.TaggedObject: every object gets a tag of its own when it is created.
+// Stand-in for Siemens NX's NXOpen.TaggedObject: every object gets a tag of its own when it is created,
+// by which NXObjectManager finds it.
 using System.Threading;
+using NXOpen.Utilities;
 
 namespace NXOpen
 {
@@ -10,6 +12,7 @@ namespace NXOpen
         protected TaggedObject()
         {
             Tag = (Tag)(uint)Interlocked.Increment(ref _lastTag);
+            NXObjectManager.Register(this);
         }
 
         public Tag Tag { get; }

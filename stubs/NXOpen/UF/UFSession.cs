@@ -11,5 +11,7 @@ namespace NXOpen.UF
         }
 
         public UFDisp Disp { get; } = new UFDisp();
+
+        public UFCurve Curve { get; } = new UFCurve();
     }
 }

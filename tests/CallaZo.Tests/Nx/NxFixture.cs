@@ -42,6 +42,7 @@ namespace CallaZo.Tests.Nx
                 dispatcher.RegisterImplementation(new NxDocumentImpl());
                 dispatcher.RegisterImplementation(new NxExportImpl());
                 dispatcher.RegisterImplementation(new NxParametersImpl());
+                dispatcher.RegisterImplementation(new NxSketchingImpl());
             }, null);
             _server = new MCPCommandServer(dispatcher);
             _server.Start();

@@ -1,0 +1,29 @@
+// Stand-in for Siemens NX's NXOpen.UnitCollection: a part's units of measure.
+using System;
+
+namespace NXOpen
+{
+    public class UnitCollection
+    {
+        private readonly Part _part;
+
+        internal UnitCollection(Part part)
+        {
+            _part = part;
+        }
+
+        /// <summary>The part's base unit of a measure: its length unit, or degrees for angles.</summary>
+        public Unit GetBase(string measure)
+        {
+            switch (measure)
+            {
+                case "Length":
+                    return new Unit(_part.PartUnits == Part.Units.Inches ? "Inch" : "MilliMeter");
+                case "Angle":
+                    return new Unit("Degrees");
+                default:
+                    throw new ArgumentException("NX has no measure '" + measure + "'.");
+            }
+        }
+    }
+}
