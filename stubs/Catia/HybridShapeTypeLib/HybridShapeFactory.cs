@@ -6,5 +6,6 @@ namespace HybridShapeTypeLib
         HybridShapePointCoord AddNewPointCoord(double x, double y, double z);
         HybridShapeDirection AddNewDirectionByCoord(double x, double y, double z);
         HybridShapeLinePtDir AddNewLinePtDir(INFITF.Reference point, HybridShapeDirection direction, double start, double end, bool orientation);
+        HybridShapePlaneOffset AddNewPlaneOffset(INFITF.Reference plane, double offset, bool orientation);
     }
 }

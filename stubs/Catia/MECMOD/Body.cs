@@ -4,5 +4,6 @@ namespace MECMOD
     public interface Body : INFITF.AnyObject
     {
         Shapes Shapes { get; }
+        Sketches Sketches { get; }
     }
 }

@@ -3,6 +3,18 @@ namespace MECMOD
 {
     public enum CatConstraintType
     {
-        catCstTypeReference
+        catCstTypeReference,
+        catCstTypeDistance,
+        catCstTypeOn,
+        catCstTypeTangency,
+        catCstTypeLength,
+        catCstTypeAngle,
+        catCstTypeParallelism,
+        catCstTypeHorizontality,
+        catCstTypePerpendicularity,
+        catCstTypeVerticality,
+        catCstTypeRadius,
+        catCstTypeSymmetry,
+        catCstTypeMidPoint
     }
 }

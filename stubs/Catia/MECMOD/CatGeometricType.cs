@@ -3,6 +3,11 @@ namespace MECMOD
 {
     public enum CatGeometricType
     {
-        catGeoTypePoint2D
+        catGeoTypePoint2D,
+        catGeoTypeControlPoint2D,
+        catGeoTypeLine2D,
+        catGeoTypeCircle2D,
+        catGeoTypeEllipse2D,
+        catGeoTypeSpline2D
     }
 }

@@ -4,5 +4,6 @@ namespace MECMOD
     public interface HybridBody : INFITF.AnyObject
     {
         void AppendHybridShape(HybridShape shape);
+        HybridShapes HybridShapes { get; }
     }
 }

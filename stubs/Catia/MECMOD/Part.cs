@@ -7,6 +7,7 @@ namespace MECMOD
         Bodies Bodies { get; }
         Body MainBody { get; }
         HybridBodies HybridBodies { get; }
+        OriginElements OriginElements { get; }
         Factory ShapeFactory { get; }
         Factory HybridShapeFactory { get; }
         INFITF.AnyObject InWorkObject { get; set; }

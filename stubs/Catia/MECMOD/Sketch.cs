@@ -4,5 +4,9 @@ namespace MECMOD
     public interface Sketch : INFITF.AnyObject
     {
         GeometricElements GeometricElements { get; }
+        Constraints Constraints { get; }
+        Factory2D OpenEdition();
+        void CloseEdition();
+        void SetAbsoluteAxisData(object[] axisData);
     }
 }

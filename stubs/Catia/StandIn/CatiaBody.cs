@@ -1,4 +1,4 @@
-// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it.
+// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it and its sketches.
 namespace Catia
 {
     /// <summary>
@@ -9,10 +9,15 @@ namespace Catia
         public CatiaBody()
         {
             ShapeSet = new CatiaShapes(this);
+            SketchSet = new CatiaSketches(this);
         }
 
         internal CatiaShapes ShapeSet { get; }
 
         public MECMOD.Shapes Shapes => ShapeSet;
+
+        internal CatiaSketches SketchSet { get; }
+
+        public MECMOD.Sketches Sketches => SketchSet;
     }
 }

@@ -47,6 +47,6 @@ namespace Catia
             return item;
         }
 
-        public bool Remove(CatiaObject item) => item is T member && Items.Remove(member);
+        public virtual bool Remove(CatiaObject item) => item is T member && Items.Remove(member);
     }
 }

@@ -1,8 +1,11 @@
 // Stand-in for CATIA V5's HybridBodies collection of a part (MECMOD.HybridBodies): its geometrical sets.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Catia
 {
     /// <summary>
-    /// The geometrical sets of a part.
+    /// The geometrical sets of a part. Records: <c>HybridBody, name</c>, then its elements' records.
     /// </summary>
     public class CatiaHybridBodies : CatiaCollection<CatiaHybridBody>, MECMOD.HybridBodies
     {
@@ -13,5 +16,25 @@ namespace Catia
         public MECMOD.HybridBody Item(ref object index) => Find(index);
 
         public MECMOD.HybridBody Add() => Add(new CatiaHybridBody(), "Geometrical Set");
+
+        internal IEnumerable<string[]> Records() =>
+            Items.SelectMany(set => new[] { new[] { "HybridBody", set.Name } }.Concat(set.ShapeSet.Records()));
+
+        /// <summary>The sets the records hold, each with the elements whose records follow it.</summary>
+        internal void Load(IEnumerable<string[]> records)
+        {
+            CatiaHybridBody set = null;
+            foreach (string[] record in records)
+            {
+                if (record[0] == "HybridBody")
+                {
+                    set = Add(new CatiaHybridBody { Name = record[1] });
+                }
+                else if (record[0] == "PlaneOffset")
+                {
+                    set?.ShapeSet.Add(CatiaHybridShapePlaneOffset.Load(record));
+                }
+            }
+        }
     }
 }

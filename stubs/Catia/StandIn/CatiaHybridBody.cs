@@ -1,6 +1,4 @@
 // Stand-in for CATIA V5's HybridBody (MECMOD.HybridBody): a geometrical set and the wireframe elements in it.
-using System.Collections.Generic;
-
 namespace Catia
 {
     /// <summary>
@@ -8,8 +6,20 @@ namespace Catia
     /// </summary>
     public class CatiaHybridBody : CatiaObject, MECMOD.HybridBody
     {
-        internal List<MECMOD.HybridShape> HybridShapes { get; } = new List<MECMOD.HybridShape>();
+        public CatiaHybridBody()
+        {
+            ShapeSet = new CatiaHybridShapes(this);
+        }
 
-        public void AppendHybridShape(MECMOD.HybridShape shape) => HybridShapes.Add(shape);
+        internal CatiaHybridShapes ShapeSet { get; }
+
+        public MECMOD.HybridShapes HybridShapes => ShapeSet;
+
+        /// <summary>Takes a shape the hybrid shape factory made, named <c>base name.n</c> from the name the factory gave it.</summary>
+        public void AppendHybridShape(MECMOD.HybridShape shape)
+        {
+            Document?.Change();
+            ShapeSet.Add((CatiaObject)shape, shape.Name);
+        }
     }
 }

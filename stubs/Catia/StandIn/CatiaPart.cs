@@ -1,4 +1,4 @@
-// Stand-in for CATIA V5's Part (MECMOD.Part): its parameters, bodies and geometrical sets.
+// Stand-in for CATIA V5's Part (MECMOD.Part): its parameters, bodies, sketches and geometrical sets.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +6,8 @@ using System.Linq;
 namespace Catia
 {
     /// <summary>
-    /// The part of a part document. Records: <c>Part, name</c>, then its parameters'.
+    /// The part of a part document. Records: <c>Part, name</c>, then its parameters', its geometrical sets' and its
+    /// sketches'.
     /// </summary>
     public class CatiaPart : CatiaObject, MECMOD.Part
     {
@@ -20,6 +21,8 @@ namespace Catia
             BodySet = new CatiaBodies(this);
             BodySet.Add(new CatiaBody()).Name = "PartBody";
             GeometricalSets = new CatiaHybridBodies(this);
+            OriginElements = new CatiaOriginElements(this);
+            HybridShapeFactory = new CatiaHybridShapeFactory(this);
             InWorkObject = BodySet.Items[0];
         }
 
@@ -37,9 +40,11 @@ namespace Catia
 
         public MECMOD.HybridBodies HybridBodies => GeometricalSets;
 
+        public MECMOD.OriginElements OriginElements { get; }
+
         public MECMOD.Factory ShapeFactory => throw new NotSupportedException("The CATIA stand-in has no shape factory.");
 
-        public MECMOD.Factory HybridShapeFactory => throw new NotSupportedException("The CATIA stand-in has no hybrid shape factory.");
+        public MECMOD.Factory HybridShapeFactory { get; }
 
         public INFITF.AnyObject InWorkObject { get; set; }
 
@@ -58,13 +63,16 @@ namespace Catia
 
         internal IEnumerable<string[]> Records()
         {
-            return new[] { new[] { "Part", Name } }.Concat(ParameterSet.Records());
+            return new[] { new[] { "Part", Name } }.Concat(ParameterSet.Records()).Concat(GeometricalSets.Records())
+                .Concat(BodySet.Items.SelectMany(b => b.SketchSet.Records()));
         }
 
         internal void Load(IList<string[]> records)
         {
             Name = records.FirstOrDefault(r => r[0] == "Part")?[1] ?? Name;
             ParameterSet.Load(records);
+            GeometricalSets.Load(records);
+            CatiaSketch.Load(this, records);
         }
     }
 }
