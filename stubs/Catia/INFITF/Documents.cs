@@ -5,6 +5,8 @@ namespace INFITF
     {
         Document Item(ref object index);
         Document Add(ref string documentType);
+        Document Add(string documentType);
+        Document NewFrom(string fileName);
         Document Open(ref string fileName);
     }
 }

@@ -3,6 +3,13 @@ namespace MECMOD
 {
     public enum CatConstraintType
     {
-        catCstTypeReference
+        catCstTypeReference,
+        catCstTypeDistance,
+        catCstTypeOn,
+        catCstTypeConcentric,
+        catCstTypeTangency,
+        catCstTypeAngle,
+        catCstTypeParallelism,
+        catCstTypePerpendicularity
     }
 }

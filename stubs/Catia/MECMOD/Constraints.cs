@@ -6,5 +6,6 @@ namespace MECMOD
         Constraint Item(ref object index);
         Constraint AddMonoEltCst(CatConstraintType type, INFITF.Reference element);
         Constraint AddBiEltCst(CatConstraintType type, INFITF.Reference first, INFITF.Reference second);
+        void Remove(ref object index);
     }
 }

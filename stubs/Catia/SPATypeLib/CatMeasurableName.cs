@@ -3,12 +3,12 @@ namespace SPATypeLib
 {
     public enum CatMeasurableName
     {
-        catMeasurableCylinder,
-        catMeasurableSphere,
-        catMeasurableCone,
-        catMeasurablePlane,
-        catMeasurableCircle,
-        catMeasurableLine,
-        catMeasurablePoint
+        CatMeasurableCylinder,
+        CatMeasurableSphere,
+        CatMeasurableCone,
+        CatMeasurablePlane,
+        CatMeasurableCircle,
+        CatMeasurableLine,
+        CatMeasurablePoint
     }
 }

@@ -1,4 +1,7 @@
-// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it.
+// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it and the faces they give it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Catia
 {
     /// <summary>
@@ -9,10 +12,15 @@ namespace Catia
         public CatiaBody()
         {
             ShapeSet = new CatiaShapes(this);
+            Faces = new CatiaCollection<CatiaFace>(this);
         }
+
+        internal CatiaCollection<CatiaFace> Faces { get; }
 
         internal CatiaShapes ShapeSet { get; }
 
         public MECMOD.Shapes Shapes => ShapeSet;
+
+        internal override IEnumerable<INFITF.AnyObject> Topology(string type) => type == "Topology.Face" ? Faces.Items : Enumerable.Empty<INFITF.AnyObject>();
     }
 }

@@ -17,7 +17,10 @@ namespace Catia
 
         /// <summary>Workbenches <c>GetWorkbench</c> knows, by name, each made for a document.</summary>
         internal static readonly Dictionary<string, Func<CatiaDocument, INFITF.Workbench>> Workbenches =
-            new Dictionary<string, Func<CatiaDocument, INFITF.Workbench>>(StringComparer.OrdinalIgnoreCase);
+            new Dictionary<string, Func<CatiaDocument, INFITF.Workbench>>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["SPAWorkbench"] = document => new CatiaSPAWorkbench(document),
+            };
 
         private readonly Stack<List<string[]>> _undo = new Stack<List<string[]>>();
         private readonly Stack<List<string[]>> _redo = new Stack<List<string[]>>();

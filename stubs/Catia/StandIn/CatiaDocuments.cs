@@ -18,6 +18,7 @@ namespace Catia
             {
                 ["Part"] = (application, partNumber) => new CatiaPartDocument(application, partNumber),
                 ["Product"] = (application, partNumber) => new CatiaProductDocument(application, partNumber),
+                ["Drawing"] = (application, partNumber) => new CatiaDrawingDocument(application, partNumber),
             };
 
         private readonly Dictionary<string, int> _created = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -44,6 +45,18 @@ namespace Catia
             }
             while (Items.Any(d => string.Equals(d.Name, document.Name, StringComparison.OrdinalIgnoreCase)));
             Add(document).Activate();
+            return document;
+        }
+
+        public INFITF.Document Add(string documentType) => Add(ref documentType);
+
+        /// <summary>A new document with the content of the file <paramref name="fileName"/>, named as <c>Add</c> names it.</summary>
+        public INFITF.Document NewFrom(string fileName)
+        {
+            CatiaDocument template = ModelFile.Read(Application, Path.GetFullPath(fileName));
+            string type = template.Type;
+            var document = (CatiaDocument)Add(ref type);
+            document.Load(template.Records().ToList());
             return document;
         }
 

@@ -1,10 +1,12 @@
 // Stand-in for CATIA V5's part document (MECMOD.PartDocument).
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Catia
 {
     /// <summary>
-    /// A part document: its part, and the reference product through which assemblies use it.
+    /// A part document: its part, and the reference product through which assemblies use it. Records: the
+    /// part's, then the faces of its main body.
     /// </summary>
     public class CatiaPartDocument : CatiaDocument, MECMOD.PartDocument
     {
@@ -25,12 +27,16 @@ namespace Catia
 
         public MECMOD.Part Part => Model;
 
-        internal override IEnumerable<string[]> Records() => Model.Records();
+        internal override IEnumerable<string[]> Records() => Model.Records().Concat(Model.BodySet.Items[0].Faces.Items.Select(f => f.Record()));
 
         internal override void Load(IList<string[]> records)
         {
             Model = new CatiaPart(this, Product.PartNumber);
             Model.Load(records);
+            foreach (string[] face in records.Where(r => r[0] == "Face"))
+            {
+                Model.BodySet.Items[0].Faces.Add(CatiaFace.FromRecord(face), "Face");
+            }
             Product.PartNumber = Model.Name;
         }
     }

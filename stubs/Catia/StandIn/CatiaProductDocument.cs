@@ -1,13 +1,13 @@
 // Stand-in for CATIA V5's product (assembly) document (ProductStructureTypeLib.ProductDocument).
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Catia
 {
     /// <summary>
     /// An assembly document. Records: <c>Product, part number</c>; per component
-    /// <c>Component, instance name, file[, 12 position numbers]</c>; then the root product's parameters.
+    /// <c>Component, instance name, file[, 12 position numbers, shape deactivated ("1"), colour "r g b opacity"]</c>;
+    /// then the root product's parameters and constraints.
     /// Opening it loads the documents its components refer to.
     /// </summary>
     public class CatiaProductDocument : CatiaDocument, ProductStructureTypeLib.ProductDocument
@@ -31,9 +31,10 @@ namespace Catia
             foreach (CatiaProduct component in Root.Children.Items)
             {
                 string file = (component.ReferenceProduct.Parent as CatiaDocument)?.FullName ?? string.Empty;
-                yield return new[] { "Component", component.Name, file, string.Join(" ", component.Place.Components.Select(c => c.ToString("R", CultureInfo.InvariantCulture))) };
+                string colour = component.Color == null ? string.Empty : ModelFile.Numbers(component.Color.Concat(new[] { component.Opacity }).Select(c => (double)c));
+                yield return new[] { "Component", component.Name, file, ModelFile.Numbers(component.Place.Components), component.ShapeDeactivated ? "1" : string.Empty, colour };
             }
-            foreach (string[] record in Root.ParameterSet.Records())
+            foreach (string[] record in Root.ParameterSet.Records().Concat(Root.ConstraintSet.Records()))
             {
                 yield return record;
             }
@@ -48,10 +49,18 @@ namespace Catia
                 CatiaProduct component = Root.Children.AddComponent(document, record[1]);
                 if (record.Length > 3)
                 {
-                    component.Place.Components = record[3].Split(' ').Select(c => double.Parse(c, CultureInfo.InvariantCulture)).ToArray();
+                    component.Place.Components = ModelFile.ParseNumbers(record[3]);
+                }
+                component.ShapeDeactivated = record.Length > 4 && record[4] == "1";
+                if (record.Length > 5 && record[5].Length > 0)
+                {
+                    int[] colour = ModelFile.ParseNumbers(record[5]).Select(c => (int)c).ToArray();
+                    component.Color = colour.Take(3).ToArray();
+                    component.Opacity = colour[3];
                 }
             }
             Root.ParameterSet.Load(records);
+            Root.ConstraintSet.Load(records);
         }
     }
 }

@@ -1,4 +1,7 @@
 // Stand-in for CATIA V5's Products collection (ProductStructureTypeLib.Products): the components of a product.
+using System;
+using System.Linq;
+
 namespace Catia
 {
     /// <summary>
@@ -11,6 +14,14 @@ namespace Catia
         }
 
         public ProductStructureTypeLib.Product Item(ref object index) => Find(index);
+
+        /// <summary>Adds an instance of each file's part or product, loading the files not open yet.</summary>
+        public void AddComponentsFromFiles(Array files, ref string method)
+        {
+            var documents = files.Cast<object>().Select(f => Document.Application.AllDocuments.Load(Convert.ToString(f))).ToList();
+            Document.Change();
+            documents.ForEach(d => AddComponent(d));
+        }
 
         /// <summary>
         /// A new instance of the part or product <paramref name="document"/> holds, named

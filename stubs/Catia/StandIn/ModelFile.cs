@@ -1,6 +1,7 @@
 // Stand-in for CATIA V5's files: the plain text in which the stand-in saves, exports and opens documents.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -40,6 +41,17 @@ namespace Catia
                 document.Opened(path);
             }
             return document;
+        }
+
+        /// <summary>Numbers as one field: separated by spaces, each written to read back exactly.</summary>
+        public static string Numbers(IEnumerable<double> values)
+        {
+            return string.Join(" ", values.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
+        }
+
+        public static double[] ParseNumbers(string field)
+        {
+            return field.Split(' ').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
         }
 
         private static string Join(string[] fields)
