@@ -15,6 +15,7 @@ namespace MECMOD
         catCstTypeVerticality,
         catCstTypeRadius,
         catCstTypeSymmetry,
-        catCstTypeMidPoint
+        catCstTypeMidPoint,
+        catCstTypeConcentric
     }
 }

@@ -1,4 +1,7 @@
-// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it and its sketches.
+// Stand-in for CATIA V5's Body (MECMOD.Body): the shapes (features) built in it, its sketches and the faces they give it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Catia
 {
     /// <summary>
@@ -10,7 +13,10 @@ namespace Catia
         {
             ShapeSet = new CatiaShapes(this);
             SketchSet = new CatiaSketches(this);
+            Faces = new CatiaCollection<CatiaFace>(this);
         }
+
+        internal CatiaCollection<CatiaFace> Faces { get; }
 
         internal CatiaShapes ShapeSet { get; }
 
@@ -19,5 +25,7 @@ namespace Catia
         internal CatiaSketches SketchSet { get; }
 
         public MECMOD.Sketches Sketches => SketchSet;
+
+        internal override IEnumerable<INFITF.AnyObject> Topology(string type) => type == "Topology.Face" ? Faces.Items : Enumerable.Empty<INFITF.AnyObject>();
     }
 }

@@ -49,6 +49,17 @@ namespace Catia
                 : throw new ArgumentException($"Constraint '{Name}' has no element {index}.");
         }
 
+        /// <summary>Always OK: the stand-in solves nothing.</summary>
+        public CatConstraintStatus Status => CatConstraintStatus.catCstStatusOK;
+
+        private bool _inactive;
+
+        public bool IsInactive() => _inactive;
+
+        public void Activate() => _inactive = false;
+
+        public void Deactivate() => _inactive = true;
+
         internal string[] Record()
         {
             return new[] { TypeName, Name, Type.ToString(), Mode.ToString(), Value?.ValueAsString() ?? string.Empty }

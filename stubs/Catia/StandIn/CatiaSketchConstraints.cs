@@ -20,6 +20,13 @@ namespace Catia
         public MECMOD.Constraint AddBiEltCst(MECMOD.CatConstraintType type, INFITF.Reference first, INFITF.Reference second) =>
             Add(type, first, second);
 
+        public void Remove(ref object index)
+        {
+            CatiaSketchConstraint constraint = Find(index);
+            Document?.Change();
+            Remove(constraint);
+        }
+
         /// <summary>A new constraint named after its type (<c>Length.1</c>), on elements of this sketch only.</summary>
         private CatiaSketchConstraint Add(MECMOD.CatConstraintType type, params INFITF.Reference[] elements)
         {
