@@ -7,5 +7,13 @@ namespace NXOpen
         {
             return new Direction(origin, vector);
         }
+
+        /// <summary>The sketch's normal from its origin, or against it.</summary>
+        public Direction CreateDirection(Sketch sketch, Sense sense, SmartObject.UpdateOption update)
+        {
+            Matrix3x3 m = sketch.Orientation.Element;
+            double s = sense == Sense.Reverse ? -1 : 1;
+            return new Direction(sketch.Origin, new Vector3d(m.Zx * s, m.Zy * s, m.Zz * s));
+        }
     }
 }

@@ -47,6 +47,12 @@ namespace NXOpen
             return expression;
         }
 
+        /// <summary>An unnamed expression a builder holds, outside the part's list.</summary>
+        internal Expression Loose(string rightHandSide = "0")
+        {
+            return new Expression(this, string.Empty, rightHandSide);
+        }
+
         internal Expression Find(string name)
         {
             return Expressions.Find(e => string.Equals(e.Name, name, StringComparison.Ordinal));

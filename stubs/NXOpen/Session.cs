@@ -76,6 +76,19 @@ namespace NXOpen
             return (_marks.Find(m => m.Id == markId) ?? throw new ArgumentException("No undo mark " + (int)markId + ".")).Name;
         }
 
+        /// <summary>Returns the open parts to the mark, which stays; the marks after it go.</summary>
+        public void UndoToMark(UndoMarkId markId, string markName)
+        {
+            int index = _marks.FindIndex(m => m.Id == markId);
+            if (index < 0)
+            {
+                throw new ArgumentException("No undo mark " + (int)markId + ".");
+            }
+            _redo.Clear();
+            _marks.RemoveRange(index + 1, _marks.Count - index - 1);
+            Restore(_marks[index].State);
+        }
+
         /// <summary>
         /// Undoes to each of the newest <paramref name="count"/> visible marks in turn, as far as there are marks.
         /// </summary>

@@ -157,7 +157,7 @@ namespace CallaZo.NX.APIConnector
                 }
 
                 string operation = args?["operation"]?.Value<string>();
-                if (NxBooleanOp.Parse(operation) != NXOpen.GeometricUtilities.BooleanOperation.BooleanType.Create)
+                if (!string.IsNullOrWhiteSpace(operation))
                 {
                     return OperationResult.Error("A loft cannot '" + operation + "' on NX: through-curves always creates a new body. Loft first, then cut with a separate operation.");
                 }

@@ -56,7 +56,7 @@ namespace NXOpen.Assemblies
                 _bodies[body] = occurrence = new Body(body.Name);
             }
             occurrence.Faces.Clear();
-            occurrence.Faces.AddRange(body.Faces.Select(f => new Face(f.Points.Select(ToAssembly))));
+            occurrence.Add(body.Faces.Select(f => new Face(f.Points.Select(ToAssembly))).ToList());
             return occurrence;
         }
 

@@ -13,5 +13,7 @@ namespace NXOpen.UF
         public UFDisp Disp { get; } = new UFDisp();
 
         public UFCurve Curve { get; } = new UFCurve();
+
+        public UFModl Modl { get; } = new UFModl();
     }
 }

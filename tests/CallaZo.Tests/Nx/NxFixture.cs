@@ -43,6 +43,9 @@ namespace CallaZo.Tests.Nx
                 dispatcher.RegisterImplementation(new NxExportImpl());
                 dispatcher.RegisterImplementation(new NxParametersImpl());
                 dispatcher.RegisterImplementation(new NxSketchingImpl());
+                dispatcher.RegisterImplementation(new NxFeaturesImpl());
+                dispatcher.RegisterImplementation(new NxEdgeFeaturesImpl());
+                dispatcher.RegisterImplementation(new NxPatternsImpl());
             }, null);
             _server = new MCPCommandServer(dispatcher);
             _server.Start();
