@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NXOpen;
 using NXOpen.UF;
@@ -53,14 +54,13 @@ namespace CallaZo.Tests.Nx
         {
             Block();
             JToken made = Ok("api_feature_extrude_advanced", new { sketch_name = "Base", distance_mm = 5, distance2_mm = 3 });
-            Assert.Equal(new { name = "Extrude(2)", type = "EXTRUDE", suppressed = false, body = "Body(1)" }.ToString(),
-                new { name = (string)made["name"], type = (string)made["type"], suppressed = (bool)made["suppressed"], body = (string)made["body"] }.ToString());
+            Assert.Equal(@"{""name"":""Extrude(2)"",""type"":""EXTRUDE"",""suppressed"":false,""body"":""Body(1)""}", made.ToString(Formatting.None));
             Assert.Equal(new[] { 0.0, 0, -3, 40, 20, 10 }, Box());
             Body block = Bodies[0];
             Assert.Equal(12, block.GetFaces().Length);
             Assert.Equal(24, block.GetEdges().Length);
 
-            // A circle cut through all: a cylindrical face into the body, its volume taken away.
+            // A circle cut through all the body above it: a cylindrical face into the body.
             Ok("api_sketch_create", new { name = "Top", plane = "XY", origin = new[] { 0, 0, -3 } });
             Ok("api_sketch_circle_center_radius", new { sketch_name = "Top", cx = 20, cy = 10, radius = 5 });
             Ok("api_feature_extrude", new { sketch_name = "Top", distance_mm = 1, extent_type = "through_all", operation = "cut" });
@@ -68,7 +68,7 @@ namespace CallaZo.Tests.Nx
             Assert.Equal(new[] { 15.0, 5, -3, 25, 15, 10 }, BoxOf(bore));
             Assert.Equal(new[] { "Extrude(1)", "Extrude(2)", "Extrude(3)" }, Listed());
 
-            // Both sides of a sketch elsewhere make a body of their own only when the part has none to join.
+            // Both sides of a sketch elsewhere, joined to the body nearest it.
             Ok("api_sketch_create", new { name = "Side", plane = "XZ", origin = new[] { 0, 50, 0 } });
             Ok("api_sketch_rectangle_two_points", new { sketch_name = "Side", x1 = 0, y1 = 0, x2 = 4, y2 = 4 });
             Ok("api_feature_extrude", new { sketch_name = "Side", distance_mm = 2, both_sides = true });
