@@ -148,26 +148,38 @@ namespace NXOpen
             {
                 Matrix3x3 m = entry.Orientation;
                 lines.Add(Line("component", entry.Name, Format(entry.Origin.X, entry.Origin.Y, entry.Origin.Z),
-                    Format(m.Xx, m.Xy, m.Xz, m.Yx, m.Yy, m.Yz, m.Zx, m.Zy, m.Zz), entry.PrototypePath));
+                    Format(m.Xx, m.Xy, m.Xz, m.Yx, m.Yy, m.Yz, m.Zx, m.Zy, m.Zz), entry.PrototypePath, entry.Suppressed.ToString(),
+                    entry.Color.ToString(CultureInfo.InvariantCulture)));
             }
+            lines.AddRange(ComponentAssembly.Positioner.Constraints.Select(c => c.Line()));
         }
 
         /// <summary>Reads one line of the model; false when its keyword is not one this part holds.</summary>
         internal virtual bool ReadModel(string[] fields, PartLoadStatus status)
         {
+            if (fields[0] == "assembly_constraint")
+            {
+                ComponentAssembly.Positioner.Constraints.Add(Positioning.Constraint.Read(ComponentAssembly.Positioner, fields));
+                return true;
+            }
             if (fields[0] != "component")
             {
                 return false;
             }
             BasePart prototype = Session.GetSession().Parts.Load(fields[4], status);
             ComponentAssembly.Entries.Add(new Component(fields[1], prototype, fields[4], PointOf(fields[2]), MatrixOf(fields[3]),
-                ComponentAssembly.Root));
+                ComponentAssembly.Root)
+            {
+                Suppressed = fields.Length > 5 && bool.Parse(fields[5]),
+                Color = fields.Length > 6 ? int.Parse(fields[6], CultureInfo.InvariantCulture) : 0
+            });
             return true;
         }
 
         internal virtual void ClearModel()
         {
             ComponentAssembly.Entries.Clear();
+            ComponentAssembly.Positioner.Constraints.Clear();
         }
 
         internal static string Line(params string[] fields)

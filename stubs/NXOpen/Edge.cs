@@ -25,6 +25,13 @@ namespace NXOpen
             return Faces.ToArray();
         }
 
+        /// <summary>The points the edge starts and ends at (the same for a closed edge).</summary>
+        public void GetVertices(out Point3d vertex1, out Point3d vertex2)
+        {
+            vertex1 = Points[0];
+            vertex2 = Points[Points.Count - 1];
+        }
+
         /// <summary>The edges of the faces.</summary>
         internal static List<Edge> Between(List<Face> faces)
         {

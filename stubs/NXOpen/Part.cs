@@ -30,6 +30,8 @@ namespace NXOpen
             Features = new FeatureCollection(this);
             Sections = new SectionCollection(this);
             Preferences = new NXOpen.Preferences.PartPreferences(this);
+            MeasureManager = new MeasureManager(this);
+            DisplayedConstraints = new Positioning.DisplayedConstraintCollection(ComponentAssembly.Positioner);
         }
 
         public Units PartUnits { get; private set; }
@@ -67,6 +69,13 @@ namespace NXOpen
         public SketchCollection Sketches { get; }
 
         public FeatureCollection Features { get; }
+
+        public MeasureManager MeasureManager { get; }
+
+        public Positioning.DisplayedConstraintCollection DisplayedConstraints { get; }
+
+        /// <summary>The part's modelling views: its views.</summary>
+        public ViewCollection ModelingViews => Views;
 
         /// <summary>Deletes a sketch, a sketch's point or curve, a feature (with the faces it made) or a fixed datum plane.</summary>
         internal void Delete(TaggedObject taggedObject)

@@ -56,6 +56,13 @@ namespace NXOpen
             return part;
         }
 
+        /// <summary>Opens a part file (or takes the part already open from it), with its components, without displaying it.</summary>
+        public BasePart Open(string file, out PartLoadStatus loadStatus)
+        {
+            loadStatus = new PartLoadStatus();
+            return Load(file, loadStatus) ?? throw new FileNotFoundException("File not found: '" + file + "'.", file);
+        }
+
         /// <summary>The part open from the file, else the file read as a new part; null (and named in the status)
         /// when there is no such file.</summary>
         internal BasePart Load(string file, PartLoadStatus status)

@@ -10,6 +10,17 @@ namespace NXOpen
 
         public int NumberUnloadedParts => UnloadedParts.Count;
 
+        public string GetPartName(int index)
+        {
+            return UnloadedParts[index];
+        }
+
+        /// <summary>Why the part was not loaded: the stand-in leaves a part unloaded only when its file is missing.</summary>
+        public string GetStatusDescription(int index)
+        {
+            return "File not found";
+        }
+
         public void Dispose()
         {
         }

@@ -12,6 +12,25 @@ namespace NXOpen
             _part = part;
         }
 
+        /// <summary>A unit by its NX name: the length units, degrees, and the millimetre-and-kilogram units mass
+        /// properties are measured in.</summary>
+        public Unit FindObject(string journalIdentifier)
+        {
+            switch (journalIdentifier)
+            {
+                case "MilliMeter":
+                case "Inch":
+                case "Degrees":
+                case "SquareMilliMeter":
+                case "CubicMilliMeter":
+                case "Kilogram":
+                case "Newton":
+                    return new Unit(journalIdentifier);
+                default:
+                    throw new ArgumentException("NX has no unit '" + journalIdentifier + "'.");
+            }
+        }
+
         /// <summary>The part's base unit of a measure: its length unit, or degrees for angles.</summary>
         public Unit GetBase(string measure)
         {

@@ -39,5 +39,10 @@ namespace NXOpen
         public void UpdateDisplay()
         {
         }
+
+        /// <summary>As UpdateDisplay: each image is drawn from the model as it stands.</summary>
+        public void Regenerate()
+        {
+        }
     }
 }

@@ -1,12 +1,13 @@
 // Stand-in for Siemens NX's NXOpen.Features.FeatureCollection: a part's features, and the builders that make them
 // (each asked with null, for a new feature).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace NXOpen.Features
 {
-    public class FeatureCollection
+    public class FeatureCollection : IEnumerable<Feature>
     {
         internal readonly List<Feature> Features = new List<Feature>();
         private readonly Part _part;
@@ -151,12 +152,23 @@ namespace NXOpen.Features
         {
             string name = fields[1];
             Feature feature = name.StartsWith("Datum Plane(", StringComparison.Ordinal) ? new DatumPlaneFeature(_part, name, BasePart.Numbers(fields[4]))
-                : name.StartsWith("Pattern Feature(", StringComparison.Ordinal) ? new PatternFeature(_part, name) : new Feature(_part, name);
+                : name.StartsWith("Pattern Feature(", StringComparison.Ordinal) ? new PatternFeature(_part, name)
+                : name.StartsWith("Hole(", StringComparison.Ordinal) ? new Hole(_part, name, BasePart.Numbers(fields[4])) : new Feature(_part, name);
             feature.Name = fields[2];
             feature.Suppressed = bool.Parse(fields[3]);
             Add(feature, fields.Skip(5).Select(p => p.StartsWith("sketch:", StringComparison.Ordinal)
                 ? _part.Sketches.Sketches.Find(s => s.Name == p.Substring(7))?.Feature
                 : Features.Find(f => f.GetFeatureName() == p)).Where(p => p != null));
+        }
+
+        public IEnumerator<Feature> GetEnumerator()
+        {
+            return ((IEnumerable<Feature>)Features.ToArray()).GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         private void Mark(Feature[] features, bool suppressed)

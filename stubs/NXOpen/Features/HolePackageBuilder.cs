@@ -61,7 +61,8 @@ namespace NXOpen.Features
             {
                 throw new InvalidOperationException("NX needs a positive diameter and depth, a point and a target body for a hole.");
             }
-            Feature feature = Part.Features.Add("Hole", HolePosition.Sketches.Select(s => s.Feature).Concat(Part.Features.Of(target.Faces)));
+            Feature feature = Part.Features.Add(new Hole(Part, Part.Features.NextName("Hole"), new[] { radius * 2, depth, tip }),
+                HolePosition.Sketches.Select(s => s.Feature).Concat(Part.Features.Of(target.Faces)));
             var faces = new List<Face>();
             foreach (Point point in points)
             {

@@ -24,6 +24,16 @@ namespace NXOpen.UF
             White
         }
 
+        /// <summary>
+        /// The number of the palette colour nearest (straight-line distance) the red, green and blue (0 to 1). The palette
+        /// here is 216 colours: each of red, green and blue in fifths from 0 to 1, numbered from 1 (blue fastest).
+        /// </summary>
+        public void AskClosestColor(int colorModel, double[] clrValues, int colorName, out int clrNum)
+        {
+            int Step(double value) => (int)Math.Round(Math.Max(0, Math.Min(1, value)) * 5);
+            clrNum = 1 + Step(clrValues[0]) * 36 + Step(clrValues[1]) * 6 + Step(clrValues[2]);
+        }
+
         public void CreateImage(string filename, ImageFormat format, BackgroundColor backgroundColor)
         {
             Part part = Session.GetSession().Parts.Display ?? throw new InvalidOperationException("No part is displayed.");
@@ -62,7 +72,7 @@ namespace NXOpen.UF
                 Component component = pending.Pop();
                 if (component.Prototype is Part prototype)
                 {
-                    bodies.AddRange(prototype.Bodies.ToArray().Select(b => (Body)component.FindOccurrence(b)));
+                    bodies.AddRange(prototype.Bodies.ToArray().Select(b => (Body)component.FindOccurrence(b)).Where(b => b != null));
                 }
                 foreach (Component child in component.GetChildren())
                 {

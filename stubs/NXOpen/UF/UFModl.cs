@@ -32,6 +32,21 @@ namespace NXOpen.UF
             Array.Copy(Solid.Box(points), boundingBox, 6);
         }
 
+        /// <summary>
+        /// Whether the target body interferes with each tool body, by their boxes: 1 when they overlap, 3 when they only
+        /// touch, 2 when they are apart.
+        /// </summary>
+        public void CheckInterference(Tag targetBody, int numBodies, Tag[] toolBodies, int[] results)
+        {
+            double[] target = BoxOf(targetBody);
+            for (int i = 0; i < numBodies; i++)
+            {
+                double[] tool = BoxOf(toolBodies[i]);
+                double gap = Enumerable.Range(0, 3).Max(a => Math.Max(tool[a] - target[a + 3], target[a] - tool[a + 3]));
+                results[i] = gap < -1e-9 ? 1 : gap <= 1e-9 ? 3 : 2;
+            }
+        }
+
         /// <summary>The point and unit tangent <paramref name="parm"/> (0 to 1) of the way along an edge; a polyline has no curvature.</summary>
         public void AskCurveProps(Tag curve, double parm, double[] point, double[] tangent, double[] pNorm, double[] bNorm, out double torsion,
             out double radOfCur)
@@ -41,6 +56,13 @@ namespace NXOpen.UF
             Put(at.Tangent, tangent);
             torsion = 0;
             radOfCur = 0;
+        }
+
+        private double[] BoxOf(Tag body)
+        {
+            var box = new double[6];
+            AskBoundingBox(body, box);
+            return box;
         }
 
         /// <summary>The face's parameters (u, v) nearest the point, and the face's point there.</summary>

@@ -10,6 +10,8 @@ namespace NXOpen.UF
             return Instance;
         }
 
+        public UFAssem Assem { get; } = new UFAssem();
+
         public UFDisp Disp { get; } = new UFDisp();
 
         public UFCurve Curve { get; } = new UFCurve();

@@ -66,7 +66,7 @@ namespace CallaZo.NX.APIConnector
                     {
                         mass = measure.Mass,
                         volume_cc = measure.Volume / 1000.0,
-                        area_m2 = measure.Area / 100.0,
+                        area_m2 = measure.Area / 1000000.0,
                         centroid = new { x = c.X, y = c.Y, z = c.Z },
                         body_count = solids.Length
                     };

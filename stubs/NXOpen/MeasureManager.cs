@@ -1,0 +1,19 @@
+// Stand-in for Siemens NX's NXOpen.MeasureManager: a part's measurements.
+namespace NXOpen
+{
+    public class MeasureManager
+    {
+        private readonly Part _part;
+
+        internal MeasureManager(Part part)
+        {
+            _part = part;
+        }
+
+        /// <summary>The mass properties of the bodies, in square and cubic millimetres, kilograms and millimetres.</summary>
+        public MeasureBodies NewMassProperties(Unit[] massUnits, double accuracy, IBody[] objects)
+        {
+            return new MeasureBodies(objects, _part.PartUnits == Part.Units.Inches ? 25.4 : 1.0);
+        }
+    }
+}
