@@ -2,7 +2,6 @@
 // assembly. A part's own components (its entries, children of its root) keep their placement and suppression; the
 // children of a component below them are occurrences of the entries its prototype places, placed through it.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace NXOpen.Assemblies
@@ -38,8 +37,7 @@ namespace NXOpen.Assemblies
         /// <summary>The part this component places; null while that part is not loaded.</summary>
         public BasePart Prototype => Entry._prototype;
 
-        /// <summary>The name of the part it places.</summary>
-        public string DisplayName => Path.GetFileNameWithoutExtension(PrototypePath);
+        public string DisplayName => Name;
 
         /// <summary>The component above this one; null for the root.</summary>
         public Component Parent { get; }

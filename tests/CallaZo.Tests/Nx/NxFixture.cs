@@ -46,6 +46,8 @@ namespace CallaZo.Tests.Nx
                 dispatcher.RegisterImplementation(new NxFeaturesImpl());
                 dispatcher.RegisterImplementation(new NxEdgeFeaturesImpl());
                 dispatcher.RegisterImplementation(new NxPatternsImpl());
+                dispatcher.RegisterImplementation(new NxAssemblyImpl());
+                dispatcher.RegisterImplementation(new NxAnalysisImpl());
             }, null);
             _server = new MCPCommandServer(dispatcher);
             _server.Start();
@@ -80,6 +82,16 @@ namespace CallaZo.Tests.Nx
             var (status, reply) = Post(operation, args);
             Assert.True(status == 400, operation + ": " + reply);
             return (string)reply["message"];
+        }
+
+        /// <summary>A new part holding an x by y by z block at the origin (extruded from a sketch), saved in the folder.</summary>
+        public static string SavedBlock(string folder, string name, double x, double y, double z)
+        {
+            Ok("api_document_new_part");
+            Ok("api_sketch_create", new { name = "Base", plane = "XY", origin = new double[3] });
+            Ok("api_sketch_rectangle_two_points", new { sketch_name = "Base", x1 = 0, y1 = 0, x2 = x, y2 = y });
+            Ok("api_feature_extrude", new { sketch_name = "Base", distance_mm = z });
+            return (string)Ok("api_document_save_as", new { file_path = Path.Combine(folder, name + ".prt") })["file_path"];
         }
 
         /// <summary>Writes a part file as NX saves one: the model text, one tab-separated line per object.</summary>
