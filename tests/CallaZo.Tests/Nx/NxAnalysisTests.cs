@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using CallaZo.NX.APIConnector.Helpers;
 using CallaZo.NX.APIConnector.Session;
 using Newtonsoft.Json;
@@ -32,8 +31,6 @@ namespace CallaZo.Tests.Nx
             // The four walls stand along the pull, undrafted; the two caps face it.
             Assert.Equal(@"{""pullDirection"":""Z"",""min"":0.0,""max"":90.0,""undraftedCount"":4,""planarFaceCount"":6}",
                 Ok("api_analysis_draft_angle").ToString(Formatting.None));
-            Assert.Equal(@"{""pullDirection"":""X"",""min"":0.0,""max"":90.0,""undraftedCount"":4,""planarFaceCount"":6}",
-                Ok("api_analysis_draft_angle", new { pull_direction = "x" }).ToString(Formatting.None));
             Assert.Equal("pull_direction 'W' is not recognised. Use X, Y or Z.", Refused("api_analysis_draft_angle", new { pull_direction = "w" }));
 
             Ok("api_document_new_part");

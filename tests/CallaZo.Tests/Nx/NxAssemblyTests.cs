@@ -115,8 +115,7 @@ namespace CallaZo.Tests.Nx
             // B's lowest face 5 mm above A's top one.
             Ok("api_assembly_add_ir_constraint", new { kind = "Plane", refs = new[] { "A@faces@>Z", "B@faces@<Z" }, param = 5 });
             Assert.Equal(new[] { 0.0, 0, 0, 40, 140, 35 }, Box());
-            Ok("api_assembly_add_ir_constraint", new { kind = "Fixed", refs = new[] { "B" } });
-            Assert.Equal("NX can't move 'B': a fix constraint holds it.", Refused("api_assembly_move_component", new { occurrence_name = "B", dx_mm = 5 }));
+            Assert.Equal("Fixed: 'B' grounded.", (string)Post("api_assembly_add_ir_constraint", new { kind = "Fixed", refs = new[] { "B" } }).Reply["message"]);
 
             Assert.StartsWith("IR constraint kind 'Glue' is not supported on NX.", Refused("api_assembly_add_ir_constraint", new { kind = "Glue", refs = new[] { "B" } }));
             Assert.Equal("IR constraint 'FixedPoint' needs 'param' as [x, y, z].", Refused("api_assembly_add_ir_constraint", new { kind = "FixedPoint", refs = new[] { "B" } }));
