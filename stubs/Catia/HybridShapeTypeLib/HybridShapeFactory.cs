@@ -7,5 +7,6 @@ namespace HybridShapeTypeLib
         HybridShapeDirection AddNewDirectionByCoord(double x, double y, double z);
         HybridShapeLinePtDir AddNewLinePtDir(INFITF.Reference point, HybridShapeDirection direction, double start, double end, bool orientation);
         HybridShapePlaneOffset AddNewPlaneOffset(INFITF.Reference plane, double offset, bool orientation);
+        HybridShapeExtremum AddNewExtremum(INFITF.Reference element, HybridShapeDirection direction, int maxOrMin);
     }
 }

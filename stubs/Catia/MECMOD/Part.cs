@@ -15,5 +15,7 @@ namespace MECMOD
         void Update();
         void UpdateObject(INFITF.AnyObject element);
         bool IsInactive(INFITF.AnyObject element);
+        void Activate(INFITF.AnyObject element);
+        void Inactivate(INFITF.AnyObject element);
     }
 }

@@ -3,6 +3,7 @@ namespace PARTITF
 {
     public enum CatHoleThreadingMode
     {
-        catThreadedHoleThreading
+        catThreadedHoleThreading,
+        catSmoothHoleThreading
     }
 }

@@ -3,13 +3,19 @@ namespace PARTITF
 {
     public interface Hole : MECMOD.Shape
     {
-        KnowledgewareTypeLib.Dimension Diameter { get; }
+        KnowledgewareTypeLib.Length Diameter { get; }
+        Limit BottomLimit { get; }
+        CatHoleBottomType BottomType { set; }
+        CatHoleType Type { get; set; }
         CatHoleThreadingMode ThreadingMode { get; set; }
         void CreateStandardThreadDesignTable(CatHoleThreadStandard standard);
-        KnowledgewareTypeLib.Dimension ThreadDiameter { get; }
-        KnowledgewareTypeLib.Dimension ThreadPitch { get; }
-        KnowledgewareTypeLib.Dimension ThreadDepth { get; }
-        CatHoleThreadSide ThreadSide { get; set; }
+        KnowledgewareTypeLib.Length ThreadDiameter { get; }
+        KnowledgewareTypeLib.Length ThreadPitch { get; }
+        KnowledgewareTypeLib.Length ThreadDepth { get; }
+        CatHoleThreadSide ThreadSide { set; }
+        KnowledgewareTypeLib.StrParam HoleThreadDescription { get; }
         void Reverse();
+        void GetOrigin(object[] origin);
+        void GetDirection(object[] direction);
     }
 }

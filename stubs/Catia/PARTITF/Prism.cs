@@ -4,7 +4,8 @@ namespace PARTITF
     public interface Prism : MECMOD.Shape
     {
         Limit FirstLimit { get; }
-        CatPrismOrientation DirectionOrientation { get; set; }
-        bool IsSymmetric { get; set; }
+        Limit SecondLimit { get; }
+        CatPrismOrientation DirectionOrientation { set; }
+        bool IsSymmetric { set; }
     }
 }

@@ -3,7 +3,8 @@ namespace PARTITF
 {
     public interface Revolution : MECMOD.Shape
     {
-        KnowledgewareTypeLib.Dimension FirstAngle { get; }
-        KnowledgewareTypeLib.Dimension SecondAngle { get; }
+        KnowledgewareTypeLib.Angle FirstAngle { get; }
+        KnowledgewareTypeLib.Angle SecondAngle { get; }
+        INFITF.Reference RevoluteAxis { set; }
     }
 }

@@ -9,6 +9,9 @@ namespace SPATypeLib
         CatMeasurablePlane,
         CatMeasurableCircle,
         CatMeasurableLine,
-        CatMeasurablePoint
+        CatMeasurablePoint,
+        CatMeasurableCurve,
+        CatMeasurableSurface,
+        CatMeasurableVolume
     }
 }

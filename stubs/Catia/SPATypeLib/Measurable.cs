@@ -4,10 +4,17 @@ namespace SPATypeLib
     public interface Measurable : INFITF.AnyObject
     {
         CatMeasurableName GeometryName { get; }
+        double Area { get; }
+        double Perimeter { get; }
+        double Radius { get; }
+        double Angle { get; }
+        double Volume { get; }
         void GetCOG(object[] coordinates);
         void GetPlane(object[] components);
         void GetDirection(object[] direction);
         void GetAxis(object[] axis);
         void GetPointsOnAxis(object[] coordinates);
+        void GetCenter(object[] coordinates);
+        void GetPoint(object[] coordinates);
     }
 }

@@ -4,5 +4,7 @@ namespace SPATypeLib
     public interface SPAWorkbench : INFITF.Workbench
     {
         Measurable GetMeasurable(INFITF.Reference measuredItem);
+        Inertias Inertias { get; }
+        Clashes Clashes { get; }
     }
 }

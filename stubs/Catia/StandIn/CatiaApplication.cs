@@ -1,5 +1,6 @@
 // Stand-in for CATIA V5's application object (INFITF.Application): the documents, the active one, undo and redo.
 using System;
+using System.Collections.Generic;
 
 namespace Catia
 {
@@ -29,6 +30,9 @@ namespace Catia
         public bool Visible { get; set; }
 
         public INFITF.SystemService SystemService { get; }
+
+        /// <summary>The records of the features copied last.</summary>
+        internal List<string[]> Clipboard { get; set; } = new List<string[]>();
 
         /// <summary>Runs a CATIA command on the active document: <c>Undo</c> and <c>Redo</c>.</summary>
         public void StartCommand(ref string commandId)

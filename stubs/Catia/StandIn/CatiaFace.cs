@@ -1,29 +1,20 @@
-// Stand-in for a face of a CATIA V5 body, as Selection.Search("Topology.Face,sel") finds it and the SPA
-// workbench measures it.
+// Stand-in for a face of a CATIA V5 body (MECMOD.Face), as Selection.Search("Topology.Face,sel") finds it and the
+// SPA workbench measures it.
 using System;
 
 namespace Catia
 {
     /// <summary>
-    /// A face of a body: its kind, its centre (mm) and its direction (a plane's normal, a cylinder's or cone's
-    /// axis). Record: <c>Face, kind (Plane, Cylinder, Cone, Sphere), centre "x y z", direction "x y z"</c>.
+    /// A face of a body. The faces a feature makes belong to it (their parent); the faces of a body read from a file
+    /// are kept as records: <c>Face, kind (Plane, Cylinder, Cone, Sphere), centre "x y z", direction "x y z"</c>.
     /// </summary>
-    public class CatiaFace : CatiaObject
+    public class CatiaFace : CatiaTopology, MECMOD.Face
     {
         private const string KindPrefix = "CatMeasurable";
 
-        public CatiaFace(SPATypeLib.CatMeasurableName kind, double[] centre, double[] direction)
+        public CatiaFace(SPATypeLib.CatMeasurableName kind, double[] centre, double[] direction) : base(kind, centre, direction)
         {
-            Kind = kind;
-            Centre = centre;
-            Direction = direction;
         }
-
-        internal SPATypeLib.CatMeasurableName Kind { get; }
-
-        internal double[] Centre { get; }
-
-        internal double[] Direction { get; }
 
         internal string[] Record()
         {

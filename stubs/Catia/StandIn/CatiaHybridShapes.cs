@@ -15,6 +15,7 @@ namespace Catia
 
         public MECMOD.HybridShape Item(ref object index) => (MECMOD.HybridShape)Find(index);
 
-        internal IEnumerable<string[]> Records() => Items.OfType<CatiaHybridShapePlaneOffset>().Select(p => p.Record());
+        internal IEnumerable<string[]> Records() => Items.Select(i => (i as CatiaHybridShapePlaneOffset)?.Record()
+            ?? (i as CatiaHybridShapePointCoord)?.Record() ?? (i as CatiaHybridShapeLinePtDir)?.Record()).Where(r => r != null);
     }
 }

@@ -39,5 +39,8 @@ namespace Catia
         /// an object without geometry has none.
         /// </summary>
         internal virtual IEnumerable<INFITF.AnyObject> Topology(string type) => Enumerable.Empty<INFITF.AnyObject>();
+
+        /// <summary>What the SPA workbench measures of the object; null when it cannot measure it.</summary>
+        internal virtual CatiaTopology Measured => null;
     }
 }

@@ -3,11 +3,11 @@
 namespace Catia
 {
     /// <summary>
-    /// A face of a component instance, named by the instance's path in the assembly: <c>Product1/Part1.1/!Face.1</c>.
+    /// A face or edge of a component instance, named by the instance's path in the assembly: <c>Product1/Part1.1/!Face.1</c>.
     /// </summary>
     public class CatiaOccurrenceReference : CatiaReference
     {
-        public CatiaOccurrenceReference(CatiaProduct occurrence, CatiaFace face) : base(face)
+        public CatiaOccurrenceReference(CatiaProduct occurrence, CatiaTopology face) : base(face)
         {
             Occurrence = occurrence;
             Name = occurrence.Path + "/!" + face.Name;

@@ -10,9 +10,9 @@ namespace Catia
         {
             Parent = part;
             Name = "OriginElements";
-            PlaneXY = new CatiaPlane(this, "xy plane");
-            PlaneYZ = new CatiaPlane(this, "yz plane");
-            PlaneZX = new CatiaPlane(this, "zx plane");
+            PlaneXY = new CatiaPlane(this, "xy plane", new double[] { 0, 0, 1 });
+            PlaneYZ = new CatiaPlane(this, "yz plane", new double[] { 1, 0, 0 });
+            PlaneZX = new CatiaPlane(this, "zx plane", new double[] { 0, 1, 0 });
         }
 
         public INFITF.AnyObject PlaneXY { get; }

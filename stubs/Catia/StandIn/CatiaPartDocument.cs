@@ -6,7 +6,7 @@ namespace Catia
 {
     /// <summary>
     /// A part document: its part, and the reference product through which assemblies use it. Records: the
-    /// part's, then the faces of its main body.
+    /// part's, then the faces its main body was read with.
     /// </summary>
     public class CatiaPartDocument : CatiaDocument, MECMOD.PartDocument
     {
@@ -27,7 +27,7 @@ namespace Catia
 
         public MECMOD.Part Part => Model;
 
-        internal override IEnumerable<string[]> Records() => Model.Records().Concat(Model.BodySet.Items[0].Faces.Items.Select(f => f.Record()));
+        internal override IEnumerable<string[]> Records() => Model.Records().Concat(Model.BodySet.Items[0].BaseFaces.Select(f => f.Record()));
 
         internal override void Load(IList<string[]> records)
         {
@@ -35,8 +35,11 @@ namespace Catia
             Model.Load(records);
             foreach (string[] face in records.Where(r => r[0] == "Face"))
             {
-                Model.BodySet.Items[0].Faces.Add(CatiaFace.FromRecord(face), "Face");
+                CatiaFace read = CatiaFace.FromRecord(face);
+                read.Name = "Face." + (Model.BodySet.Items[0].BaseFaces.Count + 1);
+                Model.BodySet.Items[0].BaseFaces.Add(read);
             }
+            Model.Rebuild();
             Product.PartNumber = Model.Name;
         }
     }

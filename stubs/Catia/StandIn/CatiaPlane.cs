@@ -6,10 +6,14 @@ namespace Catia
     /// </summary>
     public class CatiaPlane : CatiaObject
     {
-        public CatiaPlane(CatiaObject owner, string name)
+        public CatiaPlane(CatiaObject owner, string name, double[] normal)
         {
             Parent = owner;
             Name = name;
+            Normal = normal;
         }
+
+        /// <summary>Its unit normal; it passes through the origin.</summary>
+        internal double[] Normal { get; }
     }
 }

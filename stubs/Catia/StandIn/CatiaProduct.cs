@@ -87,7 +87,7 @@ namespace Catia
         {
             var part = ReferenceProduct.Parent as CatiaPartDocument;
             return part == null ? Enumerable.Empty<INFITF.AnyObject>()
-                : part.Model.BodySet.Items.SelectMany(b => b.Topology(type)).Select(face => new CatiaOccurrenceReference(this, (CatiaFace)face));
+                : part.Model.BodySet.Items.SelectMany(b => b.Topology(type)).Select(face => new CatiaOccurrenceReference(this, (CatiaTopology)face));
         }
     }
 }

@@ -10,16 +10,16 @@ namespace Catia
     /// <summary>
     /// A length, angle or real parameter; its value is kept in mm, degrees or as is.
     /// </summary>
-    public class CatiaRealParameter : CatiaParameter, KnowledgewareTypeLib.Dimension
+    public class CatiaRealParameter : CatiaParameter, KnowledgewareTypeLib.Length, KnowledgewareTypeLib.Angle
     {
         private static readonly Regex Literal = new Regex(@"^\s*(?<n>[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?)\s*(?<u>[A-Za-z]*)\s*$");
 
         /// <summary>Units each kind takes, as factors to its own unit; the first is the unit it reads in.</summary>
         private static readonly Dictionary<string, KeyValuePair<string, double>[]> Units = new Dictionary<string, KeyValuePair<string, double>[]>
         {
-            ["Length"] = new[] { Unit("mm", 1), Unit("cm", 10), Unit("m", 1000), Unit("in", 25.4) },
-            ["Angle"] = new[] { Unit("deg", 1), Unit("rad", 180 / Math.PI) },
-            ["Real"] = new[] { Unit(string.Empty, 1) },
+            ["Length"] = new[] { Known("mm", 1), Known("cm", 10), Known("m", 1000), Known("in", 25.4) },
+            ["Angle"] = new[] { Known("deg", 1), Known("rad", 180 / Math.PI) },
+            ["Real"] = new[] { Known(string.Empty, 1) },
         };
 
         public CatiaRealParameter(string kind)
@@ -34,6 +34,9 @@ namespace Catia
         internal override string Kind { get; }
 
         public double Value { get; set; }
+
+        /// <summary>Its unit: mm, deg or none, as CATIA converts it to SI.</summary>
+        public KnowledgewareTypeLib.Unit Unit => new CatiaUnit(Units[Kind][0].Key, Kind == "Length" ? 0.001 : Kind == "Angle" ? Math.PI / 180 : 1);
 
         public override string ValueAsString()
         {
@@ -55,6 +58,6 @@ namespace Catia
             throw new ArgumentException($"'{text}' is not a value of {Kind} parameter '{Name}'.");
         }
 
-        private static KeyValuePair<string, double> Unit(string name, double factor) => new KeyValuePair<string, double>(name, factor);
+        private static KeyValuePair<string, double> Known(string name, double factor) => new KeyValuePair<string, double>(name, factor);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for CATIA V5's Selection (INFITF.Selection) of a document.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -38,9 +39,25 @@ namespace Catia
             _elements.Clear();
         }
 
+        /// <summary>Keeps the selected features for <see cref="Paste"/>.</summary>
+        public void Copy() => Document.Application.Clipboard = Selected.OfType<CatiaShape>().Select(s => s.Record()).ToList();
+
+        /// <summary>Puts copies of the copied features at the end of the selected body, named as new features are.</summary>
+        public void Paste()
+        {
+            var body = Selected.OfType<CatiaBody>().FirstOrDefault() ?? throw new InvalidOperationException("CATIA pastes features into a selected body.");
+            Document.Change();
+            foreach (string[] record in Document.Application.Clipboard)
+            {
+                CatiaShape copy = CatiaShape.FromRecord(record);
+                copy.Name = body.Part.NextShapeName(copy.NameBase);
+                body.ShapeSet.Add(copy);
+            }
+        }
+
         /// <summary>
         /// Replaces the selection by the topology of the selected objects that the query asks for
-        /// (<c>Topology.Face,sel</c>: their faces).
+        /// (<c>Topology.Face,sel</c>: their faces; <c>Topology.CGMEdge,sel</c>: their edges).
         /// </summary>
         public void Search(ref string query)
         {

@@ -4,12 +4,23 @@ namespace Catia
     /// <summary>
     /// The shapes (features) of a body, in the order they were built.
     /// </summary>
-    public class CatiaShapes : CatiaCollection<CatiaObject>, MECMOD.Shapes
+    public class CatiaShapes : CatiaCollection<CatiaShape>, MECMOD.Shapes
     {
         public CatiaShapes(CatiaBody body) : base(body)
         {
         }
 
-        public MECMOD.Shape Item(ref object index) => (MECMOD.Shape)Find(index);
+        public MECMOD.Shape Item(ref object index) => Find(index);
+
+        /// <summary>Deletes a feature; the part is rebuilt without it.</summary>
+        public override bool Remove(CatiaObject item)
+        {
+            bool removed = base.Remove(item);
+            if (removed)
+            {
+                ((CatiaBody)Parent).Part.Rebuild();
+            }
+            return removed;
+        }
     }
 }

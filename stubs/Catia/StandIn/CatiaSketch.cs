@@ -41,6 +41,12 @@ namespace Catia
 
         internal CatiaGeometricElements Elements { get; }
 
+        /// <summary>The sketch point (<paramref name="u"/>, <paramref name="v"/>) in space (mm).</summary>
+        internal double[] Place(double u, double v) => Enumerable.Range(0, 3).Select(k => AxisData[k] + u * AxisData[3 + k] + v * AxisData[6 + k]).ToArray();
+
+        /// <summary>The unit normal of its plane: H x V.</summary>
+        internal double[] Normal => CatiaVector.Unit(CatiaVector.Cross(AxisData.Skip(3).Take(3).ToArray(), AxisData.Skip(6).Take(3).ToArray()));
+
         internal CatiaSketchConstraints ConstraintSet { get; }
 
         public MECMOD.GeometricElements GeometricElements => Elements;
