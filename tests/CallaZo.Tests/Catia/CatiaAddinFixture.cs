@@ -58,11 +58,16 @@ namespace CallaZo.Tests.Catia
             return path;
         }
 
-        public JToken Ok(string operation, object args = null)
+        public JToken Ok(string operation, object args = null) => Succeeded(operation, args)["data"];
+
+        /// <summary>Posts an operation that must succeed and returns its message.</summary>
+        public string OkMessage(string operation, object args = null) => (string)Succeeded(operation, args)["message"];
+
+        private static JObject Succeeded(string operation, object args)
         {
             var (status, reply) = Post(operation, args);
             Assert.True(status == 200, operation + ": " + reply);
-            return reply["data"];
+            return reply;
         }
 
         /// <summary>Posts an operation the add-in must refuse (400) and returns its message.</summary>
