@@ -10,25 +10,25 @@ namespace CallaZo.Tests.Shared
         [Fact]
         public void Save_target_decisions()
         {
-            var files = new HashSet<string> { "/work/a.prt" };
-            var dirs = new HashSet<string> { "/work" };
+            var files = new HashSet<string> { "/models/a.prt" };
+            var dirs = new HashSet<string> { "/models" };
 
-            var fresh = SaveTargetGuard.Evaluate("/work/b.prt", "/work/a.prt", false, files.Contains, dirs.Contains);
+            var fresh = SaveTargetGuard.Evaluate("/models/b.prt", "/models/a.prt", false, files.Contains, dirs.Contains);
             Assert.True(fresh.IsAllowed);
             Assert.False(fresh.TargetExists || fresh.IsInPlace || fresh.DirectoryMissing);
 
-            var exists = SaveTargetGuard.Evaluate("/work/a.prt", "/other/x.prt", false, files.Contains, dirs.Contains);
+            var exists = SaveTargetGuard.Evaluate("/models/a.prt", "/other/x.prt", false, files.Contains, dirs.Contains);
             Assert.Equal(SaveTargetDecision.RefusedTargetExists, exists.Decision);
-            Assert.Contains("allow_overwrite", SaveTargetGuard.RefusalMessage(exists, "/work/a.prt", "x", "/other/x.prt"));
+            Assert.Contains("allow_overwrite", SaveTargetGuard.RefusalMessage(exists, "/models/a.prt", "x", "/other/x.prt"));
 
-            var inPlace = SaveTargetGuard.Evaluate(@"\work\A.prt", "/work/a.prt", false, p => true, dirs.Contains);
+            var inPlace = SaveTargetGuard.Evaluate(@"\models\A.prt", "/models/a.prt", false, p => true, dirs.Contains);
             Assert.True(inPlace.IsInPlace);
             Assert.False(inPlace.IsAllowed);
-            Assert.True(SaveTargetGuard.Evaluate("/work/a.prt", "/work/a.prt", true, files.Contains, dirs.Contains).IsAllowed);
+            Assert.True(SaveTargetGuard.Evaluate("/models/a.prt", "/models/a.prt", true, files.Contains, dirs.Contains).IsAllowed);
 
-            var newDir = SaveTargetGuard.Evaluate("/work/sub/c.prt", "", false, files.Contains, dirs.Contains);
+            var newDir = SaveTargetGuard.Evaluate("/models/sub/c.prt", "", false, files.Contains, dirs.Contains);
             Assert.True(newDir.IsAllowed && newDir.DirectoryMissing);
-            Assert.Equal("/work/sub", newDir.TargetDirectory);
+            Assert.Equal("/models/sub", newDir.TargetDirectory);
         }
 
         [Fact]
