@@ -31,7 +31,8 @@ namespace NXOpen
 
         public enum CloseModified
         {
-            CloseModified
+            CloseModified,
+            DontCloseModified
         }
 
         internal BasePart(string fullPath)
@@ -74,8 +75,13 @@ namespace NXOpen
             return status;
         }
 
+        /// <summary>Closes the part; a modified part stays open when asked not to close modified parts.</summary>
         public void Close(CloseWholeTree wholeTree, CloseModified closeModified, PartCloseResponses responses)
         {
+            if (closeModified == CloseModified.DontCloseModified && IsModified)
+            {
+                return;
+            }
             Session.GetSession().Parts.Remove(this);
         }
 

@@ -56,6 +56,17 @@ namespace NXOpen
             return part;
         }
 
+        /// <summary>Opens any part file NX reads (native or translated) and displays it, as <see cref="OpenDisplay"/>.</summary>
+        public BasePart OpenBaseDisplay(string file, out PartLoadStatus loadStatus)
+        {
+            return OpenDisplay(file, out loadStatus);
+        }
+
+        public PartCloseResponses NewPartCloseResponses()
+        {
+            return new PartCloseResponses();
+        }
+
         /// <summary>Opens a part file (or takes the part already open from it), with its components, without displaying it.</summary>
         public BasePart Open(string file, out PartLoadStatus loadStatus)
         {

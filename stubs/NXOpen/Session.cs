@@ -1,4 +1,4 @@
-// Stand-in for Siemens NX's NXOpen.Session: the open parts, NX's syslog, the translators, updates, and undo marks,
+// Stand-in for Siemens NX's NXOpen.Session: the open parts, NX's syslog and listing window, the translators, updates, and undo marks,
 // which keep the model of every open part as it was when they were set and restore it when undone.
 using System;
 using System.Collections.Generic;
@@ -46,6 +46,8 @@ namespace NXOpen
         public PartCollection Parts { get; } = new PartCollection();
 
         public LogFile LogFile { get; } = new LogFile();
+
+        public ListingWindow ListingWindow { get; } = new ListingWindow();
 
         public DexManager DexManager { get; } = new DexManager();
 

@@ -1,4 +1,4 @@
-// Stand-in for Siemens NX's NXOpen.UI: only the members CallaZo calls.
+// Stand-in for Siemens NX's NXOpen.UI: NX's message boxes and selection.
 namespace NXOpen
 {
     public class UI
@@ -11,5 +11,7 @@ namespace NXOpen
         }
 
         public NXMessageBox NXMessageBox { get; } = new NXMessageBox();
+
+        public Selection SelectionManager { get; } = new Selection();
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for NX's part in starting code: `NxHost <dll> [args]` loads the DLL as NX does.
+// Stand-in for NX's part in starting code: `NxHost <dll> [args]` loads the DLL as NX does; while an add-in runs,
+// `select <name>` lines on standard input select objects in NX as a user clicking them.
 using System;
 using System.IO;
 using System.Linq;
@@ -37,8 +38,15 @@ namespace NxHost
             };
             new Thread(() =>
             {
-                while (Console.In.ReadLine() != null)
+                string line;
+                while ((line = Console.In.ReadLine()) != null)
                 {
+                    // `select <name>`: the user clicks that object in NX (`select` alone clears the selection).
+                    if (line.Trim().Split(' ')[0].Equals("select", StringComparison.OrdinalIgnoreCase))
+                    {
+                        string name = line.Trim().Substring(6).Trim();
+                        loop.Post(_ => Console.WriteLine("[NX] " + NXOpen.UI.GetUI().SelectionManager.Select(name)), null);
+                    }
                 }
                 loop.Complete();
             }) { IsBackground = true }.Start();

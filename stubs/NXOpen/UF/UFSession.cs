@@ -17,5 +17,7 @@ namespace NXOpen.UF
         public UFCurve Curve { get; } = new UFCurve();
 
         public UFModl Modl { get; } = new UFModl();
+
+        public UFUi Ui { get; } = new UFUi();
     }
 }

@@ -1200,7 +1200,7 @@ namespace CallaZo.NX.Addin.Integration
                 SafeLogToNx("CallaZo: SearchAssembly: File validation PASSED");
 
                 // Collect assembly data
-                var assemblyData = _assemblyDataService.CollectAssemblyData();
+                var assemblyData = _assemblyDataService.CollectAssemblyData(null);
                 SafeLogToNx($"CallaZo: SearchAssembly: Collected {assemblyData.ChildrenList.Count} components");
 
                 // Run in background task to avoid crashing NX
