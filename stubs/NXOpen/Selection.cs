@@ -15,16 +15,13 @@ namespace NXOpen
 
         public enum Response
         {
-            Back = 1,
             Cancel = 2,
-            Ok = 3,
             ObjectSelected = 4,
             ObjectSelectedByName = 5
         }
 
         public enum SelectionScope
         {
-            WorkPart,
             AnyInAssembly
         }
 

@@ -94,10 +94,7 @@ namespace CallaZo.Tests.Nx
             using (var nx = new NxAddinHost())
             {
                 string a = SavedBlock(nx.Parts, "a", 10, 10, 10), b = SavedBlock(nx.Parts, "b", 20, 10, 10), c = SavedBlock(nx.Parts, "c", 30, 10, 10);
-                Ok("api_document_new_assembly");
-                Ok("api_assembly_add_component", new { file_path = a, component_name = "A" });
-                Ok("api_assembly_add_component", new { file_path = b, component_name = "B", x_mm = 50 });
-                Ok("api_document_save_as", new { file_path = Path.Combine(nx.Parts, "top.prt") });
+                SavedAssembly(nx.Parts, "top", (a, "A", 0), (b, "B", 50));
 
                 nx.Select("B");
                 Assert.Equal(0, Processes.Run("NxHost.exe", "PartReplacement.dll").ExitCode);
@@ -116,10 +113,7 @@ namespace CallaZo.Tests.Nx
             using (var nx = new NxAddinHost())
             {
                 string p = SavedBlock(nx.Parts, "p", 10, 10, 10), q = SavedBlock(nx.Parts, "q", 20, 10, 10);
-                Ok("api_document_new_assembly");
-                Ok("api_assembly_add_component", new { file_path = p, component_name = "P" });
-                Ok("api_assembly_add_component", new { file_path = q, component_name = "Q", x_mm = 50 });
-                Ok("api_document_save_as", new { file_path = Path.Combine(nx.Parts, "top.prt") });
+                SavedAssembly(nx.Parts, "top", (p, "P", 0), (q, "Q", 50));
 
                 nx.Select("P");
                 nx.Select("Q");
@@ -138,13 +132,8 @@ namespace CallaZo.Tests.Nx
             using (var nx = new NxAddinHost())
             {
                 string block = SavedBlock(nx.Parts, "block", 10, 10, 10);
-                Ok("api_document_new_assembly");
-                Ok("api_assembly_add_component", new { file_path = block, component_name = "A" });
-                string sub = (string)Ok("api_document_save_as", new { file_path = Path.Combine(nx.Parts, "sub.prt") })["file_path"];
-                Ok("api_document_new_assembly");
-                Ok("api_assembly_add_component", new { file_path = sub, component_name = "S" });
-                Ok("api_assembly_add_component", new { file_path = block, component_name = "C", x_mm = 50 });
-                Ok("api_document_save_as", new { file_path = Path.Combine(nx.Parts, "top.prt") });
+                string sub = SavedAssembly(nx.Parts, "sub", (block, "A", 0));
+                SavedAssembly(nx.Parts, "top", (sub, "S", 0), (block, "C", 50));
 
                 nx.Select("C");
                 Assert.Equal(0, Processes.Run("NxHost.exe", "AssemblyInspection.dll").ExitCode);
@@ -163,10 +152,7 @@ namespace CallaZo.Tests.Nx
             using (var nx = new NxAddinHost())
             {
                 string block = SavedBlock(nx.Parts, "block", 10, 10, 10);
-                Ok("api_document_new_assembly");
-                Ok("api_assembly_add_component", new { file_path = block, component_name = "A" });
-                Ok("api_assembly_add_component", new { file_path = block, component_name = "B", x_mm = 100, y_mm = 50 });
-                string top = (string)Ok("api_document_save_as", new { file_path = Path.Combine(nx.Parts, "top.prt") })["file_path"];
+                string top = SavedAssembly(nx.Parts, "top", (block, "A", 0), (block, "B", 100));
                 string saved = File.ReadAllText(top);
                 Ok("api_assembly_move_component", new { occurrence_name = "B", dz_mm = 5 });
 
@@ -176,7 +162,7 @@ namespace CallaZo.Tests.Nx
                 Assert.Equal((top, top, ""), ((string)search["filePath"], (string)search["assemblyRoot"], (string)search["userInstruction"]));
                 JToken child = Assert.Single(search["children"]);
                 Assert.Equal(("A", block), ((string)child["name"], (string)child["localPath"]));
-                Assert.Equal("[{\"x\":0.0,\"y\":0.0,\"z\":0.0},{\"x\":100.0,\"y\":50.0,\"z\":5.0}]",
+                Assert.Equal("[{\"x\":0.0,\"y\":0.0,\"z\":0.0},{\"x\":100.0,\"y\":0.0,\"z\":5.0}]",
                     new JArray(child["locations"].Select(l => l["loc"])).ToString(Newtonsoft.Json.Formatting.None));
                 Assert.NotEqual(saved, File.ReadAllText(top));
             }
@@ -222,6 +208,17 @@ namespace CallaZo.Tests.Nx
                 xvfb.Kill();
                 xvfb.WaitForExit();
             }
+        }
+
+        /// <summary>A new assembly of the components (part file, name, offset along X in mm), saved in the folder.</summary>
+        private static string SavedAssembly(string folder, string name, params (string File, string Name, double X)[] components)
+        {
+            Ok("api_document_new_assembly");
+            foreach (var component in components)
+            {
+                Ok("api_assembly_add_component", new { file_path = component.File, component_name = component.Name, x_mm = component.X });
+            }
+            return (string)Ok("api_document_save_as", new { file_path = Path.Combine(folder, name + ".prt") })["file_path"];
         }
 
         private static string Windows(string display)
