@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -15,7 +16,8 @@ namespace CallaZo.Tests.Nx
     /// <summary>
     /// NX with the add-in loaded as NX loads it (`NxHost.exe CallaZo.NX.Addin.dll`), and the Brarevel stand-in started
     /// beside it unless asked not to: both run under a home folder of their own with no XDG_* settings. Parts go to
-    /// <see cref="Parts"/>, outside that home (which the download monitor watches).
+    /// <see cref="Parts"/>, outside that home (which the download monitor watches). NX gets the
+    /// environment given, and may share the home of an earlier one.
     /// </summary>
     public sealed class NxAddinHost : IDisposable
     {
@@ -25,9 +27,9 @@ namespace CallaZo.Tests.Nx
         private readonly Process _nx;
         private readonly Process _brarevel;
 
-        public NxAddinHost(bool brarevel = true, string properties = null, string display = null)
+        public NxAddinHost(bool brarevel = true, string properties = null, string display = null, IDictionary<string, string> environment = null, string home = null)
         {
-            Home = Path.Combine(_root, "home");
+            Home = home ?? Path.Combine(_root, "home");
             Parts = Path.Combine(_root, "parts");
             Directory.CreateDirectory(Parts);
             Directory.CreateDirectory(Path.Combine(Home, ".config", "callazo"));
@@ -41,7 +43,12 @@ namespace CallaZo.Tests.Nx
                 _brarevel = Start(new ProcessStartInfo(app), _brarevelOutput, null);
                 Wait(_brarevelOutput, "listening");
             }
-            _nx = Start(Processes.Mono("NxHost.exe", "CallaZo.NX.Addin.dll"), _nxOutput, display);
+            ProcessStartInfo nx = Processes.Mono("NxHost.exe", "CallaZo.NX.Addin.dll");
+            foreach (KeyValuePair<string, string> setting in environment ?? new Dictionary<string, string>())
+            {
+                nx.EnvironmentVariables[setting.Key] = setting.Value;
+            }
+            _nx = Start(nx, _nxOutput, display);
             NxSaw("add-in initialized");
         }
 
@@ -53,7 +60,7 @@ namespace CallaZo.Tests.Nx
 
         public string ConfigFile(string folder) => Path.Combine(Home, ".config", folder, "local.properties");
 
-        private string LogFile => Path.Combine(Home, ".local", "share", "CallaZo", "Logs", "NX.log");
+        public string LogFile => Path.Combine(Home, ".local", "share", "CallaZo", "Logs", "NX.log");
 
         /// <summary>Waits until NX's output shows the text, and returns that output.</summary>
         public string NxSaw(string text) => Wait(_nxOutput, text);

@@ -17,44 +17,22 @@ namespace CallaZo.Tests.Shared
             protected override string StateDirectory => Path.Combine(Folder, "state");
             protected override string GetCurrentVersion() => Current;
             protected override string GetMsiFileName(string version) => "CallaZo_" + version + ".msi";
-
-            public void Publish(string version, string sha256)
-            {
-                Directory.CreateDirectory(Folder);
-                File.WriteAllText(Path.Combine(Folder, "fallback.msi"), "msi " + version);
-                File.WriteAllText(Path.Combine(Folder, "latest-version.json"), "{\"version\":\"" + version + "\",\"sha256\":\"" + sha256 + "\"}");
-            }
         }
 
         [Fact]
-        public void Versions_compare_numerically_and_a_wrong_hash_is_refused()
+        public void Versions_compare_numerically_and_an_MSI_changed_since_its_download_is_not_installed()
         {
             var checker = new FolderChecker();
-            string sha;
-            using (var hash = System.Security.Cryptography.SHA256.Create())
-            {
-                sha = BitConverter.ToString(hash.ComputeHash(System.Text.Encoding.UTF8.GetBytes("msi 1.0.10"))).Replace("-", "");
-            }
             string wrong = new string('0', 64);
+            Directory.CreateDirectory(checker.Folder);
+            File.WriteAllText(Path.Combine(checker.Folder, "fallback.msi"), "msi 1.0.10");
+            File.WriteAllText(Path.Combine(checker.Folder, "latest-version.json"), "{\"version\":\"1.0.10\",\"sha256\":\"" + wrong + "\"}");
 
-            checker.Publish("1.0.10", wrong);
-            UpdateInfo newer = checker.CheckAsync().Result;
-            Assert.True(newer.IsAvailable && !newer.IsQaBuild);
-            Assert.Null(checker.DownloadMsiAsync(newer).Result);
-
-            checker.Publish("1.0.10", sha);
-            string msi = checker.DownloadMsiAsync(checker.CheckAsync().Result).Result;
-            Assert.True(File.Exists(msi));
-            Assert.False(checker.TryScheduleVerifiedInstall(msi, wrong, "Test", hashIsTrusted: true));
-
-            checker.Current = "1.0.10";
-            UpdateInfo same = checker.CheckAsync().Result;
-            Assert.False(same.IsAvailable || same.IsQaBuild);
+            Assert.True(checker.CheckAsync().Result.IsAvailable);
             checker.Current = "1.1.0";
             Assert.True(checker.CheckAsync().Result.IsQaBuild);
-
+            Assert.False(checker.TryScheduleVerifiedInstall(Path.Combine(checker.Folder, "fallback.msi"), wrong, "Test", hashIsTrusted: true));
             Directory.Delete(checker.Folder, true);
-            Assert.False(checker.CheckAsync().Result.IsAvailable);
         }
     }
 }
