@@ -74,12 +74,12 @@ namespace NXOpen
             return Load(file, loadStatus) ?? throw new FileNotFoundException("File not found: '" + file + "'.", file);
         }
 
-        /// <summary>The part open from the file, else the file read as a new part; null (and named in the status)
-        /// when there is no such file.</summary>
+        /// <summary>The part open from the file, else the file read (or imported) as a new part; null (and named in
+        /// the status) when there is no such file.</summary>
         internal BasePart Load(string file, PartLoadStatus status)
         {
             string fullPath = Path.GetFullPath(file);
-            BasePart open = _parts.Find(p => string.Equals(Path.GetFullPath(p.FullPath), fullPath, StringComparison.OrdinalIgnoreCase));
+            BasePart open = _parts.Find(p => SameFile(p.FullPath, fullPath));
             if (open != null)
             {
                 return open;
@@ -93,7 +93,11 @@ namespace NXOpen
             _parts.Add(part);
             try
             {
-                part.LoadModelText(File.ReadAllText(fullPath), status);
+                // A translated file (STEP, IGES, SAT) carries the model text after its format's lines: NX imports that.
+                string text = File.ReadAllText(fullPath);
+                int model = text.IndexOf("\n" + BasePart.Header + "\n", StringComparison.Ordinal);
+                part.LoadModelText(model < 0 ? text : text.Substring(model + 1), status);
+                part.IsModified = false;
             }
             catch
             {
@@ -101,6 +105,12 @@ namespace NXOpen
                 throw;
             }
             return part;
+        }
+
+        /// <summary>The part if it is still open, else the part open from the file; null when neither is.</summary>
+        internal BasePart Loaded(BasePart part, string file)
+        {
+            return part != null && _parts.Contains(part) ? part : _parts.Find(p => SameFile(p.FullPath, file));
         }
 
         internal void Remove(BasePart part)
@@ -114,6 +124,11 @@ namespace NXOpen
             {
                 Display = null;
             }
+        }
+
+        private static bool SameFile(string path, string other)
+        {
+            return string.Equals(Path.GetFullPath(path), Path.GetFullPath(other), StringComparison.OrdinalIgnoreCase);
         }
 
         private static void ReportUnloaded(BasePart part, PartLoadStatus status)

@@ -34,8 +34,10 @@ namespace NXOpen.Assemblies
             Parent = parent;
         }
 
-        /// <summary>The part this component places; null while that part is not loaded.</summary>
-        public BasePart Prototype => Entry._prototype;
+        /// <summary>The part this component places; null while that part is not loaded. A part closed and opened
+        /// again from its file is placed again, as NX links components to a part when it is loaded.</summary>
+        public BasePart Prototype => Entry.Parent == null ? Entry._prototype
+            : Entry._prototype = Session.GetSession().Parts.Loaded(Entry._prototype, Entry._prototypePath);
 
         public string DisplayName => Name;
 

@@ -17,6 +17,8 @@ namespace CallaZo.Tests.Nx
     /// beside it unless asked not to: both run under a home folder of their own with no XDG_* settings. Parts go to
     /// <see cref="Parts"/>, outside that home (which the download monitor watches).
     /// </summary>
+    /// <param name="downloads">When given, <see cref="Downloads"/> (a folder of the test's own) is named in
+    /// local.properties as `downloadPaths` and handed to this before NX starts.</param>
     public sealed class NxAddinHost : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "CallaZoNxAddinTests", Guid.NewGuid().ToString("N"));
@@ -25,12 +27,19 @@ namespace CallaZo.Tests.Nx
         private readonly Process _nx;
         private readonly Process _brarevel;
 
-        public NxAddinHost(bool brarevel = true, string properties = null, string display = null)
+        public NxAddinHost(bool brarevel = true, string properties = null, string display = null, Action<string> downloads = null)
         {
             Home = Path.Combine(_root, "home");
             Parts = Path.Combine(_root, "parts");
+            Downloads = Path.Combine(_root, "downloads");
             Directory.CreateDirectory(Parts);
             Directory.CreateDirectory(Path.Combine(Home, ".config", "callazo"));
+            if (downloads != null)
+            {
+                Directory.CreateDirectory(Downloads);
+                downloads(Downloads);
+                properties += "downloadPaths=" + Downloads + "\n";
+            }
             if (properties != null)
             {
                 File.WriteAllText(ConfigFile("callazo"), properties);
@@ -49,6 +58,8 @@ namespace CallaZo.Tests.Nx
 
         public string Parts { get; }
 
+        public string Downloads { get; }
+
         public Process Nx => _nx;
 
         public string ConfigFile(string folder) => Path.Combine(Home, ".config", folder, "local.properties");
@@ -59,7 +70,9 @@ namespace CallaZo.Tests.Nx
         public string NxSaw(string text) => Wait(_nxOutput, text);
 
         /// <summary>Waits until the add-in's log shows the text.</summary>
-        public void Logged(string text) => Poll(() => File.Exists(LogFile) && File.ReadAllText(LogFile).Contains(text), () => "'" + text + "' in the log");
+        public void Logged(string text) => Poll(() => Log.Contains(text), () => "'" + text + "' in the log");
+
+        public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
 
         /// <summary>Waits until Brarevel saw the text.</summary>
         public string BrarevelSaw(string text) => Wait(_brarevelOutput, text);

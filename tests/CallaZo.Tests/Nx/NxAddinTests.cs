@@ -210,17 +210,6 @@ namespace CallaZo.Tests.Nx
             }
         }
 
-        /// <summary>A new assembly of the components (part file, name, offset along X in mm), saved in the folder.</summary>
-        private static string SavedAssembly(string folder, string name, params (string File, string Name, double X)[] components)
-        {
-            Ok("api_document_new_assembly");
-            foreach (var component in components)
-            {
-                Ok("api_assembly_add_component", new { file_path = component.File, component_name = component.Name, x_mm = component.X });
-            }
-            return (string)Ok("api_document_save_as", new { file_path = Path.Combine(folder, name + ".prt") })["file_path"];
-        }
-
         private static string Windows(string display)
         {
             var info = new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true };

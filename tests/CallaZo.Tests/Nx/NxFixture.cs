@@ -94,6 +94,17 @@ namespace CallaZo.Tests.Nx
             return (string)Ok("api_document_save_as", new { file_path = Path.Combine(folder, name + ".prt") })["file_path"];
         }
 
+        /// <summary>A new assembly of the components (part file, name, offset along X in mm), saved in the folder.</summary>
+        public static string SavedAssembly(string folder, string name, params (string File, string Name, double X)[] components)
+        {
+            Ok("api_document_new_assembly");
+            foreach (var component in components)
+            {
+                Ok("api_assembly_add_component", new { file_path = component.File, component_name = component.Name, x_mm = component.X });
+            }
+            return (string)Ok("api_document_save_as", new { file_path = Path.Combine(folder, name + ".prt") })["file_path"];
+        }
+
         /// <summary>Writes a part file as NX saves one: the model text, one tab-separated line per object.</summary>
         public static string WritePart(string path, params string[] lines)
         {
