@@ -17,7 +17,9 @@ namespace CallaZo.Tests.Nx
     /// NX with the add-in loaded as NX loads it (`NxHost.exe CallaZo.NX.Addin.dll`), and the Brarevel stand-in started
     /// beside it unless asked not to: both run under a home folder of their own with no XDG_* settings. Parts go to
     /// <see cref="Parts"/>, outside that home (which the download monitor watches). NX gets the
-    /// environment given, and may share the home of an earlier one.
+    /// environment given, and may share the home of an earlier one. When <c>downloads</c> is given,
+    /// <see cref="Downloads"/> (a folder of the test's own) is named in local.properties as `downloadPaths` and handed
+    /// to it before NX starts.
     /// </summary>
     public sealed class NxAddinHost : IDisposable
     {
@@ -27,12 +29,20 @@ namespace CallaZo.Tests.Nx
         private readonly Process _nx;
         private readonly Process _brarevel;
 
-        public NxAddinHost(bool brarevel = true, string properties = null, string display = null, IDictionary<string, string> environment = null, string home = null)
+        public NxAddinHost(bool brarevel = true, string properties = null, string display = null, IDictionary<string, string> environment = null,
+            string home = null, Action<string> downloads = null)
         {
             Home = home ?? Path.Combine(_root, "home");
             Parts = Path.Combine(_root, "parts");
+            Downloads = Path.Combine(_root, "downloads");
             Directory.CreateDirectory(Parts);
             Directory.CreateDirectory(Path.Combine(Home, ".config", "callazo"));
+            if (downloads != null)
+            {
+                Directory.CreateDirectory(Downloads);
+                downloads(Downloads);
+                properties += "downloadPaths=" + Downloads + "\n";
+            }
             if (properties != null)
             {
                 File.WriteAllText(ConfigFile("callazo"), properties);
@@ -56,6 +66,8 @@ namespace CallaZo.Tests.Nx
 
         public string Parts { get; }
 
+        public string Downloads { get; }
+
         public Process Nx => _nx;
 
         public string ConfigFile(string folder) => Path.Combine(Home, ".config", folder, "local.properties");
@@ -66,7 +78,9 @@ namespace CallaZo.Tests.Nx
         public string NxSaw(string text) => Wait(_nxOutput, text);
 
         /// <summary>Waits until the add-in's log shows the text.</summary>
-        public void Logged(string text) => Poll(() => File.Exists(LogFile) && File.ReadAllText(LogFile).Contains(text), () => "'" + text + "' in the log");
+        public void Logged(string text) => Poll(() => Log.Contains(text), () => "'" + text + "' in the log");
+
+        public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
 
         /// <summary>Waits until Brarevel saw the text.</summary>
         public string BrarevelSaw(string text) => Wait(_brarevelOutput, text);
