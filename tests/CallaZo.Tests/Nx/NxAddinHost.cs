@@ -54,6 +54,7 @@ namespace CallaZo.Tests.Nx
                 Wait(_brarevelOutput, "listening");
             }
             ProcessStartInfo nx = Processes.Mono("NxHost.exe", "CallaZo.NX.Addin.dll");
+            nx.EnvironmentVariables["CALLAZO_UPDATE_URL"] = "http://localhost:4299/"; // the update check stays on this machine
             foreach (KeyValuePair<string, string> setting in environment ?? new Dictionary<string, string>())
             {
                 nx.EnvironmentVariables[setting.Key] = setting.Value;
@@ -75,7 +76,7 @@ namespace CallaZo.Tests.Nx
         public string LogFile => Path.Combine(Home, ".local", "share", "CallaZo", "Logs", "NX.log");
 
         /// <summary>Waits until NX's output shows the text, and returns that output.</summary>
-        public string NxSaw(string text) => Wait(_nxOutput, text);
+        public string NxSaw(string text) => Wait(_nxOutput, text, () => string.Join("\n", Log.Split('\n').Reverse().Take(60).Reverse()));
 
         /// <summary>Waits until the add-in's log shows the text.</summary>
         public void Logged(string text) => Poll(() => Log.Contains(text), () => "'" + text + "' in the log");
@@ -90,9 +91,21 @@ namespace CallaZo.Tests.Nx
         {
             string post = "POST /" + route + " ";
             string output = null;
-            Poll(() => (output = BrarevelOutput).Split(new[] { post }, StringSplitOptions.None).Length > count, () => count + " x '" + post + "' in:\n" + output);
-            return output.Split(new[] { post }, StringSplitOptions.None).Skip(1)
-                .Select(body => JObject.Load(new JsonTextReader(new StringReader(body)))).ToArray();
+            JObject[] bodies = null;
+            Poll(() =>
+            {
+                try
+                {
+                    bodies = (output = BrarevelOutput).Split(new[] { post }, StringSplitOptions.None).Skip(1)
+                        .Select(body => JObject.Load(new JsonTextReader(new StringReader(body)))).ToArray();
+                }
+                catch (JsonReaderException)
+                {
+                    return false; // a body still arriving line by line
+                }
+                return bodies.Length >= count;
+            }, () => count + " x '" + post + "' in:\n" + output);
+            return bodies;
         }
 
         public string BrarevelOutput
@@ -172,14 +185,14 @@ namespace CallaZo.Tests.Nx
             }
         }
 
-        private static string Wait(StringBuilder output, string text)
+        private static string Wait(StringBuilder output, string text, Func<string> log = null)
         {
             string seen = null;
             Poll(() =>
             {
                 lock (output) seen = output.ToString();
                 return seen.Contains(text);
-            }, () => "'" + text + "' in:\n" + seen);
+            }, () => "'" + text + "' in:\n" + seen + (log == null ? string.Empty : "\nThe add-in's log ends:\n" + log()));
             return seen;
         }
 
