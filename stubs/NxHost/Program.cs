@@ -24,8 +24,9 @@ namespace NxHost
             MethodInfo startup = Find(library, "Startup");
             if (startup == null)
             {
-                // A ribbon button's DLL: NX calls Main once.
-                return Convert.ToInt32(Call(Find(library, "Main"), rest));
+                // A ribbon button's DLL: NX calls Main once. NxHost then exits at once: a plain return would wait
+                // for Mono's idle thread-pool workers, up to a minute.
+                Environment.Exit(Convert.ToInt32(Call(Find(library, "Main"), rest)));
             }
 
             var loop = new NxMainThreadLoop();
@@ -57,6 +58,7 @@ namespace NxHost
             {
                 Call(unload, new string[0]);
             }
+            Environment.Exit(0);
             return 0;
         }
 

@@ -24,7 +24,8 @@ namespace CallaZo.Tests.Catia
             Assert.Equal(Code, (string)_catia.Ok("api_macro_get_code", new { name = "Spin" })["code"]);
 
             _catia.Ok("api_macro_run", new { name = "Spin" });
-            Assert.Contains("ran macro " + Path.Combine(_catia.MacroLibrary, "Spin.CATScript") + " (CATMain)", _catia.Output);
+            string ran = "ran macro " + Path.Combine(_catia.MacroLibrary, "Spin.CATScript") + " (CATMain)";
+            Nx.NxAddinHost.Poll(() => _catia.Output.Contains(ran), () => "'" + ran + "' in:\n" + _catia.Output);
 
             _catia.Ok("api_macro_delete", new { name = "Spin" });
             Assert.Contains("does not exist", _catia.Refused("api_macro_get_code", new { name = "Spin" }));
