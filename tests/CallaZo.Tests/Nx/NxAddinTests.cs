@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -68,6 +69,7 @@ namespace CallaZo.Tests.Nx
                 nx.Command("SearchWithFace");
                 JObject face = nx.Received("receive-data")[0];
                 Assert.Equal(("Cylinder", true, "3.000000mm", "6.000000mm"), ((string)face["surfaceType"], (bool)face["IsHole"], (string)face["Radius"], (string)face["Diameter"]));
+                Assert.Equal((10.0, 10.0), (Math.Round((double)face["CenterPoint"]["x"], 6), Math.Round((double)face["CenterPoint"]["y"], 6)));
 
                 nx.Select();
                 nx.Select("Extrude(1) face 6");

@@ -168,7 +168,7 @@ namespace CallaZo.Tests.Nx
                 return (byLocation, none, byTitle, titled, usingBlock, byDefault, unused, replaced, replacedNone);
             });
 
-            Assert.Equal((1.0, 2.0, 0.0, 1.0, -1.0, "plate"), (found.byLocation.position.X, found.byLocation.position.Y, found.byLocation.position.Z,
+            Assert.Equal((1000.0, 2000.0, 0.0, 1.0, -1.0, "plate"), (found.byLocation.position.X, found.byLocation.position.Y, found.byLocation.position.Z,
                 found.byLocation.orientation.Xy, found.byLocation.orientation.Yx, found.byLocation.newComponentTitle));
             Assert.Empty(found.none);
             Assert.Equal((100.0, 50.0, 0.0, "plate"), (found.byTitle.position.X, found.byTitle.position.Y, found.byTitle.position.Z, found.byTitle.newComponentTitle));

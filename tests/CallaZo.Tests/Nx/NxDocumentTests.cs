@@ -116,13 +116,14 @@ namespace CallaZo.Tests.Nx
             Ok("api_parameters_set", new { name = "arm", expression = "20" });
             Ok("api_parameters_set", new { name = "arm", expression = "30" });
             JToken history = Ok("api_document_get_history", new { count = 2, stack = "both" });
-            Assert.Equal(new[] { "Brarevel: update after arm", "Brarevel: update after arm" }, history["undo"].ToObject<string[]>());
+            Assert.Equal(new[] { "Brarevel: set arm", "Brarevel: set arm" }, history["undo"].ToObject<string[]>());
             Assert.Empty(history["redo"]);
 
-            // Each mark is set after its edit, so undoing two marks returns to the state after the first edit.
-            JToken undone = Ok("api_document_undo", new { count = 2 });
-            Assert.True((bool)undone["performed_all"]);
+            // Each visible mark is set before its edit, so undo takes the change back and redo makes it again.
+            Ok("api_document_undo");
             Assert.Equal("20", (string)Ok("api_parameters_get", new { name = "arm" })["expression"]);
+            Assert.True((bool)Ok("api_document_undo")["performed_all"]);
+            Assert.Equal("10", (string)Ok("api_parameters_get", new { name = "arm" })["expression"]);
             Assert.Equal(2, (int)Ok("api_document_redo", new { count = 2 })["steps_applied"]);
             Assert.Equal("30", (string)Ok("api_parameters_get", new { name = "arm" })["expression"]);
             Assert.StartsWith("NX has nothing to redo", Refused("api_document_redo"));

@@ -60,21 +60,28 @@ namespace CallaZo.Tests.Nx
             using (var nx = new NxAddinHost(brarevel: false))
             {
                 string a = SavedBlock(nx.Parts, "a", 10, 10, 10), b = SavedBlock(nx.Parts, "b", 20, 10, 10), c = SavedBlock(nx.Parts, "c", 30, 10, 10);
+                string d = SavedBlock(nx.Parts, "d", 30, 10, 10);
                 SavedAssembly(nx.Parts, "top", (a, "A", 0), (b, "B", 50));
 
-                var placed = new JObject { ["downloadPath"] = c, ["locationInfo"] = JObject.Parse("{loc:{x:100,y:0,z:0},orientation:[[1,0,0],[0,1,0],[0,0,1]]}") };
-                Assert.Equal(200, Http.Post(MCPCommandServer.Prefix, placed.ToString()).Status);
-                nx.NxSaw("Successfully added component 'c' to assembly at location (0.10, 0.00, 0.00)");
                 var replace = new JObject { ["downloadPath"] = c, ["placeLikeComponentTitle"] = "A", ["replaceExisting"] = true };
                 Assert.Equal((200, "File processed"), Http.Post(Listener, replace.ToString()));
-                Assert.Equal(new[] { "A c 2", "B b 1" }, Components().Select(p => p["name"] + " " + p["part_number"] + " " + p["count"]));
+                Assert.Equal(new[] { "A c 1", "B b 1" }, Components().Select(p => p["name"] + " " + p["part_number"] + " " + p["count"]));
 
                 // Brarevel delivers a newer b, 30 long instead of 20: the component B shows it.
                 Assert.Equal(70.0, (double)Ok("api_analysis_bounding_box")["size"]["x"]);
                 File.Copy(c, b, true);
                 Assert.Equal((200, "File processed"), Http.Post(Listener, Download(b)));
                 Assert.Equal(80.0, (double)Ok("api_analysis_bounding_box")["size"]["x"]);
-                Assert.Equal(3, Components().Sum(p => (int)p["count"]));
+
+                // Placed where Brarevel locates it, in millimetres whatever the assembly's units, turned 90° about Z.
+                Assert.Equal(200, Http.Post(MCPCommandServer.Prefix, Located(d)).Status);
+                nx.NxSaw("Successfully added component 'd' to assembly at location (200.00, 50.00, 30.00)");
+                Assert.Equal(new[] { 0.0, 0, 0, 200, 80, 40 }, NxAssemblyTests.Box());
+                string[] inchCube = new[] { "units\tInches" }.Concat(Cube("BODY", 1)).ToArray();
+                Ok("api_document_open", new { file_path = WritePart(Path.Combine(nx.Parts, "top_in.prt"), "units\tInches",
+                    "component\tA\t0 0 0\t1 0 0 0 1 0 0 0 1\t" + WritePart(Path.Combine(nx.Parts, "inch.prt"), inchCube)) });
+                Assert.Equal(200, Http.Post(MCPCommandServer.Prefix, Located(WritePart(Path.Combine(nx.Parts, "pin.prt"), inchCube))).Status);
+                Assert.Equal(new[] { 0.0, 0, 0, 200, 75.4, 55.4 }, NxAssemblyTests.Box());
             }
         }
 
@@ -146,6 +153,9 @@ namespace CallaZo.Tests.Nx
         }
 
         private static string Download(string path) => new JObject { ["downloadPath"] = path }.ToString();
+
+        private static string Located(string part) => new JObject { ["downloadPath"] = part,
+            ["locationInfo"] = JObject.Parse("{loc:{x:200,y:50,z:30},orientation:[[0,1,0],[-1,0,0],[0,0,1]]}") }.ToString();
 
         private static JArray Components() => (JArray)Ok("api_assembly_list_components");
 

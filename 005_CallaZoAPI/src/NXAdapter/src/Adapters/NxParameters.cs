@@ -106,12 +106,12 @@ namespace CallaZo.NX.APIConnector
 
                 string previous = target.RightHandSide;
 
-                _session.SetUndoMark(NXOpen.Session.MarkVisibility.Invisible, "Brarevel: set " + name);
+                _session.SetUndoMark(NXOpen.Session.MarkVisibility.Visible, "Brarevel: set " + name);
 
                 // Edit sets the value, DoUpdate regenerates everything that references it.
                 work.Expressions.Edit(target, expression);
                 int errors = _session.UpdateManager.DoUpdate(
-                    _session.SetUndoMark(NXOpen.Session.MarkVisibility.Visible, "Brarevel: update after " + name));
+                    _session.SetUndoMark(NXOpen.Session.MarkVisibility.Invisible, "Brarevel: update after " + name));
 
                 if (errors > 0)
                 {
