@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using CallaZo.NX.APIConnector.Session;
-using NXOpen;
 using Xunit;
 
 namespace CallaZo.Tests.Nx
@@ -14,8 +13,6 @@ namespace CallaZo.Tests.Nx
         public void Work_runs_on_NX_main_thread_and_queued_work_never_runs_inline()
         {
             UIThreadDispatcher dispatcher = NxAppContext.Dispatcher;
-            NxAppContext.Initialize(NXOpen.Session.GetSession(), UI.GetUI());
-            Assert.Same(dispatcher, NxAppContext.Dispatcher);
 
             Assert.False(dispatcher.IsOnOwnerThread);
             int mainThread = dispatcher.Invoke(() => Thread.CurrentThread.ManagedThreadId);

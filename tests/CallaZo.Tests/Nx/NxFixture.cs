@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CallaZo.NX.APIConnector;
-using CallaZo.NX.APIConnector.Session;
+using CallaZo.NX.Addin.App;
 using CallaZo.Shared.Comms.Server;
 using CallaZo.Tests.Support;
 using Newtonsoft.Json.Linq;
 using NxHost;
-using NXOpen;
 using Xunit;
 
 namespace CallaZo.Tests.Nx
@@ -20,37 +18,21 @@ namespace CallaZo.Tests.Nx
     }
 
     /// <summary>
-    /// NX as the add-in meets it: a thread running NX's main-thread loop, NxAppContext initialized there and the
-    /// Nx* operation classes registered with a CommandDispatcher("nx") and served by MCPCommandServer, as the
-    /// add-in's entry point does. Tests post operations over HTTP. Parts stay open in the one NX session across
-    /// tests, so each test works in a folder of its own.
+    /// NX as the add-in meets it: a thread running NX's main-thread loop, and the add-in started there through
+    /// <see cref="EntryPoint.Startup"/> as NX loads it, serving the operations on MCPCommandServer. Tests post
+    /// operations over HTTP. Parts stay open in the one NX session across tests, so each test works in a folder of
+    /// its own.
     /// </summary>
     public sealed class NxFixture : IDisposable
     {
         private readonly NxMainThreadLoop _loop = new NxMainThreadLoop();
-        private readonly MCPCommandServer _server;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "CallaZoNxTests", Guid.NewGuid().ToString("N"));
 
         public NxFixture()
         {
             new Thread(_loop.Run) { IsBackground = true, Name = "NX main thread" }.Start();
-            CommandDispatcher dispatcher = null;
-            _loop.Send(_ =>
-            {
-                NxAppContext.Initialize(NXOpen.Session.GetSession(), UI.GetUI());
-                dispatcher = new CommandDispatcher("nx");
-                dispatcher.RegisterImplementation(new NxDocumentImpl());
-                dispatcher.RegisterImplementation(new NxExportImpl());
-                dispatcher.RegisterImplementation(new NxParametersImpl());
-                dispatcher.RegisterImplementation(new NxSketchingImpl());
-                dispatcher.RegisterImplementation(new NxFeaturesImpl());
-                dispatcher.RegisterImplementation(new NxEdgeFeaturesImpl());
-                dispatcher.RegisterImplementation(new NxPatternsImpl());
-                dispatcher.RegisterImplementation(new NxAssemblyImpl());
-                dispatcher.RegisterImplementation(new NxAnalysisImpl());
-            }, null);
-            _server = new MCPCommandServer(dispatcher);
-            _server.Start();
+            Environment.SetEnvironmentVariable("CALLAZO_UPDATE_URL", "http://localhost:4299/"); // the update check stays on this machine
+            _loop.Send(_ => EntryPoint.Startup(), null);
         }
 
         /// <summary>A new empty folder for one test's files.</summary>
@@ -136,8 +118,7 @@ namespace CallaZo.Tests.Nx
 
         public void Dispose()
         {
-            _server.Stop();
-            _loop.Send(_ => NxAppContext.Shutdown(), null);
+            _loop.Send(_ => EntryPoint.UnloadLibrary(""), null);
             _loop.Complete();
             try { Directory.Delete(_root, true); } catch { }
         }
