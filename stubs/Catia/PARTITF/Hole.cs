@@ -1,7 +1,7 @@
 // Stand-in for CATIA V5's PARTITF.Hole automation interface: only the members CallaZo calls.
 namespace PARTITF
 {
-    public interface Hole : MECMOD.Shape
+    public interface Hole : SketchBasedShape
     {
         KnowledgewareTypeLib.Length Diameter { get; }
         Limit BottomLimit { get; }

@@ -1,7 +1,7 @@
 // Stand-in for CATIA V5's PARTITF.Prism automation interface: only the members CallaZo calls.
 namespace PARTITF
 {
-    public interface Prism : MECMOD.Shape
+    public interface Prism : SketchBasedShape
     {
         Limit FirstLimit { get; }
         Limit SecondLimit { get; }

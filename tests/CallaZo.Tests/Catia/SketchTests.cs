@@ -55,6 +55,17 @@ namespace CallaZo.Tests.Catia
             Assert.Equal("Base", (string)((JArray)_catia.Ok("api_sketch_list")).Single()["name"]);
             Assert.Equal($"Sketch '{lid}' not found.", _catia.Refused("api_sketch_delete", new { sketch_name = lid }));
         }
+
+        [Fact]
+        public void A_sketch_a_feature_is_built_on_is_not_deleted()
+        {
+            _catia.NewBlock();
+            _catia.Sketch("Spare");
+            Assert.StartsWith("Sketch 'Base' is still consumed by 'Pad.1'.", _catia.Refused("api_sketch_delete", new { sketch_name = "Base" }));
+            _catia.Ok("api_document_rebuild");
+            _catia.Ok("api_sketch_delete", new { sketch_name = "Spare" });
+            Assert.Equal("Base", (string)((JArray)_catia.Ok("api_sketch_list")).Single()["name"]);
+        }
         [Fact]
         public void Points_lines_and_outlines_are_drawn_with_shared_corners()
         {
