@@ -25,6 +25,9 @@ namespace Catia
         private readonly Stack<List<string[]>> _undo = new Stack<List<string[]>>();
         private readonly Stack<List<string[]>> _redo = new Stack<List<string[]>>();
 
+        /// <summary>Full path of the file it was saved to or opened from; null until then.</summary>
+        private string _path;
+
         protected CatiaDocument(CatiaApplication application, string partNumber)
         {
             Application = application;
@@ -39,8 +42,8 @@ namespace Catia
 
         internal abstract string Extension { get; }
 
-        /// <summary>Full path of the file it was saved to or opened from; empty until then.</summary>
-        public string FullName { get; private set; } = string.Empty;
+        /// <summary>Full path of the file it was saved to or opened from; until then its name, as CATIA gives it.</summary>
+        public string FullName => _path ?? Name;
 
         public bool Saved { get; private set; } = true;
 
@@ -65,7 +68,7 @@ namespace Catia
 
         public void Save()
         {
-            if (FullName.Length == 0)
+            if (_path == null)
             {
                 throw new InvalidOperationException($"'{Name}' has never been saved; use SaveAs.");
             }
@@ -101,7 +104,7 @@ namespace Catia
         /// <summary>Marks the document as read from or saved to <paramref name="path"/>.</summary>
         internal void Opened(string path)
         {
-            FullName = path;
+            _path = path;
             Name = Path.GetFileName(path);
             Saved = true;
         }

@@ -68,11 +68,11 @@ namespace Catia
             return document;
         }
 
-        /// <summary>The document open from <paramref name="fileName"/>, else the one read from it now.</summary>
+        /// <summary>The document open from <paramref name="fileName"/> (or, unsaved, by that name), else the one read from it now.</summary>
         internal CatiaDocument Load(string fileName)
         {
             string path = Path.GetFullPath(fileName);
-            CatiaDocument open = Items.FirstOrDefault(d => string.Equals(d.FullName, path, StringComparison.OrdinalIgnoreCase));
+            CatiaDocument open = Items.FirstOrDefault(d => string.Equals(d.FullName, path, StringComparison.OrdinalIgnoreCase) || d.FullName == fileName);
             if (open != null)
             {
                 return open;

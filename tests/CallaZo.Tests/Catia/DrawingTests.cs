@@ -60,5 +60,21 @@ namespace CallaZo.Tests.Catia
             _catia.Ok("api_document_activate", new { name_or_path = lever });
             Assert.StartsWith("The active document is not a CATIA drawing", _catia.Refused("api_drawing_list_views"));
         }
+
+        [Fact]
+        public void A_new_drawing_of_an_unsaved_part_is_a_drawing_that_shows_that_part()
+        {
+            _catia.Ok("api_document_new_part");
+            _catia.NewBlock();
+            string part = (string)_catia.Ok("api_document_info")["Document"];
+            string drawing = (string)_catia.Ok("api_drawing_create", new { model_path = part })["name"];
+            Assert.Equal("Drawing", (string)_catia.Ok("api_document_info")["DocumentType"]);
+            Assert.Contains((JArray)_catia.Ok("api_document_list_open"), d => (string)d["Document"] == drawing && (string)d["DocumentType"] == "Drawing");
+
+            _catia.Ok("api_drawing_add_base_view");
+            string path = (string)_catia.Ok("api_document_save_as", new { file_path = _catia.File("drawing/block") })["path"];
+            Assert.EndsWith("block.CATDrawing", path);
+            Assert.Equal(part, File.ReadAllLines(path).Select(l => l.Split('\t')).Single(f => f[0] == "View")[4]);
+        }
     }
 }
