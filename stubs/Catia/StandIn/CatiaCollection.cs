@@ -18,21 +18,25 @@ namespace Catia
             Parent = parent;
         }
 
-        public int Count => Items.Count;
+        public int Count => Listed.Count;
+
+        /// <summary>What CATIA lists in it: its items, unless a collection lists more.</summary>
+        internal virtual List<T> Listed => Items;
 
         /// <summary>The item at a 1-based index or with a name; throws when there is none.</summary>
         internal T Find(object index)
         {
+            List<T> listed = Listed;
             if (index is string name)
             {
-                return Items.FirstOrDefault(i => i.Name == name) ?? throw new ArgumentException($"No item named '{name}' in {Parent}.");
+                return listed.FirstOrDefault(i => i.Name == name) ?? throw new ArgumentException($"No item named '{name}' in {Parent}.");
             }
             int position = Convert.ToInt32(index, CultureInfo.InvariantCulture);
-            if (position < 1 || position > Items.Count)
+            if (position < 1 || position > listed.Count)
             {
-                throw new ArgumentException($"Index {position} is out of the range 1..{Items.Count}.");
+                throw new ArgumentException($"Index {position} is out of the range 1..{listed.Count}.");
             }
-            return Items[position - 1];
+            return listed[position - 1];
         }
 
         /// <summary>Adds <paramref name="item"/>, named <c>baseName.n</c> with the first free n when a base name is given.</summary>

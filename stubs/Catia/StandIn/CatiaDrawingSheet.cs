@@ -36,7 +36,7 @@ namespace Catia
             CatiaDocument model = view.Behavior.Model ?? throw new InvalidOperationException($"View '{view.Name}' shows no 3D document.");
             CatiaParameters parameters = (model as CatiaPartDocument)?.Model.ParameterSet ?? ((CatiaProductDocument)model).Root.ParameterSet;
             var shown = new HashSet<string>(ViewSet.Items.SelectMany(v => v.DimensionSet.Items).Select(d => d.Name));
-            List<CatiaParameter> missing = parameters.Items.Where(p => (p.Kind == "Length" || p.Kind == "Angle") && !shown.Contains(p.Name)).ToList();
+            List<CatiaParameter> missing = parameters.Listed.Where(p => (p.Kind == "Length" || p.Kind == "Angle") && !shown.Contains(p.Name)).ToList();
             Document.Change();
             missing.ForEach(p => view.DimensionSet.Add(new CatiaDrawingDimension(p.Name, p.ValueAsString())));
         }

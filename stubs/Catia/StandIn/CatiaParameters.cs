@@ -6,7 +6,8 @@ using System.Linq;
 namespace Catia
 {
     /// <summary>
-    /// The parameters of a part or product, reached by index or by full name. Records:
+    /// The parameters of a part or product, reached by index or by full name; those of a part's features are kept
+    /// by the features. Records:
     /// <c>Parameter, kind (Length, Angle, Real, String), full name, value, formula, read-only ("1")</c>.
     /// </summary>
     public class CatiaParameters : CatiaCollection<CatiaParameter>, KnowledgewareTypeLib.Parameters
@@ -14,6 +15,10 @@ namespace Catia
         public CatiaParameters(CatiaObject owner) : base(owner)
         {
         }
+
+        /// <summary>A part's parameters are followed by its features' dimensions (lengths and angles), as CATIA lists them.</summary>
+        internal override List<CatiaParameter> Listed => Items.Concat(((Parent as CatiaPart)?.BodySet.Items.SelectMany(b => b.ShapeSet.Items)
+            .SelectMany(s => s.Dimensions.Values) ?? Enumerable.Empty<CatiaParameter>())).ToList();
 
         public KnowledgewareTypeLib.Parameter Item(ref object index) => Find(index);
 

@@ -33,6 +33,13 @@ namespace Catia
 
         internal override string Kind { get; }
 
+        /// <summary>A feature's dimension is named by its place in the part, e.g. <c>Part1\PartBody\Pad.1\FirstLimit\Length</c>.</summary>
+        public override string Name
+        {
+            get => Parent is CatiaShape shape ? string.Join(@"\", shape.Part.Name, shape.Body.Name, shape.Name, base.Name) : base.Name;
+            set => base.Name = value;
+        }
+
         public double Value { get; set; }
 
         /// <summary>Its unit: mm, deg or none, as CATIA converts it to SI.</summary>

@@ -76,7 +76,7 @@ namespace Catia
         {
             if (!Dimensions.TryGetValue(key, out CatiaRealParameter dimension))
             {
-                Dimensions[key] = dimension = new CatiaRealParameter(kind) { Name = key, Parent = this };
+                Dimensions[key] = dimension = new CatiaRealParameter(kind) { Name = key.EndsWith("Limit") ? key + @"\Length" : key, Parent = this };
             }
             return dimension;
         }

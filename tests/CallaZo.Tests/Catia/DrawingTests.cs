@@ -72,6 +72,7 @@ namespace CallaZo.Tests.Catia
             Assert.Contains((JArray)_catia.Ok("api_document_list_open"), d => (string)d["Document"] == drawing && (string)d["DocumentType"] == "Drawing");
 
             _catia.Ok("api_drawing_add_base_view");
+            Assert.Equal(2, (int)_catia.Ok("api_drawing_add_dimensions", new { view_name = "Front view" })["generated"]);
             string path = (string)_catia.Ok("api_document_save_as", new { file_path = _catia.File("drawing/block") })["path"];
             Assert.EndsWith("block.CATDrawing", path);
             Assert.Equal(part, File.ReadAllLines(path).Select(l => l.Split('\t')).Single(f => f[0] == "View")[4]);

@@ -44,5 +44,15 @@ namespace CallaZo.Tests.Catia
             _catia.Ok("api_document_redo");
             Assert.Equal("25mm", (string)_catia.Ok("api_parameters_get", new { name = "Bracket\\Width" })["value"]);
         }
+
+        [Fact]
+        public void A_features_lengths_are_parameters_of_the_part()
+        {
+            _catia.NewBlock();
+            string length = ((JArray)_catia.Ok("api_parameters_list")).Select(p => (string)p["name"]).Single(n => n.EndsWith("\\PartBody\\Pad.1\\FirstLimit\\Length"));
+            Assert.Equal("10mm", (string)_catia.Ok("api_parameters_get", new { name = length })["value"]);
+            _catia.Ok("api_parameters_set", new { name = length, expression = "15mm" });
+            Assert.Equal(20 * 10 * 15, _catia.Volume());
+        }
     }
 }
