@@ -56,14 +56,14 @@ namespace CallaZo.Shared.Tools.AutoUpdate
                 string msiUrl = (string)manifest["msiUrl"];
                 int order = Version.Parse(latest).CompareTo(Version.Parse(current));
                 LogFileWriter.Write("AutoUpdate: manifest " + manifestUrl + " gives " + latest + ", running " + current);
-                return new UpdateInfo(latest, current,
+                return new UpdateInfo(latest,
                     string.IsNullOrWhiteSpace(msiUrl) ? Redirect(FallbackMsiUrl) : new Uri(new Uri(manifestUrl), msiUrl).ToString(),
                     (string)manifest["sha256"], order > 0, order < 0);
             }
             catch (Exception ex)
             {
                 LogFileWriter.Write("AutoUpdate: could not read the update manifest " + manifestUrl + " - " + ex.Message);
-                return new UpdateInfo(null, current, null, null, false, false);
+                return new UpdateInfo(null, null, null, false, false);
             }
         }
 

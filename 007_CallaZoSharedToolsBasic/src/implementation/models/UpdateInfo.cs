@@ -8,9 +8,6 @@ namespace CallaZo.Shared.Tools.AutoUpdate
         /// <summary>Version published in the manifest; empty when the manifest could not be read.</summary>
         public string LatestVersion { get; }
 
-        /// <summary>Version of the running build.</summary>
-        public string CurrentVersion { get; }
-
         /// <summary>Where the MSI of <see cref="LatestVersion"/> is downloaded from.</summary>
         public string MsiUrl { get; }
 
@@ -23,10 +20,9 @@ namespace CallaZo.Shared.Tools.AutoUpdate
         /// <summary>True when the running build is newer than the published one (a QA / pre-release build).</summary>
         public bool IsQaBuild { get; }
 
-        public UpdateInfo(string latestVersion, string currentVersion, string msiUrl, string sha256, bool isAvailable, bool isQaBuild)
+        public UpdateInfo(string latestVersion, string msiUrl, string sha256, bool isAvailable, bool isQaBuild)
         {
             LatestVersion = latestVersion ?? string.Empty;
-            CurrentVersion = currentVersion ?? string.Empty;
             MsiUrl = msiUrl;
             Sha256 = sha256;
             IsAvailable = isAvailable;
