@@ -3,13 +3,10 @@ namespace NXOpen
 {
     public class Direction : SmartObject
     {
-        internal Direction(Point3d origin, Vector3d vector)
+        internal Direction(Vector3d vector)
         {
-            Origin = origin;
             Vector = vector;
         }
-
-        internal Point3d Origin { get; }
 
         internal Vector3d Vector { get; }
     }

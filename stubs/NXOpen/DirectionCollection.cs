@@ -5,7 +5,7 @@ namespace NXOpen
     {
         public Direction CreateDirection(Point3d origin, Vector3d vector, SmartObject.UpdateOption update)
         {
-            return new Direction(origin, vector);
+            return new Direction(vector);
         }
 
         /// <summary>The sketch's normal from its origin, or against it.</summary>
@@ -13,7 +13,7 @@ namespace NXOpen
         {
             Matrix3x3 m = sketch.Orientation.Element;
             double s = sense == Sense.Reverse ? -1 : 1;
-            return new Direction(sketch.Origin, new Vector3d(m.Zx * s, m.Zy * s, m.Zz * s));
+            return new Direction(new Vector3d(m.Zx * s, m.Zy * s, m.Zz * s));
         }
     }
 }

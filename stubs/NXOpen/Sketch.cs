@@ -27,8 +27,7 @@ namespace NXOpen
 
         public enum ViewReorient
         {
-            False,
-            True
+            False
         }
 
         public enum UpdateLevel
@@ -43,7 +42,6 @@ namespace NXOpen
 
         public enum ConstraintClass
         {
-            Geometric,
             Dimensional
         }
 
@@ -104,28 +102,19 @@ namespace NXOpen
         {
             public NXObject Geometry;
             public ConstraintPointType PointType;
-            public int SplineDefiningPointIndex;
 
             public ConstraintGeometry(NXObject geometry, ConstraintPointType pointType, int splineDefiningPointIndex)
             {
                 Geometry = geometry;
                 PointType = pointType;
-                SplineDefiningPointIndex = splineDefiningPointIndex;
             }
         }
 
         /// <summary>Where on a curve a tangency is meant.</summary>
         public struct ConstraintGeometryHelp
         {
-            public ConstraintGeometryHelpType Type;
-            public Point3d Point;
-            public double Parameter;
-
             public ConstraintGeometryHelp(ConstraintGeometryHelpType type, Point3d point, double parameter)
             {
-                Type = type;
-                Point = point;
-                Parameter = parameter;
             }
         }
 

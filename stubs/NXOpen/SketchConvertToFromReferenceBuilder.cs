@@ -13,8 +13,7 @@ namespace NXOpen
 
         public enum OutputType
         {
-            Reference,
-            Active
+            Reference
         }
 
         public SelectNXObjectList InputObjects { get; } = new SelectNXObjectList();

@@ -6,8 +6,7 @@ namespace NXOpen
     {
         public enum VisibilityOption
         {
-            Visible,
-            Invisible
+            Visible
         }
 
         public enum UpdateOption
@@ -15,14 +14,11 @@ namespace NXOpen
             WithinModeling
         }
 
-        internal VisibilityOption Visibility { get; private set; } = VisibilityOption.Invisible;
-
         /// <summary>True for reference (construction) geometry of a sketch.</summary>
         internal bool IsReference { get; set; }
 
         public void SetVisibility(VisibilityOption visibility)
         {
-            Visibility = visibility;
         }
     }
 }

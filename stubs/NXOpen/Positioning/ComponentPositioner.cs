@@ -8,8 +8,6 @@ namespace NXOpen.Positioning
 {
     public class ComponentPositioner
     {
-        private Network _network;
-
         internal ComponentPositioner(ComponentAssembly assembly)
         {
             Assembly = assembly;
@@ -39,12 +37,11 @@ namespace NXOpen.Positioning
         /// <summary>Drops the network and what it has not applied.</summary>
         public void ClearNetwork()
         {
-            _network = null;
         }
 
         public Network EstablishNetwork()
         {
-            return _network = new Network(this);
+            return new Network(this);
         }
 
         /// <summary>A new constraint of no type yet, which a network adds.</summary>
