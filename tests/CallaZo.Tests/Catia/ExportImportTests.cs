@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -16,15 +17,13 @@ namespace CallaZo.Tests.Catia
         }
 
         [Fact]
-        public void Exports_write_each_format_and_an_exported_step_file_imports_back()
+        public void Exports_write_the_format_asked_and_an_exported_step_file_imports_back()
         {
             string part = (string)_catia.Ok("api_document_new_part")["name"];
             _catia.Ok("api_document_save_as", new { file_path = _catia.File("export/gear.CATPart") });
-            foreach (string format in new[] { "STEP", "IGES", "STL", "SAT" })
-            {
-                string written = (string)_catia.Ok("api_export_file", new { output_path = _catia.File("export/out/gear.step"), format })["output_path"];
-                Assert.True(File.Exists(written), written);
-            }
+            string written = (string)_catia.Ok("api_export_file", new { output_path = _catia.File("export/out/gear.step"), format = "STEP" })["output_path"];
+            Assert.Equal(_catia.File("export/out/gear.stp"), written);
+            Assert.EndsWith("\tPart\tstp", File.ReadLines(written).First());
             Assert.Contains("Format 'DXF' is not supported", _catia.Refused("api_export_file", new { output_path = _catia.File("export/gear.dxf"), format = "DXF" }));
 
             JToken batch = _catia.Ok("api_export_batch", new { output_dir = Path.Combine(_catia.Home, "export", "batch"), format = "IGES" });

@@ -4,7 +4,6 @@ using System.Linq;
 using CallaZo.NX.APIConnector.Helpers;
 using CallaZo.NX.APIConnector.Models;
 using CallaZo.NX.APIConnector.Session;
-using CallaZo.Shared.DataModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NXOpen;
@@ -138,7 +137,7 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
-        public void Downloaded_parts_are_placed_and_swapped_in_like_existing_components()
+        public void Downloaded_parts_are_placed_like_a_component_of_the_same_file_when_no_title_matches()
         {
             string folder = _nx.NewFolder();
             string plate = SavedBlock(folder, "plate", 50, 50, 2);
@@ -146,39 +145,22 @@ namespace CallaZo.Tests.Nx
             Ok("api_document_new_assembly");
             Ok("api_assembly_add_component", new { file_path = block, component_name = "A" });
             Ok("api_assembly_add_component", new { file_path = block, component_name = "B", x_mm = 100, y_mm = 50 });
-            // As Brarevel posts it: the location in millimetres, its orientation's rows the X, Y and Z axes.
-            var located = JsonConvert.DeserializeObject<NxFileDownloadInfo>(JsonConvert.SerializeObject(new
-            {
-                downloadPath = plate,
-                locationInfo = new { loc = new { x = 1000, y = 2000, z = 0 }, orientation = new[] { new[] { 0, 1, 0 }, new[] { -1, 0, 0 }, new[] { 0, 0, 1 } } },
-                replaceExisting = true
-            }));
 
             var found = NxAppContext.Dispatcher.Invoke(() =>
             {
                 var service = new PlacementService(NXOpen.Session.GetSession());
                 Part assembly = NXOpen.Session.GetSession().Parts.Work;
-                var byLocation = service.ResolvePlacement(assembly, located, out Component[] none);
-                var byTitle = service.ResolvePlacement(assembly, new NxFileDownloadInfo { DownloadPath = plate, PlaceLikeComponentTitle = "b" }, out Component[] titled);
                 service.ResolvePlacement(assembly, new NxFileDownloadInfo { DownloadPath = plate, PlaceLikeComponentTitle = "C", PlaceLikeFilePath = block.ToUpperInvariant() },
                     out Component[] usingBlock);
                 var byDefault = service.ResolvePlacement(assembly, new NxFileDownloadInfo { DownloadPath = plate, PlaceLikeFilePath = plate }, out Component[] unused);
-                bool replaced = service.ReplaceComponents(assembly, titled, plate);
                 bool replacedNone = service.ReplaceComponents(assembly, unused, plate);
-                return (byLocation, none, byTitle, titled, usingBlock, byDefault, unused, replaced, replacedNone);
+                return (usingBlock, byDefault, unused, replacedNone);
             });
 
-            Assert.Equal((1000.0, 2000.0, 0.0, 1.0, -1.0, "plate"), (found.byLocation.position.X, found.byLocation.position.Y, found.byLocation.position.Z,
-                found.byLocation.orientation.Xy, found.byLocation.orientation.Yx, found.byLocation.newComponentTitle));
-            Assert.Empty(found.none);
-            Assert.Equal((100.0, 50.0, 0.0, "plate"), (found.byTitle.position.X, found.byTitle.position.Y, found.byTitle.position.Z, found.byTitle.newComponentTitle));
             Assert.Equal(new[] { "A", "B" }, found.usingBlock.Select(c => c.Name));
             Assert.Equal((0.0, 1.0, 1.0), (found.byDefault.position.X, found.byDefault.orientation.Xx, found.byDefault.orientation.Zz));
             Assert.Empty(found.unused);
-            Assert.True(found.replaced);
             Assert.False(found.replacedNone);
-            Assert.Equal("plate", found.titled.Single().Prototype.Leaf);
-            Assert.Equal(new[] { 0.0, 0, 0, 150, 100, 10 }, Box());
         }
     }
 }

@@ -119,6 +119,7 @@ namespace CallaZo.Tests.Nx
         public void Dispose()
         {
             _loop.Send(_ => EntryPoint.UnloadLibrary(""), null);
+            Environment.SetEnvironmentVariable("CALLAZO_UPDATE_URL", null);
             _loop.Complete();
             try { Directory.Delete(_root, true); } catch { }
         }

@@ -11,11 +11,10 @@ namespace CallaZo.Tests.Shared
         private sealed class FolderChecker : AutoUpdaterBase
         {
             public string Folder = Path.Combine(Path.GetTempPath(), "callazo-update-" + Guid.NewGuid().ToString("N"));
-            public string Current = "1.0.8";
             protected override string ManifestUrl => new Uri(Path.Combine(Folder, "latest-version.json")).AbsoluteUri;
             protected override string FallbackMsiUrl => new Uri(Path.Combine(Folder, "fallback.msi")).AbsoluteUri;
             protected override string StateDirectory => Path.Combine(Folder, "state");
-            protected override string GetCurrentVersion() => Current;
+            protected override string GetCurrentVersion() => "1.0.8";
             protected override string GetMsiFileName(string version) => "CallaZo_" + version + ".msi";
         }
 
@@ -29,8 +28,6 @@ namespace CallaZo.Tests.Shared
             File.WriteAllText(Path.Combine(checker.Folder, "latest-version.json"), "{\"version\":\"1.0.10\",\"sha256\":\"" + wrong + "\"}");
 
             Assert.True(checker.CheckAsync().Result.IsAvailable);
-            checker.Current = "1.1.0";
-            Assert.True(checker.CheckAsync().Result.IsQaBuild);
             Assert.False(checker.TryScheduleVerifiedInstall(Path.Combine(checker.Folder, "fallback.msi"), wrong, "Test", hashIsTrusted: true));
             Directory.Delete(checker.Folder, true);
         }

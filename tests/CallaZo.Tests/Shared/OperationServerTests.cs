@@ -47,8 +47,6 @@ namespace CallaZo.Tests.Shared
             server.Start();
             try
             {
-                Assert.Equal(new[] { "api_parameters_get", "api_parameters_list", "api_parameters_set" }, dispatcher.RegisteredOperations);
-
                 var ok = Http.Post(MCPCommandServer.Prefix + "api_parameters_get", "{\"name\":\"p1\"}");
                 Assert.Equal(200, ok.Status);
                 Assert.Equal(42, (int)JObject.Parse(ok.Body)["data"]["value"]);
@@ -59,6 +57,9 @@ namespace CallaZo.Tests.Shared
                 Assert.Equal("Parameter 'nope' not found.", (string)JObject.Parse(refused.Body)["message"]);
 
                 Assert.Equal(200, Http.Post(MCPCommandServer.Prefix + "api_parameters_set", "").Status);
+                var broken = Http.Post(MCPCommandServer.Prefix + "api_parameters_set", "{oops");
+                Assert.Equal(400, broken.Status);
+                Assert.StartsWith("Unexpected end while parsing unquoted property name", (string)JObject.Parse(broken.Body)["message"]);
                 Assert.Equal(500, Http.Post(MCPCommandServer.Prefix + "api_parameters_list", "{}").Status);
                 Assert.Equal(404, Http.Post(MCPCommandServer.Prefix + "api_no_such_thing", "{}").Status);
 

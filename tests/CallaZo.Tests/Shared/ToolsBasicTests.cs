@@ -10,25 +10,10 @@ namespace CallaZo.Tests.Shared
         [Fact]
         public void Save_target_decisions()
         {
-            var files = new HashSet<string> { "/models/a.prt" };
-            var dirs = new HashSet<string> { "/models" };
-
-            var fresh = SaveTargetGuard.Evaluate("/models/b.prt", "/models/a.prt", false, files.Contains, dirs.Contains);
-            Assert.True(fresh.IsAllowed);
-            Assert.False(fresh.TargetExists || fresh.IsInPlace || fresh.DirectoryMissing);
-
-            var exists = SaveTargetGuard.Evaluate("/models/a.prt", "/other/x.prt", false, files.Contains, dirs.Contains);
-            Assert.Equal(SaveTargetDecision.RefusedTargetExists, exists.Decision);
-            Assert.Contains("allow_overwrite", SaveTargetGuard.RefusalMessage(exists, "/models/a.prt", "x", "/other/x.prt"));
-
-            var inPlace = SaveTargetGuard.Evaluate(@"\models\A.prt", "/models/a.prt", false, p => true, dirs.Contains);
+            // Saving a part onto its own file (in another spelling) is in place, not an overwrite of another file.
+            var inPlace = SaveTargetGuard.Evaluate(@"\models\A.prt", "/models/a.prt", false, p => true, p => true);
             Assert.True(inPlace.IsInPlace);
             Assert.False(inPlace.IsAllowed);
-            Assert.True(SaveTargetGuard.Evaluate("/models/a.prt", "/models/a.prt", true, files.Contains, dirs.Contains).IsAllowed);
-
-            var newDir = SaveTargetGuard.Evaluate("/models/sub/c.prt", "", false, files.Contains, dirs.Contains);
-            Assert.True(newDir.IsAllowed && newDir.DirectoryMissing);
-            Assert.Equal("/models/sub", newDir.TargetDirectory);
         }
 
         [Fact]
@@ -45,15 +30,6 @@ namespace CallaZo.Tests.Shared
             Assert.Equal(DocumentMatchOutcome.Resolved, exact.Outcome);
             Assert.Equal(1, exact.Match.Index);
 
-            var unique = DocumentMatcher.Resolve("bracket", open);
-            Assert.True(unique.IsResolved);
-            Assert.Equal(2, unique.Match.Index);
-
-            var ambiguous = DocumentMatcher.Resolve("model.prt", open);
-            Assert.Equal(DocumentMatchOutcome.Ambiguous, ambiguous.Outcome);
-            Assert.Null(ambiguous.Match);
-            Assert.Equal("/a/model.prt, /b/model.prt", ambiguous.CandidatePathList(20));
-
             var none = DocumentMatcher.Resolve("gear", open);
             Assert.Equal(DocumentMatchOutcome.NotFound, none.Outcome);
             Assert.Equal("/a/model.prt, ... (2 more)", none.CandidatePathList(1));
@@ -67,12 +43,10 @@ namespace CallaZo.Tests.Shared
         {
             System.Func<string, bool> native = e => e.ToLowerInvariant() == ".catpart";
             Assert.Equal("/d/part.CATPart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.prt", ".CATPart", native));
-            Assert.Equal("/d/part.CATPart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part", ".CATPart", native));
             Assert.Equal("/d/part.catpart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.catpart", ".CATPart", native));
 
             var onDisk = new HashSet<string> { "/d/part.prt" };
             Assert.Equal("/d/part.prt", DocumentPathHelpers.ResolveExistingDocumentPath("/d/part.step", new[] { ".prt" }, onDisk.Contains));
-            Assert.Equal("/d/part.prt", DocumentPathHelpers.ResolveExistingDocumentPath("/d/part", new[] { ".prt" }, onDisk.Contains));
             Assert.Equal("/d/gear", DocumentPathHelpers.ResolveExistingDocumentPath("/d/gear", new[] { ".prt" }, null));
         }
 

@@ -50,7 +50,7 @@ namespace CallaZo.Shared.Comms.Server
                     }
                 }
             }
-            LogFileWriter.Write(string.Format("[{0}] registered {1}", Provider, implementation.GetType().Name));
+            LogFileWriter.Write(string.Format("[Brarevel MCP] {0}: registered {1}", Provider, implementation.GetType().Name));
         }
 
         /// <summary>
