@@ -34,7 +34,7 @@ namespace NXOpen.Positioning
         {
         }
 
-        /// <summary>Drops the network and what it has not applied.</summary>
+        /// <summary>Drops the network: each network keeps what it has not applied, so nothing is left here.</summary>
         public void ClearNetwork()
         {
         }

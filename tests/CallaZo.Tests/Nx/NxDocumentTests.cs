@@ -106,6 +106,7 @@ namespace CallaZo.Tests.Nx
             Assert.NotNull(refused["data"]);
             JToken overwritten = Ok("api_document_save_as", new { file_path = path, allow_overwrite = true });
             Assert.True((bool)overwritten["overwrote_existing"]);
+            Assert.StartsWith("'" + path + "' is the file", Refused("api_document_save_as", new { file_path = path }));
         }
 
         [Fact]

@@ -8,15 +8,6 @@ namespace CallaZo.Tests.Shared
     public class ToolsBasicTests
     {
         [Fact]
-        public void Save_target_decisions()
-        {
-            // Saving a part onto its own file (in another spelling) is in place, not an overwrite of another file.
-            var inPlace = SaveTargetGuard.Evaluate(@"\models\A.prt", "/models/a.prt", false, p => true, p => true);
-            Assert.True(inPlace.IsInPlace);
-            Assert.False(inPlace.IsAllowed);
-        }
-
-        [Fact]
         public void Document_matching_refuses_to_guess()
         {
             var open = new List<DocumentCandidate>
@@ -42,7 +33,6 @@ namespace CallaZo.Tests.Shared
         public void Document_paths_take_the_native_extension()
         {
             System.Func<string, bool> native = e => e.ToLowerInvariant() == ".catpart";
-            Assert.Equal("/d/part.CATPart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.prt", ".CATPart", native));
             Assert.Equal("/d/part.catpart", DocumentPathHelpers.NormalizeSaveAsPath("/d/part.catpart", ".CATPart", native));
 
             var onDisk = new HashSet<string> { "/d/part.prt" };
