@@ -110,8 +110,10 @@ namespace Catia
             return objects.FirstOrDefault(o => o.Name == path[path.Length - 1]) ?? throw new InvalidOperationException($"Part '{Name}' has no '{name}'.");
         }
 
-        internal CatiaSketch Sketch(string name) =>
-            BodySet.Items.SelectMany(b => b.SketchSet.Items).FirstOrDefault(s => s.Name == name) ?? throw new InvalidOperationException($"Part '{Name}' has no sketch '{name}'.");
+        internal CatiaSketch Sketch(string name) => FindSketch(name) ?? throw new InvalidOperationException($"Part '{Name}' has no sketch '{name}'.");
+
+        /// <summary>The part's sketch of that name; null when it has none.</summary>
+        internal CatiaSketch FindSketch(string name) => BodySet.Items.SelectMany(b => b.SketchSet.Items).FirstOrDefault(s => s.Name == name);
 
         /// <summary>A point (mm) and the unit direction of the line <paramref name="name"/>: a construction line or a sketch line.</summary>
         internal double[][] Axis(string name)

@@ -66,7 +66,7 @@ namespace Catia
         internal CatiaPart Part => Body.Part;
 
         /// <summary>The sketch a sketch-based feature is built on (a sweep's profile); null when the part has none of that name.</summary>
-        public MECMOD.Sketch Sketch => Part.BodySet.Items.SelectMany(b => b.SketchSet.Items).FirstOrDefault(s => s.Name == (Setting("Sketch") ?? Setting("Profile")));
+        public MECMOD.Sketch Sketch => Part.FindSketch(Setting("Sketch") ?? Setting("Profile"));
 
         /// <summary>Builds what it adds to <paramref name="body"/> (its own body), in order after the features before it.</summary>
         internal abstract void Build(CatiaBody body);
