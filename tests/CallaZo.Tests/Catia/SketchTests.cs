@@ -66,6 +66,7 @@ namespace CallaZo.Tests.Catia
             _catia.Ok("api_sketch_delete", new { sketch_name = "Spare" });
             Assert.Equal("Base", (string)((JArray)_catia.Ok("api_sketch_list")).Single()["name"]);
         }
+
         [Fact]
         public void Points_lines_and_outlines_are_drawn_with_shared_corners()
         {
