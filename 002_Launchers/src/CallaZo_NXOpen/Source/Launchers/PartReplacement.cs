@@ -65,6 +65,7 @@ namespace CallaZo.NX.Launchers
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Dispose();
                 ShowError(errorTitle, ex.Message);
                 return 1;
             }
