@@ -93,6 +93,9 @@ namespace CallaZo.Tests.Catia
             _catia.Ok("api_assembly_unsuppress_occurrence", new { occurrence_name = "Shaft.1" });
             _catia.Ok("api_assembly_add_constraint", new { type = "float", occurrence1 = "Bracket.1" });
             Assert.Equal(new[] { false, false }, _catia.Ok("api_assembly_list_constraints").Select(c => (bool)c["inactive"]));
+
+            _catia.Ok("api_assembly_add_constraint", new { type = "flush", occurrence1 = "Bracket.1", occurrence2 = "Plate.1" });
+            Assert.Equal(new[] { "catCstOrientOpposite", "catCstOrientSame", "catCstOrientSame" }, Saved("constraints/Oriented.CATProduct", "Constraint").Select(c => c[4]));
         }
 
         [Fact]
