@@ -75,7 +75,7 @@ namespace CallaZo.Tests.Catia
             Assert.Equal(new[] { "Plane", "200.000000mm", "60.000000mm", "0,0,1", "10.000000mm" }, new[] { top.surfaceType, top.Area, top.Perimeter, top.Normal, top.CenterPoint.Z });
             Assert.False(top.IsHole);
             FaceMeasurementDto raw = service.MeasureSelectedFace(catia, detected);
-            Assert.Equal(new[] { 0.0002, 0.06, 0.01, 1 }, new[] { raw.Area, raw.Perimeter, raw.CenterOfGravity.Z, raw.Normal.Z }.Select(v => Math.Round(v, 9)));
+            Assert.Equal(new[] { 200.0, 60, 10, 1 }, new[] { raw.Area, raw.Perimeter, raw.CenterOfGravity.Z, raw.Normal.Z }.Select(v => Math.Round(v, 9)));
 
             Select(document, "Face.7");
             CatiaMeasurementData hole = service.MeasureSelectedFaceLegacyPayload(catia, detected);
