@@ -78,7 +78,7 @@ namespace Catia
 
         internal string[] Record()
         {
-            return new[] { "Constraint", Name, Type.ToString(), _inactive ? "1" : string.Empty, Orientation.ToString(), Value?.ValueAsString() ?? string.Empty }
+            return new[] { "Constraint", Name, Type.ToString(), _inactive ? "1" : string.Empty, Orientation.ToString(), Value?.Saved ?? string.Empty }
                 .Concat(_elements.Select(e => e.DisplayName)).ToArray();
         }
 

@@ -26,6 +26,9 @@ namespace Catia
 
         public abstract string ValueAsString();
 
+        /// <summary>The value as a document saves it: in full, as <see cref="Assign"/> reads it back.</summary>
+        internal virtual string Saved => ValueAsString();
+
         /// <summary>Sets the value <paramref name="text"/> gives; throws when it gives none.</summary>
         internal abstract void Assign(string text);
     }

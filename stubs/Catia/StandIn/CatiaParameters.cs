@@ -24,7 +24,7 @@ namespace Catia
 
         internal IEnumerable<string[]> Records()
         {
-            return Items.Select(p => new[] { "Parameter", p.Kind, p.Name, p.ValueAsString(), p.Formula?.Value ?? string.Empty, p.ReadOnly ? "1" : string.Empty });
+            return Items.Select(p => new[] { "Parameter", p.Kind, p.Name, p.Saved, p.Formula?.Value ?? string.Empty, p.ReadOnly ? "1" : string.Empty });
         }
 
         internal void Load(IEnumerable<string[]> records)

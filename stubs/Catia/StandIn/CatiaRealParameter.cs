@@ -45,10 +45,13 @@ namespace Catia
         /// <summary>Its unit: mm, deg or none, as CATIA converts it to SI.</summary>
         public KnowledgewareTypeLib.Unit Unit => new CatiaUnit(Units[Kind][0].Key, Kind == "Length" ? 0.001 : Kind == "Angle" ? Math.PI / 180 : 1);
 
+        /// <summary>The value as CATIA shows it: to three decimal places, in its unit.</summary>
         public override string ValueAsString()
         {
-            return Value.ToString("0.######", CultureInfo.InvariantCulture) + Units[Kind][0].Key;
+            return Value.ToString("0.###", CultureInfo.InvariantCulture) + Units[Kind][0].Key;
         }
+
+        internal override string Saved => Value.ToString("R", CultureInfo.InvariantCulture) + Units[Kind][0].Key;
 
         internal override void Assign(string text)
         {

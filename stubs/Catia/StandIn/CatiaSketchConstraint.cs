@@ -62,7 +62,7 @@ namespace Catia
 
         internal string[] Record()
         {
-            return new[] { TypeName, Name, Type.ToString(), Mode.ToString(), Value?.ValueAsString() ?? string.Empty }
+            return new[] { TypeName, Name, Type.ToString(), Mode.ToString(), Value?.Saved ?? string.Empty }
                 .Concat(Elements.Select(e => e.Name)).ToArray();
         }
     }

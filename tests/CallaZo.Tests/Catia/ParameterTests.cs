@@ -51,6 +51,7 @@ namespace CallaZo.Tests.Catia
             _catia.NewBlock();
             string length = ((JArray)_catia.Ok("api_parameters_list")).Select(p => (string)p["name"]).Single(n => n.EndsWith("\\PartBody\\Pad.1\\FirstLimit\\Length"));
             Assert.Equal("10mm", (string)_catia.Ok("api_parameters_get", new { name = length })["value"]);
+            Assert.Equal("15.123mm", (string)_catia.Ok("api_parameters_set", new { name = length, expression = "15.12345mm" })["value"]);
             _catia.Ok("api_parameters_set", new { name = length, expression = "15mm" });
             Assert.Equal(20 * 10 * 15, _catia.Volume());
         }
