@@ -8,6 +8,7 @@ namespace MECMOD
         catGeoTypeLine2D,
         catGeoTypeCircle2D,
         catGeoTypeEllipse2D,
-        catGeoTypeSpline2D
+        catGeoTypeSpline2D,
+        catGeoTypeAxis2D
     }
 }

@@ -5,13 +5,19 @@ using System.Linq;
 namespace Catia
 {
     /// <summary>
-    /// The points and curves of a sketch, in the order they were created.
+    /// The points and curves of a sketch, in the order they were created; CATIA lists the sketch's absolute axis
+    /// before them.
     /// </summary>
     public class CatiaGeometricElements : CatiaCollection<CatiaGeometry2D>, MECMOD.GeometricElements
     {
+        private readonly CatiaAxis2D _axis;
+
         public CatiaGeometricElements(CatiaSketch sketch) : base(sketch)
         {
+            _axis = new CatiaAxis2D { Parent = this };
         }
+
+        internal override List<CatiaGeometry2D> Listed => new CatiaGeometry2D[] { _axis }.Concat(Items).ToList();
 
         public MECMOD.GeometricElement Item(ref object index) => Find(index);
 
