@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using CallaZo.Shared.Comms.Server;
 using CallaZo.Tests.Support;
 using Newtonsoft.Json.Linq;
@@ -30,6 +31,22 @@ namespace CallaZo.Tests.Nx
                 Assert.Equal(a, (string)Ok("api_document_info")["full_path"]);
                 Assert.Equal((200, "File processed"), Http.Post(Listener, Download(b)));
                 Assert.Equal(b, (string)Ok("api_document_info")["full_path"]);
+            }
+        }
+
+        [Fact]
+        public void The_part_opening_listener_refuses_a_part_posted_by_a_web_page()
+        {
+            using (var nx = new NxAddinHost(brarevel: false))
+            {
+                string a = SavedBlock(nx.Parts, "a", 10, 10, 10);
+                Ok("api_document_close", new { name_or_path = a });
+
+                var page = new WebClient { Proxy = null };
+                page.Headers["Origin"] = "https://parts.example";
+                var refused = Assert.Throws<WebException>(() => page.UploadString(Listener, Download(a)));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
+                Assert.Equal("No part is open in NX.", Refused("api_document_info"));
             }
         }
 
