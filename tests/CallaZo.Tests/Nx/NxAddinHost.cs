@@ -19,7 +19,7 @@ namespace CallaZo.Tests.Nx
     /// <see cref="Parts"/>, outside that home (which the download monitor watches). NX gets the
     /// environment given, and may share the home of an earlier one. When <c>downloads</c> is given,
     /// <see cref="Downloads"/> (a folder of the test's own) is named in local.properties as `downloadPaths` and handed
-    /// to it before NX starts.
+    /// to it before NX starts. The properties go to `callazo/local.properties` unless another folder is given.
     /// </summary>
     public sealed class NxAddinHost : IDisposable
     {
@@ -30,13 +30,13 @@ namespace CallaZo.Tests.Nx
         private readonly Process _brarevel;
 
         public NxAddinHost(bool brarevel = true, string properties = null, string display = null, IDictionary<string, string> environment = null,
-            string home = null, Action<string> downloads = null)
+            string home = null, Action<string> downloads = null, string propertiesFolder = "callazo")
         {
             Home = home ?? Path.Combine(_root, "home");
             Parts = Path.Combine(_root, "parts");
             Downloads = Path.Combine(_root, "downloads");
             Directory.CreateDirectory(Parts);
-            Directory.CreateDirectory(Path.Combine(Home, ".config", "callazo"));
+            Directory.CreateDirectory(Path.Combine(Home, ".config", propertiesFolder));
             if (downloads != null)
             {
                 Directory.CreateDirectory(Downloads);
@@ -45,7 +45,7 @@ namespace CallaZo.Tests.Nx
             }
             if (properties != null)
             {
-                File.WriteAllText(ConfigFile("callazo"), properties);
+                File.WriteAllText(ConfigFile(propertiesFolder), properties);
             }
             if (brarevel)
             {

@@ -52,6 +52,17 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
+        public void LaunchBrarevel_reads_the_Electron_local_properties_when_it_is_the_only_one()
+        {
+            using (var nx = new NxAddinHost(properties: "port=4050\n", propertiesFolder: "Electron"))
+            {
+                nx.Command("LaunchBrarevel");
+                Assert.Contains("listening on http://localhost:4050/", nx.BrarevelSaw("POST /unminized"));
+                Assert.Equal("port=4050\n\npartOpeningPort=4100\n", File.ReadAllText(nx.ConfigFile("Electron")));
+            }
+        }
+
+        [Fact]
         public void SearchWithFace_sends_the_selected_face_and_cancels_without_one()
         {
             using (var nx = new NxAddinHost())

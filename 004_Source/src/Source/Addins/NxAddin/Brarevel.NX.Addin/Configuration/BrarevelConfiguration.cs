@@ -142,7 +142,8 @@ namespace CallaZo.NX.Addin.Configuration
 
         /// <summary>
         /// Writes <c>partOpeningPort</c> into every known local.properties location
-        /// (<c>%APPDATA%\callazo\local.properties</c> and <c>%APPDATA%\Electron\local.properties</c>).
+        /// (<c>%APPDATA%\callazo\local.properties</c> and <c>%APPDATA%\Electron\local.properties</c>),
+        /// creating none ahead of an existing one, which would then be read in its place.
         /// </summary>
         private static void EnsurePartOpeningPortSetting(int desiredPort)
         {
@@ -150,6 +151,11 @@ namespace CallaZo.NX.Addin.Configuration
             {
                 try
                 {
+                    if (!File.Exists(configPath) && DefaultConfigLocations.SkipWhile(p => p != configPath).Skip(1).Any(File.Exists))
+                    {
+                        continue;
+                    }
+
                     var directory = Path.GetDirectoryName(configPath);
                     if (string.IsNullOrEmpty(directory))
                     {
