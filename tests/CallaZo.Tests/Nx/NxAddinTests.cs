@@ -63,6 +63,20 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
+        public void LaunchBrarevel_reaches_the_app_once_a_wrong_port_in_local_properties_is_corrected()
+        {
+            using (var nx = new NxAddinHost(properties: "port=4050\n"))
+            {
+                File.WriteAllText(nx.ConfigFile("callazo"), "port=4051\n");
+                nx.Command("LaunchBrarevel");
+                nx.Logged("CallaZo: ERROR bringing Brarevel to foreground");
+                File.WriteAllText(nx.ConfigFile("callazo"), "port=4050\n");
+                nx.Command("LaunchBrarevel");
+                nx.BrarevelSaw("POST /unminized");
+            }
+        }
+
+        [Fact]
         public void SearchWithFace_sends_the_selected_face_and_cancels_without_one()
         {
             using (var nx = new NxAddinHost())

@@ -18,7 +18,7 @@ namespace CallaZo.NX.Addin.Integration
 {
     public sealed class BrarevelWebClient : IDisposable
     {
-        private readonly HttpClient _httpClient;
+        private HttpClient _httpClient;
         private readonly Session _session;
         private readonly UIThreadDispatcher _uiDispatcher;
         private string _cachedWorkspaceLogPath;
@@ -54,20 +54,27 @@ namespace CallaZo.NX.Addin.Integration
                 var config = BrarevelConfiguration.Load();
                 var newBaseUri = config.BrarevelBaseUri;
                 var newTimeout = config.HttpTimeout;
+                // An HttpClient's settings can't change once it has sent a request: changed settings take a new client
+                var oldClient = _httpClient;
                 
                 // Update base address if changed
                 if (_httpClient.BaseAddress == null || !_httpClient.BaseAddress.Equals(newBaseUri))
                 {
                     var oldUri = _httpClient.BaseAddress?.ToString() ?? "(none)";
-                    _httpClient.BaseAddress = newBaseUri;
+                    _httpClient = new HttpClient { BaseAddress = newBaseUri, Timeout = newTimeout };
                     SafeLogToNx($"CallaZo: Updated Brarevel Desktop base address from {oldUri} to {newBaseUri}");
                 }
                 
                 // Update timeout if changed
                 if (_httpClient.Timeout != newTimeout)
                 {
-                    _httpClient.Timeout = newTimeout;
+                    _httpClient = new HttpClient { BaseAddress = newBaseUri, Timeout = newTimeout };
                     SafeLogToNx($"CallaZo: Updated Brarevel Desktop timeout to {newTimeout.TotalSeconds} seconds");
+                }
+
+                if (_httpClient != oldClient)
+                {
+                    oldClient.Dispose();
                 }
             }
             catch (Exception ex)
