@@ -61,7 +61,7 @@ namespace CallaZo.Tests.Nx
 
                 Assert.Equal((400, "Invalid JSON payload"), Http.Post(Listener, "{downloadPath"));
                 Assert.Equal((500, "{\"error\":\"File processing failed: Downloaded file not found.\"}"), Http.Post(MCPCommandServer.Prefix, Download(missing)));
-                Assert.Equal((200, "File processed"), Http.Post(Listener, Download(missing)));
+                Assert.Equal((500, "File processing failed: Downloaded file not found."), Http.Post(Listener, Download(missing)));
                 nx.Logged("Failed to process file '" + missing + "': Downloaded file not found.");
                 Assert.Equal(200, Http.Post(MCPCommandServer.Prefix, Download(notes)).Status);
                 nx.NxSaw("Error opening neutral file: '" + notes + "' is not an NX part file.");

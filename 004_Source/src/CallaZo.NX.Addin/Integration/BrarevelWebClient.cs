@@ -121,7 +121,7 @@ namespace CallaZo.NX.Addin.Integration
                 var requestStartTime = DateTime.Now;
                 SafeLogToNx($"CallaZo: SearchFace: HTTP request starting at {requestStartTime:HH:mm:ss.fff}");
                 
-                var response = await _httpClient.PostAsync("/receive-data", new StringContent(payload, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+                using var response = await _httpClient.PostAsync("/receive-data", new StringContent(payload, Encoding.UTF8, "application/json")).ConfigureAwait(false);
                 var requestEndTime = DateTime.Now;
                 SafeLogToNx($"CallaZo: SearchFace: HTTP response received at {requestEndTime:HH:mm:ss.fff}");
                 
@@ -255,7 +255,7 @@ namespace CallaZo.NX.Addin.Integration
 
             try
             {
-                var response = await _httpClient.PostAsync("unminized", null).ConfigureAwait(false);
+                using var response = await _httpClient.PostAsync("unminized", null).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 SafeLogToNx("CallaZo: Successfully brought Brarevel to foreground");
             }
@@ -446,6 +446,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: PartReplacement: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -477,6 +478,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: PartReplacement: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {
@@ -628,6 +630,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: AssemblyInspection: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -659,6 +662,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: AssemblyInspection: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {
@@ -797,6 +801,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: SearchAssembly: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -828,6 +833,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: SearchAssembly: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {

@@ -102,9 +102,9 @@ namespace CallaZo.NX.Addin.Integration
                         {
                             EntryPoint.Main(Array.Empty<string>());
                         }
-                        catch
+                        catch (Exception exInit)
                         {
-                            // Ignore
+                            SafeLogToNx(session, null, "CallaZo: CommandRouter: On-demand initialization failed for " + actionName + ": " + exInit.Message);
                         }
 
                         controller = BrarevelAddinRuntime.Controller;
