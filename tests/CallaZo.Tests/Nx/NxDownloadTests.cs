@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using CallaZo.Shared.Comms.Server;
 using CallaZo.Tests.Support;
 using Newtonsoft.Json.Linq;
@@ -34,6 +35,22 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
+        public void The_part_opening_listener_refuses_a_part_posted_by_a_web_page()
+        {
+            using (var nx = new NxAddinHost(brarevel: false))
+            {
+                string a = SavedBlock(nx.Parts, "a", 10, 10, 10);
+                Ok("api_document_close", new { name_or_path = a });
+
+                var page = new WebClient { Proxy = null };
+                page.Headers["Origin"] = "https://parts.example";
+                var refused = Assert.Throws<WebException>(() => page.UploadString(Listener, Download(a)));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
+                Assert.Equal("No part is open in NX.", Refused("api_document_info"));
+            }
+        }
+
+        [Fact]
         public void Refuses_bad_JSON_a_missing_file_and_files_NX_does_not_read()
         {
             using (var nx = new NxAddinHost(brarevel: false))
@@ -44,7 +61,7 @@ namespace CallaZo.Tests.Nx
 
                 Assert.Equal((400, "Invalid JSON payload"), Http.Post(Listener, "{downloadPath"));
                 Assert.Equal((500, "{\"error\":\"File processing failed: Downloaded file not found.\"}"), Http.Post(MCPCommandServer.Prefix, Download(missing)));
-                Assert.Equal((200, "File processed"), Http.Post(Listener, Download(missing)));
+                Assert.Equal((500, "File processing failed: Downloaded file not found."), Http.Post(Listener, Download(missing)));
                 nx.Logged("Failed to process file '" + missing + "': Downloaded file not found.");
                 Assert.Equal(200, Http.Post(MCPCommandServer.Prefix, Download(notes)).Status);
                 nx.NxSaw("Error opening neutral file: '" + notes + "' is not an NX part file.");

@@ -18,7 +18,7 @@ namespace CallaZo.NX.Addin.Integration
 {
     public sealed class BrarevelWebClient : IDisposable
     {
-        private readonly HttpClient _httpClient;
+        private HttpClient _httpClient;
         private readonly Session _session;
         private readonly UIThreadDispatcher _uiDispatcher;
         private string _cachedWorkspaceLogPath;
@@ -54,20 +54,27 @@ namespace CallaZo.NX.Addin.Integration
                 var config = BrarevelConfiguration.Load();
                 var newBaseUri = config.BrarevelBaseUri;
                 var newTimeout = config.HttpTimeout;
+                // An HttpClient's settings can't change once it has sent a request: changed settings take a new client
+                var oldClient = _httpClient;
                 
                 // Update base address if changed
                 if (_httpClient.BaseAddress == null || !_httpClient.BaseAddress.Equals(newBaseUri))
                 {
                     var oldUri = _httpClient.BaseAddress?.ToString() ?? "(none)";
-                    _httpClient.BaseAddress = newBaseUri;
+                    _httpClient = new HttpClient { BaseAddress = newBaseUri, Timeout = newTimeout };
                     SafeLogToNx($"CallaZo: Updated Brarevel Desktop base address from {oldUri} to {newBaseUri}");
                 }
                 
                 // Update timeout if changed
                 if (_httpClient.Timeout != newTimeout)
                 {
-                    _httpClient.Timeout = newTimeout;
+                    _httpClient = new HttpClient { BaseAddress = newBaseUri, Timeout = newTimeout };
                     SafeLogToNx($"CallaZo: Updated Brarevel Desktop timeout to {newTimeout.TotalSeconds} seconds");
+                }
+
+                if (_httpClient != oldClient)
+                {
+                    oldClient.Dispose();
                 }
             }
             catch (Exception ex)
@@ -114,7 +121,7 @@ namespace CallaZo.NX.Addin.Integration
                 var requestStartTime = DateTime.Now;
                 SafeLogToNx($"CallaZo: SearchFace: HTTP request starting at {requestStartTime:HH:mm:ss.fff}");
                 
-                var response = await _httpClient.PostAsync("/receive-data", new StringContent(payload, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+                using var response = await _httpClient.PostAsync("/receive-data", new StringContent(payload, Encoding.UTF8, "application/json")).ConfigureAwait(false);
                 var requestEndTime = DateTime.Now;
                 SafeLogToNx($"CallaZo: SearchFace: HTTP response received at {requestEndTime:HH:mm:ss.fff}");
                 
@@ -248,7 +255,7 @@ namespace CallaZo.NX.Addin.Integration
 
             try
             {
-                var response = await _httpClient.PostAsync("unminized", null).ConfigureAwait(false);
+                using var response = await _httpClient.PostAsync("unminized", null).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 SafeLogToNx("CallaZo: Successfully brought Brarevel to foreground");
             }
@@ -439,6 +446,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: PartReplacement: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -470,6 +478,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: PartReplacement: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {
@@ -621,6 +630,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: AssemblyInspection: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -652,6 +662,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: AssemblyInspection: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {
@@ -790,6 +801,7 @@ namespace CallaZo.NX.Addin.Integration
                             if (attempt < maxRetries)
                             {
                                 SafeLogToNx("CallaZo: SearchAssembly: ServiceUnavailable (503). Retrying after 2 seconds...");
+                                response.Dispose();
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationTokenSource.Token).ConfigureAwait(false);
                                 continue;
                             }
@@ -821,6 +833,7 @@ namespace CallaZo.NX.Addin.Integration
                         SafeLogToNx($"CallaZo: SearchAssembly: Failed to read response content: {ex.Message}");
                         WriteToWorkspaceLog($"ERROR reading response: {ex.Message}");
                     }
+                    response?.Dispose(); // its content is read above; its status stays readable
                     
                     if (response == null || !response.IsSuccessStatusCode)
                     {
