@@ -35,7 +35,7 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
-        public void The_part_opening_listener_refuses_a_part_posted_by_a_web_page()
+        public void A_part_posted_by_a_web_page_is_refused()
         {
             using (var nx = new NxAddinHost(brarevel: false))
             {
@@ -45,6 +45,8 @@ namespace CallaZo.Tests.Nx
                 var page = new WebClient { Proxy = null };
                 page.Headers["Origin"] = "https://parts.example";
                 var refused = Assert.Throws<WebException>(() => page.UploadString(Listener, Download(a)));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
+                refused = Assert.Throws<WebException>(() => page.UploadString(MCPCommandServer.Prefix, Download(a)));
                 Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
                 Assert.Equal("No part is open in NX.", Refused("api_document_info"));
             }
