@@ -1,6 +1,6 @@
 // Stand-in for Siemens NX's NXOpen.Features.ExtrudeBuilder: extrudes a section along a direction between its limits
-// (part units from the section's plane), drafted when asked, into a new body or onto a target body. The body's
-// volume and area are the section's times the length.
+// (part units from the section's plane), drafted when asked, into a new body or onto a target body; a cut's floor
+// inside the body faces into the cut. The body's volume and area are the section's times the length.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,6 +54,19 @@ namespace NXOpen.Features
                     : curve is Arc arc && !drafted ? Face.Cylinder(Solid.Plus(arc.CenterPoint, Solid.Times(along, start)), along, arc.Radius, profile.Depth % 2 == 1 != subtract)
                     : new Face(new Point3d[0], curve is Arc ? Face.FaceType.Conical : Face.FaceType.Parametric);
             });
+            if (subtract && BooleanOperation.Targets.FirstOrDefault() is Body target)
+            {
+                // An end of a cut that lies inside the body is the floor the cut leaves: it faces into the cut, out of the material.
+                List<double> heights = target.Faces.SelectMany(f => f.Points).Select(p => Solid.Dot(p, along)).ToList();
+                foreach (Face floor in faces.Where(f => f.SolidFaceType == Face.FaceType.Planar && Math.Abs(Solid.Dot(Solid.Unit(Solid.Normal(f.Points)), along)) > 1 - 1e-9))
+                {
+                    double height = Solid.Dot(floor.Points[0], along);
+                    if (height > heights.Min() + 1e-9 && height < heights.Max() - 1e-9)
+                    {
+                        floor.Points.Reverse();
+                    }
+                }
+            }
             double area = profiles.Sum(p => p.Area), length = end - start;
             Solid.Apply(Part, feature, faces, BooleanOperation, profiles.Any(p => !p.Closed), area * length, 2 * area + profiles.Sum(p => p.Perimeter) * length);
             return feature;

@@ -86,6 +86,25 @@ namespace NXOpen.UF
         }
 
         /// <summary>
+        /// The face's type (16 a cylinder, 22 a plane, else 0), a point and a direction: a cylinder's axis point and
+        /// direction, else a point of the face and its normal; its box, a cylinder's radius, and -1 for a normal that
+        /// points in towards the axis (a hole's), else 1.
+        /// </summary>
+        public void AskFaceData(Tag face, out int type, double[] point, double[] dir, double[] box, out double radius, out double radData,
+            out int normDir)
+        {
+            var f = (Face)Find(face, "face");
+            bool cylinder = f.SolidFaceType == Face.FaceType.Cylindrical;
+            type = cylinder ? 16 : f.SolidFaceType == Face.FaceType.Planar ? 22 : 0;
+            Put(cylinder ? f.AxisOrigin : f.Points[0], point);
+            Put(cylinder ? f.AxisDirection : f.NormalAt(f.Points[0]), dir);
+            AskBoundingBox(face, box);
+            radius = f.Radius;
+            radData = 0;
+            normDir = f.Inner ? -1 : 1;
+        }
+
+        /// <summary>
         /// Drafts the faces by the angle (degrees) about the plane through <paramref name="location"/> square to the
         /// direction: each gets a tapered copy in its body, leaning in towards the body's centre the farther it is from
         /// that plane. The draft feature's tag comes back.

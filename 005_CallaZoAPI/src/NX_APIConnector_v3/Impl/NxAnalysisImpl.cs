@@ -252,7 +252,7 @@ namespace CallaZo.NX.APIConnector
 
         /// <summary>
         /// <c>UFModl.CheckInterference</c> of each body of the first set against the second set,
-        /// returning 'interfering' on the first pair that overlaps, 'touching' on the first that
+        /// returning 'interfering' on the first pair that overlaps, else 'touching' when some pair
         /// only touches, or null when they are clear. A body NX raises on is skipped rather than
         /// failing the whole check.
         /// </summary>
@@ -263,6 +263,7 @@ namespace CallaZo.NX.APIConnector
             for (int i = 0; i < second.Length; i++)
                 tags[i] = second[i].Tag;
 
+            string found = null;
             foreach (NXOpen.Body body in first)
             {
                 var verdict = new int[tags.Length];
@@ -278,10 +279,10 @@ namespace CallaZo.NX.APIConnector
                 foreach (int flag in verdict)
                 {
                     if (flag == Interfering) return "interfering";
-                    if (flag == Touching) return "touching";
+                    if (flag == Touching) found = "touching";
                 }
             }
-            return null;
+            return found;
         }
 
         /// <summary>
