@@ -111,6 +111,9 @@ namespace CallaZo.NX.APIConnector
                 return OperationResult.Error(
                     $"Constraint type '{typeName}' is not supported on NX. Use ground, fixed, mate, flush, " +
                     "coincident, concentric, insert, distance, parallel, perpendicular, angle or tangent.");
+            if (type == Constraint.Type.Center12)
+                return OperationResult.Error(
+                    "'symmetric' is not supported by the NX add-in: NX centres a component between two others, which takes three references, and this operation carries two.");
 
             var first = Occurrence(work, args, "occurrence1", out var error);
             if (first == null) return OperationResult.Error(error);

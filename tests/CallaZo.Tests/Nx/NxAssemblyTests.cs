@@ -80,6 +80,7 @@ namespace CallaZo.Tests.Nx
                 + @"{""type"":""Distance"",""components"":[""A"",""B""],""suppressed"":false}]", Ok("api_assembly_list_constraints").ToString(Formatting.None));
 
             Assert.StartsWith("Constraint type 'glue' is not supported on NX.", Refused("api_assembly_add_constraint", new { type = "Glue", occurrence1 = "A", occurrence2 = "B" }));
+            Assert.StartsWith("'symmetric' is not supported by the NX add-in", Refused("api_assembly_add_constraint", new { type = "symmetric", occurrence1 = "A", occurrence2 = "B" }));
             Assert.Equal("'occurrence2' argument is required.", Refused("api_assembly_add_constraint", new { type = "parallel", occurrence1 = "A" }));
             Assert.Equal("NX can't move 'A': a fix constraint holds it.", Refused("api_assembly_move_component", new { occurrence_name = "A", dx_mm = 5 }));
             Ok("api_assembly_add_constraint", new { type = "ground", occurrence1 = "B" });

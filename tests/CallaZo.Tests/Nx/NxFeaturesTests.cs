@@ -275,6 +275,17 @@ namespace CallaZo.Tests.Nx
             Assert.StartsWith("mirror_plane 'Top' is neither XY, XZ, YZ nor a named datum plane.", Refused("api_pattern_mirror", new { feature_names = new[] { "Mid" }, mirror_plane = "Top" }));
         }
 
+        [Fact]
+        public void A_circular_pattern_fitted_within_half_a_turn_reaches_its_end()
+        {
+            Block();
+            Ok("api_sketch_create", new { name = "Boss", plane = "XY", origin = new[] { 0, 0, 10 } });
+            Ok("api_sketch_circle_center_radius", new { sketch_name = "Boss", cx = 5, cy = 5, radius = 2 });
+            Ok("api_feature_extrude", new { sketch_name = "Boss", distance_mm = 5 });
+            Ok("api_pattern_circular", new { feature_names = new[] { "Extrude(2)" }, axis = "Z", count = 3, angle_deg = 180 });
+            Assert.Equal(new[] { -7.0, -7, 0, 40, 20, 15 }, Box());
+        }
+
         private static double[] BoxOf(Face face)
         {
             var box = new double[6];

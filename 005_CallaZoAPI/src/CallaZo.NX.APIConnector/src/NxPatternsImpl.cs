@@ -114,7 +114,9 @@ namespace CallaZo.NX.APIConnector
 
                 double angle = args?["angle_deg"]?.Value<double>() ?? 360.0;
                 bool fit = args?["fit_within_angle"]?.Value<bool>() ?? true;
-                double pitch = fit ? angle / count : angle;
+                // Fitted to a full turn the last instance stops a pitch short of the first; within a smaller
+                // angle the first and last instances sit at its two ends.
+                double pitch = fit ? angle / (Math.Abs(angle) >= 360.0 ? count : count - 1) : angle;
 
                 int facesBefore = FaceCount(work);
                 var builder = work.Features.CreatePatternFeatureBuilder(null);
