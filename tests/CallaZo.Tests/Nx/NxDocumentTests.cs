@@ -128,6 +128,8 @@ namespace CallaZo.Tests.Nx
             Assert.Equal(2, (int)Ok("api_document_redo", new { count = 2 })["steps_applied"]);
             Assert.Equal("30", (string)Ok("api_parameters_get", new { name = "arm" })["expression"]);
             Assert.StartsWith("NX has nothing to redo", Refused("api_document_redo"));
+            int marks = ((JArray)Ok("api_document_get_history", new { count = 10000 })["undo"]).Count;
+            Assert.Equal(marks, (int)Ok("api_document_undo", new { count = marks + 1 })["steps_applied"]);
 
             Assert.Equal("'count' must be at least 1.", Refused("api_document_undo", new { count = 0 }));
             Assert.StartsWith("'stack' must be", Refused("api_document_get_history", new { stack = "sideways" }));
