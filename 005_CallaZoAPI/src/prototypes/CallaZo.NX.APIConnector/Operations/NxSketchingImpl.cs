@@ -74,8 +74,8 @@ namespace CallaZo.NX.APIConnector
                     origin = frame.Origin,
                     normal = frame.Normal,
                     x_dir = frame.XDir,
-                    attached_to = string.IsNullOrWhiteSpace(fromFaceSelector) ? null
-                        : fromFaceSelector,
+                    // Placed from the plane: NX does not attach sketches to a face yet.
+                    attached_to = (string)null,
                 }));
             });
         }
@@ -596,11 +596,13 @@ namespace CallaZo.NX.APIConnector
                     return kind == global::NXOpen.Sketch.ConstraintType.AngularDim
                         || kind == global::NXOpen.Sketch.ConstraintType.DimensionAngularOnArc
                         || kind == global::NXOpen.Sketch.ConstraintType.DimensionCenterLine;
-                default:
+                case "linear":
                     return kind == global::NXOpen.Sketch.ConstraintType.ParallelDim
                         || kind == global::NXOpen.Sketch.ConstraintType.HorizontalDim
                         || kind == global::NXOpen.Sketch.ConstraintType.VerticalDim
                         || kind == global::NXOpen.Sketch.ConstraintType.PerpendicularDim;
+                default:
+                    return false;
             }
         }
 
