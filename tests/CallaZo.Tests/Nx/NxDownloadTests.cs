@@ -105,6 +105,27 @@ namespace CallaZo.Tests.Nx
         }
 
         [Fact]
+        public void A_STEP_file_downloaded_again_with_new_geometry_updates_its_component_in_the_assembly()
+        {
+            using (var nx = new NxAddinHost(brarevel: false))
+            {
+                string block = SavedBlock(nx.Parts, "block", 10, 10, 10), step = Path.Combine(nx.Parts, "bolt.stp");
+                Ok("api_export_file", new { output_path = step, format = "step" });
+                string top = SavedAssembly(nx.Parts, "top", (block, "A", 50));
+                Assert.Equal((200, "File processed"), Http.Post(Listener, Download(step)));
+                Assert.Equal(60.0, (double)Ok("api_analysis_bounding_box")["size"]["x"]);
+
+                // Brarevel delivers the bolt again, 80 long now, while its first conversion is still open in the assembly.
+                SavedBlock(nx.Parts, "long", 80, 10, 10);
+                Ok("api_export_file", new { output_path = step, format = "step" });
+                Ok("api_document_open", new { file_path = top });
+                Assert.Equal((200, "File processed"), Http.Post(Listener, Download(step)));
+                Assert.Equal(80.0, (double)Ok("api_analysis_bounding_box")["size"]["x"]);
+                Assert.Equal(new[] { "A block", "bolt bolt" }, Components().Select(p => p["name"] + " " + p["part_number"]));
+            }
+        }
+
+        [Fact]
         public void The_monitor_opens_once_the_CAD_files_that_arrive_in_the_download_folders()
         {
             string recent = null, old = null;
