@@ -58,10 +58,11 @@ namespace NXOpen.Features
             {
                 // An end of a cut that lies inside the body is the floor the cut leaves: it faces into the cut, out of the material.
                 List<double> heights = target.Faces.SelectMany(f => f.Points).Select(p => Solid.Dot(p, along)).ToList();
+                double low = heights.Min(), high = heights.Max();
                 foreach (Face floor in faces.Where(f => f.SolidFaceType == Face.FaceType.Planar && Math.Abs(Solid.Dot(Solid.Unit(Solid.Normal(f.Points)), along)) > 1 - 1e-9))
                 {
                     double height = Solid.Dot(floor.Points[0], along);
-                    if (height > heights.Min() + 1e-9 && height < heights.Max() - 1e-9)
+                    if (height > low + 1e-9 && height < high - 1e-9)
                     {
                         floor.Points.Reverse();
                     }
