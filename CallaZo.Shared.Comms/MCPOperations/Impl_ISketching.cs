@@ -15,97 +15,97 @@ namespace CallaZo.Shared.Comms.MCPOperations
         /// <summary>
         /// Create a new sketch on a plane
         /// </summary>
-        [OperationHandler("api_sketch_create")]
+        [OperationHandler(OperationCollector.SketchCreate)]
         OperationResult CreateSketch(JObject args);
 
         /// <summary>
         /// List all sketches in the document
         /// </summary>
-        [OperationHandler("api_sketch_list")]
+        [OperationHandler(OperationCollector.SketchList)]
         OperationResult ListSketches(JObject args);
 
         /// <summary>
         /// Add a point to a sketch
         /// </summary>
-        [OperationHandler("api_sketch_point")]
+        [OperationHandler(OperationCollector.SketchPoint)]
         OperationResult AddSketchPoint(JObject args);
 
         /// <summary>
         /// Add a line defined by two points
         /// </summary>
-        [OperationHandler("api_sketch_line_two_points")]
+        [OperationHandler(OperationCollector.SketchLineTwoPoints)]
         OperationResult AddSketchLineTwoPoints(JObject args);
 
         /// <summary>
         /// Add a circle defined by center and radius
         /// </summary>
-        [OperationHandler("api_sketch_circle_center_radius")]
+        [OperationHandler(OperationCollector.SketchCircleCenterRadius)]
         OperationResult AddSketchCircle(JObject args);
 
         /// <summary>
         /// Add a rectangle defined by two corner points
         /// </summary>
-        [OperationHandler("api_sketch_rectangle_two_points")]
+        [OperationHandler(OperationCollector.SketchRectangleTwoPoints)]
         OperationResult AddSketchRectangle(JObject args);
 
         /// <summary>
         /// Add an arc defined by center, start, and end points
         /// </summary>
-        [OperationHandler("api_sketch_arc")]
+        [OperationHandler(OperationCollector.SketchArc)]
         OperationResult AddSketchArc(JObject args);
 
         /// <summary>
         /// Add an elliptical arc defined by center, start, end points and ellipse properties
         /// </summary>
-        [OperationHandler("api_sketch_ellipse_arc")]
+        [OperationHandler(OperationCollector.SketchEllipseArc)]
         OperationResult AddSketchEllipseArc(JObject args);
 
         /// <summary>
         /// Add a spline curve through points
         /// </summary>
-        [OperationHandler("api_sketch_spline")]
+        [OperationHandler(OperationCollector.SketchSpline)]
         OperationResult AddSketchSpline(JObject args);
 
         /// <summary>
         /// Add a polyline through points
         /// </summary>
-        [OperationHandler("api_sketch_polyline")]
+        [OperationHandler(OperationCollector.SketchPolyline)]
         OperationResult AddSketchPolyline(JObject args);
 
         /// <summary>
         /// Add a slot (rounded rectangle) defined by two center points and width
         /// </summary>
-        [OperationHandler("api_sketch_slot")]
+        [OperationHandler(OperationCollector.SketchSlot)]
         OperationResult AddSketchSlot(JObject args);
 
         /// <summary>
         /// Add an ellipse defined by center, major/minor axis points
         /// </summary>
-        [OperationHandler("api_sketch_ellipse_center_radii")]
+        [OperationHandler(OperationCollector.SketchEllipseCenterRadii)]
         OperationResult AddSketchEllipse(JObject args);
 
         /// <summary>
         /// Add text to sketch
         /// </summary>
-        [OperationHandler("api_sketch_text")]
+        [OperationHandler(OperationCollector.SketchText)]
         OperationResult AddSketchText(JObject args);
 
         /// <summary>
         /// Add text to sketch using the native text input API
         /// </summary>
-        [OperationHandler("api_sketch_text_native")]
+        [OperationHandler(OperationCollector.SketchTextNative)]
         OperationResult AddSketchTextNative(JObject args);
 
         /// <summary>
         /// Add constraint to sketch entities
         /// </summary>
-        [OperationHandler("api_sketch_constraint_add")]
+        [OperationHandler(OperationCollector.SketchConstraintAdd)]
         OperationResult AddSketchConstraint(JObject args);
 
         /// <summary>
         /// Add dimension constraint to sketch entities
         /// </summary>
-        [OperationHandler("api_sketch_dimension_add")]
+        [OperationHandler(OperationCollector.SketchDimensionAdd)]
         OperationResult AddSketchDimension(JObject args);
 
         /// <summary>
@@ -114,19 +114,19 @@ namespace CallaZo.Shared.Comms.MCPOperations
         /// won't modify geometry). Use to neutralize dims that were accidentally
         /// created as driving and would otherwise reject contradictory edits.
         /// </summary>
-        [OperationHandler("api_sketch_dimension_set_driven")]
+        [OperationHandler(OperationCollector.SketchDimensionSetDriven)]
         OperationResult SetDimensionDriven(JObject args);
 
         /// <summary>
         /// Delete sketch entity
         /// </summary>
-        [OperationHandler("api_sketch_entity_delete")]
+        [OperationHandler(OperationCollector.SketchEntityDelete)]
         OperationResult DeleteSketchEntity(JObject args);
 
         /// <summary>
         /// Delete entire sketch
         /// </summary>
-        [OperationHandler("api_sketch_delete")]
+        [OperationHandler(OperationCollector.SketchDelete)]
         OperationResult DeleteSketch(JObject args);
     }
 }

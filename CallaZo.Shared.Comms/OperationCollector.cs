@@ -1,11 +1,10 @@
 namespace CallaZo.Shared.Comms
 {
     /// <summary>
-    /// 收集所有一般操作的命名常量，使用OperationHandler特性进行特化。
+    /// The names of all operations; the Impl_I* interfaces bind each to a method with the OperationHandler attribute.
     /// </summary>
     public static class OperationCollector
     {
-        #region 实现API
         public const string SketchCreate = "api_sketch_create";
         public const string SketchPoint = "api_sketch_point";
         public const string SketchLineTwoPoints = "api_sketch_line_two_points";
@@ -100,6 +99,5 @@ namespace CallaZo.Shared.Comms
         public const string MacroCreate = "api_macro_create";
         public const string MacroGetCode = "api_macro_get_code";
         public const string MacroDelete = "api_macro_delete";
-        #endregion
     }
 }

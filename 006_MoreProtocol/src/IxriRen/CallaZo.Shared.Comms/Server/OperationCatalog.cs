@@ -1,5 +1,0 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-namespace CallaZo.Shared.Comms.Server
-{
-}

@@ -1,6 +1,0 @@
-using Newtonsoft.Json.Linq;
-using CallaZo.Shared.Comms.Models;
-
-namespace CallaZo.Shared.Comms.Server
-{
-}

@@ -1,4 +1,0 @@
-using Newtonsoft.Json.Linq;
-namespace CallaZo.Shared.Comms.Server
-{
-}

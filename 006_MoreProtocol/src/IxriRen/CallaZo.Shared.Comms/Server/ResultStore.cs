@@ -1,4 +1,0 @@
-using CallaZo.Shared.Tools;
-namespace CallaZo.Shared.Comms.Server
-{
-}
