@@ -1,8 +1,8 @@
 namespace CallaZo.Shared.Tools.Basic
 {
     /// <summary>
-    /// Универсальный носитель пары «имя экземпляра + локальный путь до его восстановленного базового файла (.f3z / part)».
-    /// v1.1.0. Используется как транспорт для reorder_occurrences без привязки к конкретному адаптеру.
+    /// A pair of an occurrence name and the local path of its restored base file (.f3z / part).
+    /// Carries the input of reorder_occurrences without depending on a particular CAD adapter.
     /// </summary>
     public sealed class OccurrenceRef
     {
@@ -15,24 +15,24 @@ namespace CallaZo.Shared.Tools.Basic
     }
 
     /// <summary>
-    /// v1.3.2: чистая дедупликация и детерминированная сортировка переданных в reorder_occurrences
-    /// INTENT-структур. Без COM, disk, IO — отсюда независимо тестируется.
+    /// Removes duplicates from the occurrences given to reorder_occurrences and sorts them deterministically.
+    /// Uses no COM, disk or IO, so it can be tested on its own.
     /// </summary>
     public static class OccurrenceRefBuilder
     {
         /// <summary>
-        /// Hard cap на количество переставляемых INTENT-структур за один вызов reorder_occurrences.
+        /// Hard cap on the number of occurrences reordered by one reorder_occurrences call.
         /// </summary>
         public const int MaxOccurrences = 5000;
 
         /// <summary>
-        /// Очищает сырой список <paramref name="raw"/>:
-        /// 1) нормализует пути (trim, обратные слэши в прямые);
-        /// 2) отбрасывает записи с пустым именем или путём;
-        /// 3) устраняет дубликаты по ключу (имя экземпляра, путь);
-        /// 4) сортирует детерминированно — по пути, затем по имени — через ordinal-сравнение.
-        /// Если после очистки осталось более <see cref="MaxOccurrences"/> записей, хвост отбрасывается
-        /// и количество отброшенных возвращается в <paramref name="droppedForCap"/>.
+        /// Cleans the raw list <paramref name="raw"/>:
+        /// 1) normalizes the paths (trim, backslashes to forward slashes);
+        /// 2) drops entries with an empty name or path;
+        /// 3) removes duplicates by the key (occurrence name, path);
+        /// 4) sorts deterministically, by path and then by name, with an ordinal comparison.
+        /// When more than <see cref="MaxOccurrences"/> entries remain after cleaning, the tail is dropped
+        /// and the number dropped is returned in <paramref name="droppedForCap"/>.
         /// </summary>
         public static System.Collections.Generic.List<OccurrenceRef> Build(
             System.Collections.Generic.IEnumerable<OccurrenceRef> raw,

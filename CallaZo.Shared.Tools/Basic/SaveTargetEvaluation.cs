@@ -1,7 +1,7 @@
 namespace CallaZo.Shared.Tools.Basic
 {
     /// <summary>
-    /// Иммутабельный результат оценки пары (source, target) перед SaveAs.
+    /// Immutable result of checking a (source, target) pair before SaveAs.
     /// </summary>
     public class SaveTargetEvaluation
     {
@@ -19,29 +19,29 @@ namespace CallaZo.Shared.Tools.Basic
             TargetDirectory = targetDirectory ?? string.Empty;
         }
 
-        /// <summary>Решение.</summary>
+        /// <summary>The decision.</summary>
         public SaveTargetDecision Decision { get; private set; }
 
-        /// <summary>Целевой путь существует как файл.</summary>
+        /// <summary>The target path exists as a file.</summary>
         public bool TargetExists { get; private set; }
 
         /// <summary>
-        /// Целевой путь совпадает с source.
+        /// The target path is the source path.
         /// </summary>
         public bool IsInPlace { get; private set; }
 
         /// <summary>
-        /// Директория целевого пути отсутствует. Информационный флаг: "сохранение создаст директорию".
+        /// The target path's folder does not exist. Informational: "saving will create the folder".
         /// </summary>
         public bool DirectoryMissing { get; private set; }
 
         /// <summary>
-        /// Директория целевого пути; пустая строка, если не задана.
+        /// The target path's folder; empty when none is given.
         /// </summary>
         public string TargetDirectory { get; private set; }
 
         /// <summary>
-        /// Удобный флаг: можно ли продолжать выполнение SaveAs без дополнительного подтверждения хоста.
+        /// Convenience flag: whether SaveAs may go on without further confirmation from the host.
         /// </summary>
         public bool IsAllowed
         {
