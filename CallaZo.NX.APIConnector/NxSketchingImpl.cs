@@ -302,10 +302,10 @@ namespace CallaZo.NX.APIConnector
                 var slopes = new UFCurve.PtSlopeCrvatr[points.Count];
                 for (var i = 0; i < points.Count; i++)
                 {
-                    var part = NxSketchHelpers.ToPart(frame, points[i][0], points[i][1], scale);
+                    var location = NxSketchHelpers.ToPart(frame, points[i][0], points[i][1], scale);
                     slopes[i] = new UFCurve.PtSlopeCrvatr
                     {
-                        point = new[] { part.X, part.Y, part.Z },
+                        point = new[] { location.X, location.Y, location.Z },
                         slope_type = UfSlopeNone,
                         slope = new double[3],
                         crvatr_type = UfCurvatureNone,
@@ -879,19 +879,19 @@ namespace CallaZo.NX.APIConnector
         private void AddPolyline(NXOpen.Part work, NXOpen.Sketch sketch, NxSketchFrame frame,
             double scale, IList<double[]> points, bool closed, JObject args)
         {
-            var parts = new Point3d[points.Count];
+            var vertices = new Point3d[points.Count];
             for (var i = 0; i < points.Count; i++)
             {
-                parts[i] = NxSketchHelpers.ToPart(frame, points[i][0], points[i][1], scale);
+                vertices[i] = NxSketchHelpers.ToPart(frame, points[i][0], points[i][1], scale);
             }
 
             var pieces = new List<NXObject>();
             // A closed outline of more than two points also joins the last
             // point back to the first.
-            var end = closed && points.Count > 2 ? points.Count : points.Count - 1;
-            for (var i = 0; i < end; i++)
+            var segments = closed && points.Count > 2 ? points.Count : points.Count - 1;
+            for (var i = 0; i < segments; i++)
             {
-                var line = work.Curves.CreateLine(parts[i], parts[(i + 1) % parts.Length]);
+                var line = work.Curves.CreateLine(vertices[i], vertices[(i + 1) % vertices.Length]);
                 NxSketchHelpers.Add(sketch, line);
                 pieces.Add(line);
             }
