@@ -266,20 +266,20 @@ namespace CallaZo.NX.APIConnector
             string found = null;
             foreach (NXOpen.Body body in first)
             {
-                var verdict = new int[tags.Length];
+                var verdicts = new int[tags.Length];
                 try
                 {
-                    uf.Modl.CheckInterference(body.Tag, tags.Length, tags, verdict);
+                    uf.Modl.CheckInterference(body.Tag, tags.Length, tags, verdicts);
                 }
                 catch
                 {
                     continue;
                 }
 
-                foreach (int flag in verdict)
+                foreach (int verdict in verdicts)
                 {
-                    if (flag == Interfering) return "interfering";
-                    if (flag == Touching) found = "touching";
+                    if (verdict == Interfering) return "interfering";
+                    if (verdict == Touching) found = "touching";
                 }
             }
             return found;
@@ -356,7 +356,7 @@ namespace CallaZo.NX.APIConnector
         static double[] Extent(NXOpen.Part work)
         {
             UFSession uf = UFSession.GetUFSession();
-            double[] min = null;
+            double[] extent = null;
 
             foreach (NXOpen.Body body in Measurable(work))
             {
@@ -364,18 +364,18 @@ namespace CallaZo.NX.APIConnector
                 try { uf.Modl.AskBoundingBox(body.Tag, box); }
                 catch { continue; }
 
-                if (min == null)
+                if (extent == null)
                 {
-                    min = box;
+                    extent = box;
                     continue;
                 }
                 for (int i = 0; i < 3; i++)
                 {
-                    min[i] = Math.Min(min[i], box[i]);
-                    min[i + 3] = Math.Max(min[i + 3], box[i + 3]);
+                    extent[i] = Math.Min(extent[i], box[i]);
+                    extent[i + 3] = Math.Max(extent[i + 3], box[i + 3]);
                 }
             }
-            return min;
+            return extent;
         }
 
         /// <summary>
@@ -395,17 +395,17 @@ namespace CallaZo.NX.APIConnector
                 uf.Modl.AskFaceParm(face.Tag, location, parameter, closeTo);
 
                 double[] point = new double[3];
-                double[] derivative = new double[3];
-                double[] crossDerivative = new double[3];
-                double[] curvature = new double[3];
-                double[] maxMinRadii = new double[3];
-                double[] direction = new double[3];
+                double[] d1u = new double[3];
+                double[] d1v = new double[3];
+                double[] d2u = new double[3];
+                double[] d2v = new double[3];
+                double[] normal = new double[3];
                 double[] radii = new double[2];
 
-                uf.Modl.AskFaceProps(face.Tag, parameter, point, derivative, crossDerivative,
-                    curvature, maxMinRadii, direction, radii);
+                uf.Modl.AskFaceProps(face.Tag, parameter, point, d1u, d1v,
+                    d2u, d2v, normal, radii);
 
-                return NxVector.Normalize(direction);
+                return NxVector.Normalize(normal);
             }
             catch
             {
