@@ -122,9 +122,9 @@ namespace CallaZo.NX.APIConnector
             if (type == Constraint.Type.Fix)
             {
                 Ground(work, first);
-                var only = $"Component '{first.Name}' grounded.";
-                LogFileWriter.Write($"[Brarevel MCP] {only}");
-                return OperationResult.Ok(only);
+                var grounded = $"Component '{first.Name}' grounded.";
+                LogFileWriter.Write($"[Brarevel MCP] {grounded}");
+                return OperationResult.Ok(grounded);
             }
 
             var second = Occurrence(work, args, "occurrence2", out error);
@@ -459,16 +459,16 @@ namespace CallaZo.NX.APIConnector
                     for (int c = 0; c < row.Count; c++) matrix[r][c] = row[c].Value<double>();
                 }
 
-            var a = NxOrientation.TransformToAxes(matrix);
-            var o = NxOrientation.TransformToOrigin(matrix);
-            if (a == null || o == null)
+            var axes = NxOrientation.TransformToAxes(matrix);
+            var translation = NxOrientation.TransformToOrigin(matrix);
+            if (axes == null || translation == null)
             {
                 error = "'transform' must be a 4x4 row-major matrix, its rows four numbers each.";
                 return false;
             }
-            orientation = new Matrix3x3 { Xx = a[0], Xy = a[1], Xz = a[2], Yx = a[3], Yy = a[4], Yz = a[5], Zx = a[6], Zy = a[7], Zz = a[8] };
+            orientation = new Matrix3x3 { Xx = axes[0], Xy = axes[1], Xz = axes[2], Yx = axes[3], Yy = axes[4], Yz = axes[5], Zx = axes[6], Zy = axes[7], Zz = axes[8] };
 
-            origin = new Point3d(o[0] * scale, o[1] * scale, o[2] * scale);
+            origin = new Point3d(translation[0] * scale, translation[1] * scale, translation[2] * scale);
             return true;
         }
 
@@ -481,13 +481,13 @@ namespace CallaZo.NX.APIConnector
         /// Maps a constraint type name to NX's constraint type and alignment. A mate or flush with an
         /// offset becomes a distance constraint; mate and flush differ only in their alignment.
         /// </summary>
-        private static bool ConstraintTypeOf(string type, double offset, out Constraint.Type kind, out Constraint.Alignment alignment, out bool cylindrical)
+        private static bool ConstraintTypeOf(string typeName, double offset, out Constraint.Type kind, out Constraint.Alignment alignment, out bool cylindrical)
         {
             cylindrical = false;
             alignment = Constraint.Alignment.InferAlign;
             bool hasOffset = Math.Abs(offset) > 1e-9;
 
-            switch (type)
+            switch (typeName)
             {
                 case "ground":
                 case "fixed":
@@ -574,8 +574,8 @@ namespace CallaZo.NX.APIConnector
         {
             error = null;
             int axis;
-            bool profiled;
-            if (!NxFaceSelector.TryParse(selector, out axis, out profiled))
+            bool wantMax;
+            if (!NxFaceSelector.TryParse(selector, out axis, out wantMax))
             {
                 error = $"Geometry selector '{selector}' on '{component.Name}' is not recognised. Use \">Z\" or \"<Z\" for a face.";
                 return null;
@@ -587,7 +587,7 @@ namespace CallaZo.NX.APIConnector
             for (int i = 0; i < faces.Length; i++)
                 centres[i] = NxFaceSelector.CentreOf(BoundingBox(uf, faces[i].Tag));
 
-            int idx = NxFaceSelector.Pick(centres, axis, profiled);
+            int idx = NxFaceSelector.Pick(centres, axis, wantMax);
             if (idx < 0)
             {
                 error = $"No face on '{component.Name}' matched the selector '{selector}'.";
@@ -604,8 +604,8 @@ namespace CallaZo.NX.APIConnector
             error = null;
             NxEdgeSelector.Kind kind;
             int axis;
-            bool profiled;
-            if (!NxEdgeSelector.TryParse(selector, out kind, out axis, out profiled))
+            bool wantMax;
+            if (!NxEdgeSelector.TryParse(selector, out kind, out axis, out wantMax))
             {
                 error = $"Edge selector '{selector}' on '{component.Name}' is not recognised. Use \">Z\", \"<Z\" or \"|Z\".";
                 return null;
@@ -624,9 +624,9 @@ namespace CallaZo.NX.APIConnector
                 return null;
             }
 
-            var pool = new double[edges.Count][];
-            for (int i = 0; i < edges.Count; i++) pool[i] = NxFaceSelector.CentreOf(BoundingBox(uf, edges[i].Tag));
-            int idx = NxFaceSelector.Pick(pool, axis, profiled);
+            var centres = new double[edges.Count][];
+            for (int i = 0; i < edges.Count; i++) centres[i] = NxFaceSelector.CentreOf(BoundingBox(uf, edges[i].Tag));
+            int idx = NxFaceSelector.Pick(centres, axis, wantMax);
             if (idx < 0)
             {
                 error = $"No edge on '{component.Name}' matched the selector '{selector}'.";
