@@ -430,10 +430,10 @@ namespace CallaZo.NX.APIConnector
             var point = new double[3];
             var tangent = new double[3];
             var normal = new double[3];
-            var radius = new double[3];
+            var binormal = new double[3];
             try
             {
-                uf.Modl.AskCurveProps(edge.Tag, 0.5, point, tangent, normal, radius, out _, out _);
+                uf.Modl.AskCurveProps(edge.Tag, 0.5, point, tangent, normal, binormal, out _, out _);
             }
             catch
             {
@@ -501,7 +501,7 @@ namespace CallaZo.NX.APIConnector
                     continue;
                 }
 
-                var end = NxVector.Dot(near, pull);
+                var height = NxVector.Dot(near, pull);
 
                 if (Math.Abs(NxVector.Dot(normal, pull)) < WallNormalLimit)
                 {
@@ -509,9 +509,9 @@ namespace CallaZo.NX.APIConnector
                     continue;
                 }
 
-                if (end < lowest)
+                if (height < lowest)
                 {
-                    lowest = end;
+                    lowest = height;
                     below = near;
                 }
             }

@@ -282,19 +282,19 @@ namespace CallaZo.NX.APIConnector
             }
 
             Point3d origin = new Point3d(0, 0, 0);
-            bool requested = _normalFirst ?? false;
-            DatumPlane plane = work.Datums.CreateFixedDatumPlane(origin, Orientation(normal, requested));
+            bool normalFirst = _normalFirst ?? false;
+            DatumPlane plane = work.Datums.CreateFixedDatumPlane(origin, Orientation(normal, normalFirst));
             if (Faces(plane, normal))
             {
-                _normalFirst = requested;
+                _normalFirst = normalFirst;
                 return Hidden(plane);
             }
 
             Discard(plane);
-            plane = work.Datums.CreateFixedDatumPlane(origin, Orientation(normal, !requested));
+            plane = work.Datums.CreateFixedDatumPlane(origin, Orientation(normal, !normalFirst));
             if (Faces(plane, normal))
             {
-                _normalFirst = !requested;
+                _normalFirst = !normalFirst;
                 return Hidden(plane);
             }
 
@@ -353,11 +353,11 @@ namespace CallaZo.NX.APIConnector
         /// </summary>
         private static NXOpen.Matrix3x3 Orientation(double[] normal, bool normalFirst)
         {
-            int dominant = 0;
+            int weakest = 0;
             for (int i = 1; i < 3; i++)
-                if (Math.Abs(normal[i]) < Math.Abs(normal[dominant])) dominant = i;
+                if (Math.Abs(normal[i]) < Math.Abs(normal[weakest])) weakest = i;
             double[] candidate = new double[3];
-            candidate[dominant] = 1.0;
+            candidate[weakest] = 1.0;
             double[] firstAxis = NxVector.Normalize(NxVector.Cross(candidate, normal)) ?? candidate;
             double[] secondAxis = NxVector.Cross(normal, firstAxis);
 
