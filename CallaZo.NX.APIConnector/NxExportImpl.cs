@@ -116,7 +116,7 @@ namespace CallaZo.NX.APIConnector
                     outputPath = Path.Combine(Path.GetTempPath(), "CallaZo", "Screenshots", outputPath);
 
                 string view = ((string)args?["view"] ?? "home").Trim().ToLowerInvariant();
-                int maxDimensionPx = args?["max_dim_px"]?.Value<int>() ?? 1600;
+                int maxDimensionPx = args?["max_dim_px"]?.Value<int>() ?? NxExportHelpers.DefaultMaxDimPx;
 
                 BasePart part = _session.Parts.Display;
                 if (part == null)
@@ -129,10 +129,10 @@ namespace CallaZo.NX.APIConnector
                 int width;
                 int height;
                 string mediaType;
-                byte[] pngBytes;
+                byte[] imageBytes;
                 try
                 {
-                    pngBytes = NxExportHelpers.EncodeCapture(
+                    imageBytes = NxExportHelpers.EncodeCapture(
                         capturedPath, outputPath, maxDimensionPx, out mediaType, out width, out height);
                 }
                 finally
@@ -141,9 +141,9 @@ namespace CallaZo.NX.APIConnector
                 }
 
                 JObject payload = JObject.FromObject(new { output_path = outputPath, width, height });
-                if (pngBytes != null)
+                if (imageBytes != null)
                 {
-                    payload["screenshot_base64"] = Convert.ToBase64String(pngBytes);
+                    payload["screenshot_base64"] = Convert.ToBase64String(imageBytes);
                     payload["screenshot_media_type"] = mediaType;
                 }
                 else
