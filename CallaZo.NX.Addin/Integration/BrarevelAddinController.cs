@@ -26,19 +26,19 @@ namespace CallaZo.NX.Addin.Integration
     {
         private readonly Session _session;
         private readonly UI _ui;
-        private readonly CallaZo.NX.APIConnector.Helpers.FaceMeasurementService _measurementService;
-        private readonly CallaZo.NX.Addin.Services.AssemblyDataService _assemblyDataService;
+        private readonly FaceMeasurementService _measurementService;
+        private readonly AssemblyDataService _assemblyDataService;
         private readonly UIThreadDispatcher _uiDispatcher;
-        private readonly CallaZo.NX.Addin.Services.DownloadMonitorService _downloadMonitor;
+        private readonly DownloadMonitorService _downloadMonitor;
         private readonly UFSession _ufSession;
         private readonly object _targetLock = new object();
         private string[] _targetFilePaths = Array.Empty<string>();
         private readonly BrarevelConfiguration _configuration;
         private readonly BrarevelAppProcessManager _brarevelAppManager;
         private readonly BrarevelWebClient _webClient;
-        private readonly CallaZo.NX.Addin.Services.FileProcessingService _fileProcessingService;
-        private readonly CallaZo.NX.APIConnector.Helpers.DocumentResolutionService _documentResolutionService;
-        private readonly CallaZo.NX.Addin.Services.PartOpeningServer _partOpeningServer;
+        private readonly FileProcessingService _fileProcessingService;
+        private readonly DocumentResolutionService _documentResolutionService;
+        private readonly PartOpeningServer _partOpeningServer;
         private Timer? _delayedScanTimer;
         private readonly object _replacementCacheLock = new object();
         private (string ComponentTitle, string ComponentFilePath, bool ReplaceExisting, DateTime Timestamp)? _lastReplacementContext;
@@ -58,12 +58,12 @@ namespace CallaZo.NX.Addin.Integration
             _uiDispatcher = NxAppContext.Dispatcher;
             _brarevelAppManager = new BrarevelAppProcessManager(configuration);
             _webClient = new BrarevelWebClient(configuration, session, _uiDispatcher);
-            _fileProcessingService = new CallaZo.NX.Addin.Services.FileProcessingService(session, _uiDispatcher);
-            _partOpeningServer = new CallaZo.NX.Addin.Services.PartOpeningServer(configuration, _fileProcessingService, _uiDispatcher, ApplyCachedReplacementContext);
-            _measurementService = new CallaZo.NX.APIConnector.Helpers.FaceMeasurementService(session);
-            _assemblyDataService = new CallaZo.NX.Addin.Services.AssemblyDataService(session);
-            _documentResolutionService = new CallaZo.NX.APIConnector.Helpers.DocumentResolutionService(session);
-            _downloadMonitor = new CallaZo.NX.Addin.Services.DownloadMonitorService(session, _uiDispatcher, null, configuration);
+            _fileProcessingService = new FileProcessingService(session, _uiDispatcher);
+            _partOpeningServer = new PartOpeningServer(configuration, _fileProcessingService, _uiDispatcher, ApplyCachedReplacementContext);
+            _measurementService = new FaceMeasurementService(session);
+            _assemblyDataService = new AssemblyDataService(session);
+            _documentResolutionService = new DocumentResolutionService(session);
+            _downloadMonitor = new DownloadMonitorService(session, _uiDispatcher, null, configuration);
         }
         
         /// <summary>
@@ -297,7 +297,7 @@ namespace CallaZo.NX.Addin.Integration
                 {
                     _uiDispatcher.BeginInvoke(() => SearchWithSelectedFaceSync());
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                     // If dispatcher is inactive, skip the action - don't crash NX.
                     // The action will be skipped but NX will remain functional.
@@ -371,7 +371,7 @@ namespace CallaZo.NX.Addin.Integration
                     SafeLogToNx($"CallaZo: SearchFace: JSON payload: {jsonPayload}");
                 }
 
-                // Step 1: Ensure Brarevel app is running
+                // Ensure Brarevel app is running
                 try
                 {
                     bool brarevelRunning = false;
@@ -390,7 +390,7 @@ namespace CallaZo.NX.Addin.Integration
                         return;
                     }
 
-                    // Step 2: Bring Brarevel to foreground (only if it was running)
+                    // Bring Brarevel to foreground (only if it was running)
                     if (brarevelRunning)
                     {
                         try
@@ -400,13 +400,13 @@ namespace CallaZo.NX.Addin.Integration
                         }
                         catch (Exception exBring)
                         {
-                            var ex = exBring is AggregateException ae2 && ae2.InnerException is not null ? ae2.InnerException : exBring;
+                            var ex = exBring is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exBring;
                             SafeLogToNx($"CallaZo: SearchFace: ERROR bringing Brarevel to foreground: {ex.Message}");
                             // Don't block if we can't bring Brarevel to foreground - it might still be running
                         }
                     }
 
-                    // Step 3: Send the payload via POST /measurements
+                    // Send the payload via POST /receive-data
                     // Note: We wait for the POST to complete to handle errors properly and ensure user is notified.
                     // Downloads will be monitored separately and opened in NX when they appear.
                     bool sendSuccess = false;
@@ -422,7 +422,7 @@ namespace CallaZo.NX.Addin.Integration
                     }
                     catch (Exception exSend)
                     {
-                        var ex = exSend is AggregateException ae3 && ae3.InnerException is not null ? ae3.InnerException : exSend;
+                        var ex = exSend is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exSend;
                         sendError = ex.Message;
                         SafeLogToNx($"CallaZo: SearchFace: ERROR sending measurements: {sendError}");
                         if (ex.InnerException is not null)
@@ -644,20 +644,16 @@ namespace CallaZo.NX.Addin.Integration
 
                 SafeLogToNx("CallaZo: AssemblyInspection: Starting background task");
                 
-                // Move selected component reference to avoid variable conflicts in nested lambda
-                var componentForInspection = selectedComponent;
-                var filePathForTask = filePath;
-
                 // Run in background task to avoid crashing NX
                 SetBusyStatus("CallaZo: Assembly inspection in progress...");
                 _ = Task.Run(() =>
                 {
                     try
                     {
-                        SafeLogToNx($"CallaZo: AssemblyInspection: Background task STARTED for {Path.GetFileName(filePathForTask)}"); // Log to file, not NX Listing Window from background thread
+                        SafeLogToNx($"CallaZo: AssemblyInspection: Background task STARTED for {Path.GetFileName(filePath)}"); // Log to file, not NX Listing Window from background thread
                         
                         // Use synchronous version to avoid thread marshaling issues
-                        RunAssemblyInspectionSync(filePathForTask, componentForInspection);
+                        RunAssemblyInspectionSync(filePath, selectedComponent);
                         
                         SafeLogToNx("CallaZo: AssemblyInspection: Background task COMPLETED");
                     }
@@ -770,7 +766,7 @@ namespace CallaZo.NX.Addin.Integration
                     catch (Exception exBring)
                     {
                         // Log but don't fail if we can't bring Brarevel to foreground
-                        var ex = exBring is AggregateException ae2 && ae2.InnerException is not null ? ae2.InnerException : exBring;
+                        var ex = exBring is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exBring;
                         SafeLogToNx($"CallaZo: PartReplacement: ERROR bringing Brarevel to foreground: {ex.Message}");
                     }
                 }
@@ -798,7 +794,7 @@ namespace CallaZo.NX.Addin.Integration
                 }
                 catch (Exception exSend)
                 {
-                    var ex = exSend is AggregateException ae3 && ae3.InnerException is not null ? ae3.InnerException : exSend;
+                    var ex = exSend is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exSend;
                     sendError = ex.Message;
                     SafeLogToNx($"CallaZo: PartReplacement: ERROR sending request: {sendError}");
 
@@ -874,7 +870,7 @@ namespace CallaZo.NX.Addin.Integration
                     catch (Exception exBring)
                     {
                         // Log but don't fail if we can't bring Brarevel to foreground
-                        var ex = exBring is AggregateException ae2 && ae2.InnerException is not null ? ae2.InnerException : exBring;
+                        var ex = exBring is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exBring;
                         SafeLogToNx($"CallaZo: SearchAssembly: ERROR bringing Brarevel to foreground: {ex.Message}");
                     }
                 }
@@ -890,7 +886,7 @@ namespace CallaZo.NX.Addin.Integration
                 }
                 catch (Exception exSend)
                 {
-                    var ex = exSend is AggregateException ae3 && ae3.InnerException is not null ? ae3.InnerException : exSend;
+                    var ex = exSend is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exSend;
                     sendError = ex.Message;
                     SafeLogToNx($"CallaZo: SearchAssembly: ERROR sending request: {sendError}");
 
@@ -988,7 +984,7 @@ namespace CallaZo.NX.Addin.Integration
                     }
                     catch (Exception exBring)
                     {
-                        var ex = exBring is AggregateException ae2 && ae2.InnerException is not null ? ae2.InnerException : exBring;
+                        var ex = exBring is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exBring;
                         LogBuf($"ERROR bringing Brarevel to foreground: {ex.Message}");
                     }
                 }
@@ -1063,13 +1059,13 @@ namespace CallaZo.NX.Addin.Integration
                 }
                 catch (Exception exSend)
                 {
-                    var ex = exSend is AggregateException ae3 && ae3.InnerException is not null ? ae3.InnerException : exSend;
+                    var ex = exSend is AggregateException ae && ae.InnerException is not null ? ae.InnerException : exSend;
                     sendError = ex.Message;
                     
                     // Check if it's a timeout
-                    var isTimeout = ex is System.Threading.Tasks.TaskCanceledException ||
+                    var isTimeout = ex is TaskCanceledException ||
                                    (ex is System.Net.Http.HttpRequestException && ex.Message.IndexOf("timed out", StringComparison.OrdinalIgnoreCase) >= 0) ||
-                                   ex.InnerException is System.Threading.Tasks.TaskCanceledException;
+                                   ex.InnerException is TaskCanceledException;
                     
                     if (isTimeout)
                     {
