@@ -5,7 +5,7 @@ namespace CallaZo.NX.Addin.App
 {
     /// <summary>
     /// Canonical filesystem layout for the CallaZo Copilot NX runtime, resolved from the running
-    /// assembly location with <c>%LOCALAPPDATA%\LeoAI\NxAddin</c> as fallback.
+    /// assembly location with <c>%LOCALAPPDATA%\CallaZo\NxAddin</c> as fallback.
     /// </summary>
     internal static class AddinPaths
     {

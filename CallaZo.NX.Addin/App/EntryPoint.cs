@@ -295,8 +295,8 @@ namespace CallaZo.NX.Addin.App
             {
                 var dir = Path.GetDirectoryName(typeof(EntryPoint).Assembly.Location);
                 var name = new AssemblyName(e.Name).Name + ".dll";
-                var p = Path.Combine(dir, name);
-                return File.Exists(p) ? Assembly.LoadFrom(p) : null;
+                var assemblyPath = Path.Combine(dir, name);
+                return File.Exists(assemblyPath) ? Assembly.LoadFrom(assemblyPath) : null;
             }
             catch { return null; }
         }
