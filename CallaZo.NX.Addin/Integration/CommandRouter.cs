@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using CallaZo.NX.Addin.App;
+using CallaZo.NX.Addin.Properties;
 using CallaZo.NX.Addin.Utilities;
 using CallaZo.Shared.UI;
 using CallaZo.Shared.Tools;
@@ -54,7 +55,7 @@ namespace CallaZo.NX.Addin.Integration
             try
             {
                 using (var dlg = new AboutDialog(
-                    "1.0.8",
+                    VersionTracker.VERSION,
                     BuildDate(),
                     "CallaZo Copilot for NX",
                     "CallaZo is your AI-powered engineering design copilot for NX. This add-in works only with Brarevel Desktop installed.",
