@@ -285,14 +285,14 @@ namespace CallaZo.NX.Addin.Integration
                 var logPath = GetWorkspaceLogPath();
                 if (!_workspaceLogDirEnsured)
                 {
-                    var logDir = System.IO.Path.GetDirectoryName(logPath);
+                    var logDir = Path.GetDirectoryName(logPath);
                     if (!string.IsNullOrEmpty(logDir))
                     {
-                        System.IO.Directory.CreateDirectory(logDir);
+                        Directory.CreateDirectory(logDir);
                     }
                     _workspaceLogDirEnsured = true;
                 }
-                System.IO.File.AppendAllText(logPath, message + Environment.NewLine);
+                File.AppendAllText(logPath, message + Environment.NewLine);
             }
             catch (Exception ex)
             {
@@ -315,11 +315,11 @@ namespace CallaZo.NX.Addin.Integration
 
             if (string.IsNullOrEmpty(logDir))
             {
-                var customDirFile = Environment.GetEnvironmentVariable("UGII_CUSTOM_DIRECTORY_FILE", System.EnvironmentVariableTarget.User)
-                                  ?? Environment.GetEnvironmentVariable("UGII_CUSTOM_DIRECTORY_FILE", System.EnvironmentVariableTarget.Machine);
+                var customDirFile = Environment.GetEnvironmentVariable("UGII_CUSTOM_DIRECTORY_FILE", EnvironmentVariableTarget.User)
+                                  ?? Environment.GetEnvironmentVariable("UGII_CUSTOM_DIRECTORY_FILE", EnvironmentVariableTarget.Machine);
                 if (!string.IsNullOrEmpty(customDirFile) && File.Exists(customDirFile))
                 {
-                    var workspaceDir = System.IO.Path.GetDirectoryName(customDirFile);
+                    var workspaceDir = Path.GetDirectoryName(customDirFile);
                     if (!string.IsNullOrEmpty(workspaceDir))
                     {
                         logDir = workspaceDir;
@@ -329,10 +329,10 @@ namespace CallaZo.NX.Addin.Integration
 
             if (string.IsNullOrEmpty(logDir))
             {
-                logDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CallaZo");
+                logDir = Path.Combine(Path.GetTempPath(), "CallaZo");
             }
 
-            _cachedWorkspaceLogPath = System.IO.Path.Combine(logDir, "callazo_workspace.log");
+            _cachedWorkspaceLogPath = Path.Combine(logDir, "callazo_workspace.log");
             return _cachedWorkspaceLogPath;
         }
 
@@ -350,20 +350,20 @@ namespace CallaZo.NX.Addin.Integration
             string normalizedPath = filePath;
             try
             {
-                normalizedPath = System.IO.Path.GetFullPath(filePath);
-                if (!System.IO.Path.IsPathRooted(filePath))
+                normalizedPath = Path.GetFullPath(filePath);
+                if (!Path.IsPathRooted(filePath))
                 {
                     SafeLogToNx($"CallaZo: PartReplacement: Converted relative path to absolute: {normalizedPath}");
                 }
                 
                 // Verify file exists
-                if (!System.IO.File.Exists(normalizedPath))
+                if (!File.Exists(normalizedPath))
                 {
                     SafeLogToNx($"CallaZo: PartReplacement: WARNING - File does not exist: {normalizedPath}");
                 }
                 
                 // Check if file directory exists and list files
-                var dir = System.IO.Path.GetDirectoryName(normalizedPath);
+                var dir = Path.GetDirectoryName(normalizedPath);
                 if (!string.IsNullOrEmpty(dir))
                 {
                     var dirInfo = new DirectoryInfo(dir);
@@ -541,14 +541,14 @@ namespace CallaZo.NX.Addin.Integration
             string normalizedPath = filePath;
             try
             {
-                normalizedPath = System.IO.Path.GetFullPath(filePath);
-                if (!System.IO.Path.IsPathRooted(filePath))
+                normalizedPath = Path.GetFullPath(filePath);
+                if (!Path.IsPathRooted(filePath))
                 {
                     SafeLogToNx($"CallaZo: AssemblyInspection: Converted relative path to absolute: {normalizedPath}");
                 }
                 
                 // Verify file exists
-                if (!System.IO.File.Exists(normalizedPath))
+                if (!File.Exists(normalizedPath))
                 {
                     SafeLogToNx($"CallaZo: AssemblyInspection: WARNING - File does not exist: {normalizedPath}");
                 }
@@ -715,14 +715,14 @@ namespace CallaZo.NX.Addin.Integration
             string normalizedPath = filePath;
             try
             {
-                normalizedPath = System.IO.Path.GetFullPath(filePath);
-                if (!System.IO.Path.IsPathRooted(filePath))
+                normalizedPath = Path.GetFullPath(filePath);
+                if (!Path.IsPathRooted(filePath))
                 {
                     SafeLogToNx($"CallaZo: SearchAssembly: Converted relative path to absolute: {normalizedPath}");
                 }
                 
                 // Verify file exists
-                if (!System.IO.File.Exists(normalizedPath))
+                if (!File.Exists(normalizedPath))
                 {
                     SafeLogToNx($"CallaZo: SearchAssembly: WARNING - File does not exist: {normalizedPath}");
                 }
